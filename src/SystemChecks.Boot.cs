@@ -1,0 +1,1 @@
+using System.Text.Json;using System.Drawing;namespace RemoteSupport2528;interface IBootDesktop:IDisposable{Task<JsonElement> Inventory();Task<string> Capture(Rectangle bounds,int width,int quality,int bits=32);Task Input(JsonElement input,Rectangle bounds);}
