@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 namespace RemoteSupport2528;
 
-sealed class CustomerForm : Form
+sealed partial class CustomerForm : Form
 {
     /// <summary>
     /// Runs an ordered chain of self-checks against fake servers and returns one description per

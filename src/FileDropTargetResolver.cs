@@ -5,7 +5,7 @@ namespace RemoteSupport2528;
 /// at Left 0, x=1 gives 1919 and x=0.5 gives Math.Round(959.5), which is 960 under banker's
 /// rounding.
 /// </summary>
-internal static class FileDropTargetResolver{internal static Point MapPoint(Rectangle bounds,double x,double y){if(!double.IsFinite(x)||!double.IsFinite(y)||x<0||x>1||y<0||y>1||bounds.Width<1||bounds.Height<1)throw new InvalidOperationException("파일을 놓은 화면 위치가 올바르지 않습니다.");return new Point(bounds.Left+(int)Math.Round(x*(bounds.Width-1)),bounds.Top+(int)Math.Round(y*(bounds.Height-1)));}
+internal static class FileDropTargetResolver{internal static Point MapPoint(Rectangle bounds,double x,double y){if(double.IsNaN(x)||double.IsInfinity(x)||double.IsNaN(y)||double.IsInfinity(y)||x<0||x>1||y<0||y>1||bounds.Width<1||bounds.Height<1)throw new InvalidOperationException("파일을 놓은 화면 위치가 올바르지 않습니다.");return new Point(bounds.Left+(int)Math.Round(x*(bounds.Width-1)),bounds.Top+(int)Math.Round(y*(bounds.Height-1)));}
 [DllImport("user32.dll")]static extern nint WindowFromPoint(ScreenPoint point);[DllImport("user32.dll")]static extern nint GetAncestor(nint window,uint flags);[DllImport("user32.dll",CharSet=CharSet.Unicode)]static extern int GetClassName(nint window,System.Text.StringBuilder name,int maximum);
 static void Release(object? value){try{if(value!=null&&Marshal.IsComObject(value))Marshal.FinalReleaseComObject(value);}catch{}}
 private struct ScreenPoint{public int X;public int Y;public ScreenPoint(Point p){X=p.X;Y=p.Y;}}
@@ -24,4 +24,4 @@ dynamic? shell=null,windows=null;try{shell=Activator.CreateInstance(Type.GetType
 /// Only fully qualified directories that exist are accepted, so virtual shell folders and relative
 /// paths fail here.
 /// </summary>
-internal static string ExistingDirectory(string path){if(!Path.IsPathFullyQualified(path)||!Directory.Exists(path))throw new InvalidOperationException("파일을 저장할 수 있는 실제 폴더가 아닙니다. 바탕화면이나 탐색기 폴더를 열어 주세요.");return Path.GetFullPath(path);}}
+internal static string ExistingDirectory(string path){if(!Uri.TryCreate(path,UriKind.Absolute,out var rooted)||!rooted.IsFile||!Directory.Exists(path))throw new InvalidOperationException("파일을 저장할 수 있는 실제 폴더가 아닙니다. 바탕화면이나 탐색기 폴더를 열어 주세요.");return Path.GetFullPath(path);}}

@@ -514,8 +514,8 @@ internal sealed partial class OperatorForm : Form
     /// </summary>
     internal static JsonElement Operation(string action, bool enabled = false) => JsonSerializer.SerializeToElement(new
     {
-        testOperation = new string('a', 32),
-        authProof = new string('b', 48),
+        id = new string('a', 32),
+        sid = new string('b', 48),
         action,
         enabled
     });

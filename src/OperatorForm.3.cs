@@ -77,7 +77,7 @@ internal sealed class OperatorLoginBanner : Panel
             e.Graphics.FillRectangle(gradient, ClientRectangle);
         // The brand rectangle is laid out in 96-DPI units and scaled, so at 144 DPI the left
         // offset of 20 becomes 30 pixels.
-        var dpi = DeviceDpi / 96f;
+        var dpi = MonitorDpi.Of(this) / 96f;
         if (Company.Length > 0)
             AppBrand.DrawCompany(e.Graphics, new RectangleF(20 * dpi, 35 * dpi, 170 * dpi, 44 * dpi), Company);
         else
@@ -100,7 +100,7 @@ internal sealed class OperatorCredentialIcon : Control
     {
         base.OnPaint(e);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        var dpi = DeviceDpi / 96f;
+        var dpi = MonitorDpi.Of(this) / 96f;
         var x = Width / 2f;
         var y = Height / 2f;
         using var paint = new SolidBrush(Color.FromArgb(155, 165, 173));
@@ -128,7 +128,7 @@ internal sealed class OperatorRoundMenuButton(int kind) : Button
     {
         e.Graphics.Clear(BackColor);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        var dpi = DeviceDpi / 96f;
+        var dpi = MonitorDpi.Of(this) / 96f;
         var x = Width / 2f;
         var y = Height / 2f;
         var r = 14 * dpi;
@@ -176,7 +176,7 @@ internal sealed class OperatorSoftButton : Button
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        var dpi = DeviceDpi / 96f;
+        var dpi = MonitorDpi.Of(this) / 96f;
         // The path is inset by one scaled pixel so the border pen is not clipped at the edges.
         // Width and height are clamped to at least 1 so a tiny button still gives a valid
         // rectangle.
@@ -205,7 +205,7 @@ internal sealed class OperatorCredentialsPanel : TableLayoutPanel
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
-        var dpi = DeviceDpi / 96f;
+        var dpi = MonitorDpi.Of(this) / 96f;
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using var path = CustomerNumberButton.Rounded(new RectangleF(dpi / 2, dpi / 2, Width - dpi, Height - dpi), 5 * dpi);
         using var pen = new Pen(Color.FromArgb(207, 214, 220), dpi);
@@ -247,7 +247,7 @@ internal sealed class OperatorCompanyLogo : Label
         e.Graphics.Clear(BackColor);
         // The logo is capped at 190 pixels at 96 DPI and scaled with the monitor DPI. The company
         // drawing is used only when the lower-cased text passes CustomerIdentity.Valid.
-        var area = new RectangleF(0, 0, Math.Min(Width, 190 * DeviceDpi / 96f), Height);
+        var area = new RectangleF(0, 0, Math.Min(Width, 190 * MonitorDpi.Of(this) / 96f), Height);
         if (CustomerIdentity.Valid(Text.ToLowerInvariant())) AppBrand.DrawCompany(e.Graphics, area, Text);
         else AppBrand.Draw(e.Graphics, area);
     }
@@ -393,7 +393,7 @@ internal static class OperatorRegression
         using var host = new Form { ShowInTaskbar = false, Opacity = 0, Size = new Size(1, 1) };
         host.Shown += async (_, _) =>
         {
-            try { File.WriteAllText(path, JsonSerializer.Serialize(new { ok = true, observed = await OperatorForm.VerifyShutdown() }, new JsonSerializerOptions { WriteIndented = true })); }
+            try { File.WriteAllText(path, JsonSerializer.Serialize(new { ok = true, observed = await OperatorForm.RunSyntheticManagerAsync() }, new JsonSerializerOptions { WriteIndented = true })); }
             catch (Exception ex) { Environment.ExitCode = 1; File.WriteAllText(path, JsonSerializer.Serialize(new { ok = false, error = ex.ToString() })); }
             finally { host.Close(); }
         };

@@ -21,7 +21,7 @@ internal sealed partial class OperatorForm : Form
         // Production uses a fixed layout, so repeated RDP/Per-Monitor DPI events
         // must return every dimension and the login artwork to canonical 100%
         // values instead of multiplying the scaled control again.
-        using (var loginLayout = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false })
+        using (var loginLayout = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false })
         {
             loginLayout.Show();
             for (var resize = 0; resize < 4; resize++)
@@ -29,10 +29,10 @@ internal sealed partial class OperatorForm : Form
                 loginLayout.Scale(new SizeF(1.5F, 1.5F));
                 loginLayout.RestoreManagerLayout();
                 loginLayout.PerformLayout();
-                if (loginLayout.ClientSize != new Size((int)Math.Round(400 * loginLayout.DeviceDpi / 96F), (int)Math.Round(448 * loginLayout.DeviceDpi / 96F)) ||
+                if (loginLayout.ClientSize != new Size((int)Math.Round(400 * MonitorDpi.Of(loginLayout) / 96F), (int)Math.Round(448 * MonitorDpi.Of(loginLayout) / 96F)) ||
                     loginLayout.MaximumSize != loginLayout.MinimumSize) throw new Exception("Manager geometry did not return to its fixed dimensions");
                 var artwork = loginLayout.Controls.OfType<TableLayoutPanel>().Single().RowStyles[1].Height;
-                if (Math.Abs(artwork - 148F * loginLayout.DeviceDpi / 96F) > 1F) throw new Exception("Login artwork accumulated DPI scale");
+                if (Math.Abs(artwork - 148F * MonitorDpi.Of(loginLayout) / 96F) > 1F) throw new Exception("Login artwork accumulated DPI scale");
                 var loginBounds = loginLayout.login.Bounds;
                 var loginClientSize = loginLayout.login.Parent.ClientSize;
                 if (loginBounds.Bottom > loginClientSize.Height) throw new Exception("RDP recovery clipped login");
@@ -42,7 +42,7 @@ internal sealed partial class OperatorForm : Form
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 3 }, ExpireLists = 1 })
         {
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             form.Show(); form.api = new OperatorApi(server);
             await form.api.Login("elmevio", "synthetic");
             form.enabledNumbers = new[] { 1, 3 };
@@ -56,7 +56,7 @@ internal sealed partial class OperatorForm : Form
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 2, 3, 4, 5, 6 } })
         {
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             form.Show(); form.api = new OperatorApi(server);
             await form.api.Login("elmevio", "synthetic");
             form.loginPanel.Visible = false; form.dashboard.Visible = true;
@@ -67,7 +67,7 @@ internal sealed partial class OperatorForm : Form
                 form.RestoreManagerLayout();
                 form.PerformLayout();
                 if (form.grid.DisplayedRowCount(false) != 5 ||
-                    form.ClientSize != new Size((int)Math.Round(448 * form.DeviceDpi / 96F), (int)Math.Round(422 * form.DeviceDpi / 96F)))
+                    form.ClientSize != new Size((int)Math.Round(448 * MonitorDpi.Of(form) / 96F), (int)Math.Round(422 * MonitorDpi.Of(form) / 96F)))
                     throw new Exception("RDP dashboard scaling changed fixed dimensions or counselor row count");
             }
             lifecycleTask.Add("Dashboard remains fixed at five complete counselor rows through repeated display-scale recovery");
@@ -76,12 +76,12 @@ internal sealed partial class OperatorForm : Form
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 2, 3, 4, 5 } })
         {
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             form.Show(); form.api = new OperatorApi(server);
             await form.api.Login("elmevio", "synthetic");
             form.loginPanel.Visible = false; form.dashboard.Visible = true;
             await form.RefreshCustomers();
-            var dpi = form.DeviceDpi / 96F;
+            var dpi = MonitorDpi.Of(form) / 96F;
             // Scale must canonicalize pixel-based and point-based fonts exactly
             // once after RDP recovery.
             for (var pass = 0; pass < 4; pass++)
@@ -115,7 +115,7 @@ internal sealed partial class OperatorForm : Form
         foreach (var active in new[] { false, true })
         {
             using var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 2, 3, 4, 5 } };
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             form.Show();
             if (active)
             {
@@ -124,7 +124,7 @@ internal sealed partial class OperatorForm : Form
                 form.loginPanel.Visible = false; form.dashboard.Visible = true;
                 await form.RefreshCustomers();
             }
-            var scale = form.DeviceDpi / 96F;
+            var scale = MonitorDpi.Of(form) / 96F;
             var expected = new Size((int)Math.Round((active ? 448 : 400) * scale), (int)Math.Round((active ? 422 : 448) * scale));
             for (var restore = 0; restore < 4; restore++)
             {
@@ -164,13 +164,13 @@ internal sealed partial class OperatorForm : Form
         using (var server = new SyntheticOperatorServer())
         {
             var closedNumbers = new[] { 1, 2, 15 };
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             var api = new OperatorApi(server);
             await api.Login("elmevio", "synthetic");
             form.api = api;
             form.enabledNumbers = closedNumbers;
-            form.viewers["synthetic"] = new RemoteViewerForm(api, new string('a', 32), new string('b', 48), "Synthetic test", agentConfirmsEnd: true, allowCombinedView: false);
+            form.viewers["synthetic"] = new RemoteViewerForm(api, new string('a', 32), new string('b', 48), "Synthetic test", resumeAcknowledged: true, initializeBrowser: false);
             form.FormClosed += (_, __) => closed.TrySetResult();
             form.Show();
             form.timer.Start();
@@ -194,7 +194,7 @@ internal sealed partial class OperatorForm : Form
 
         using (var server = new SyntheticOperatorServer { FailLogout = true })
         {
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             form.api = new OperatorApi(server);
             await form.api.Login("elmevio", "synthetic");
@@ -210,7 +210,7 @@ internal sealed partial class OperatorForm : Form
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 2 } })
         {
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             form.api = new OperatorApi(server);
             await form.api.Login("elmevio", "synthetic");
             form.Show();
@@ -233,7 +233,7 @@ internal sealed partial class OperatorForm : Form
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1 }, RejectWaiting = true })
         {
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             form.api = new OperatorApi(server);
             await form.api.Login("elmevio", "synthetic");
             form.Show();
@@ -243,17 +243,17 @@ internal sealed partial class OperatorForm : Form
             form.api = null;
         }
 
-        using (var rounded = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false })
+        using (var rounded = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false })
         {
             rounded.Show();
-            if (rounded.Region == null || !rounded.Region.IsVisible(4 * rounded.DeviceDpi / 96F, rounded.Height - 2 * rounded.DeviceDpi / 96F))
+            if (rounded.Region == null || !rounded.Region.IsVisible(4 * MonitorDpi.Of(rounded) / 96F, rounded.Height - 2 * MonitorDpi.Of(rounded) / 96F))
                 throw new Exception("Manager corners are still excessively rounded");
             lifecycleTask.Add("Manager window uses compact DPI-scaled corners");
         }
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 2, 3, 4, 5, 6 } })
         {
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             form.Show(); form.api = new OperatorApi(server);
             await form.api.Login("elmevio", "synthetic");
             form.loginPanel.Visible = false; form.dashboard.Visible = true;
@@ -261,25 +261,25 @@ internal sealed partial class OperatorForm : Form
             form.PerformLayout();
             await Task.Yield();
             var displayed = form.grid.DisplayedRowCount(false);
-            if (displayed != 5) throw new Exception($"Manager must display five complete counselor rows: {displayed}; grid={form.grid.Size}; header={form.grid.ColumnHeadersHeight}; row={form.grid.Rows[0].Height}; dpi={form.DeviceDpi}");
-            if (form.ClientSize.Width != (int)Math.Round(448 * form.DeviceDpi / 96F) || form.ClientSize.Height != (int)Math.Round(422 * form.DeviceDpi / 96F))
+            if (displayed != 5) throw new Exception($"Manager must display five complete counselor rows: {displayed}; grid={form.grid.Size}; header={form.grid.ColumnHeadersHeight}; row={form.grid.Rows[0].Height}; dpi={MonitorDpi.Of(form)}");
+            if (form.ClientSize.Width != (int)Math.Round(448 * MonitorDpi.Of(form) / 96F) || form.ClientSize.Height != (int)Math.Round(422 * MonitorDpi.Of(form) / 96F))
                 throw new Exception("Manager does not match compact dashboard dimensions");
             lifecycleTask.Add("Compact 448 by 422 dashboard shows exactly five full counselor rows with the sixth reachable by scrolling");
             form.api = null;
         }
-        using (var numbers = new OperatorForm(installStartup: true))
+        using (var numbers = new OperatorForm(testing: true))
         {
             if (numbers.number.Items.Count != 15) throw new Exception("Missing counselor numbers");
             lifecycleTask.Add("Agent can open waiting numbers one through fifteen");
         }
-        using (var aligned = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false })
+        using (var aligned = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false })
         {
             aligned.Show();
             aligned.PerformLayout();
             await Task.Yield();
             var loginParent = aligned.login.Parent;
             if (aligned.login.Top < 0 || aligned.login.Bottom > loginParent.ClientSize.Height)
-                throw new Exception($"Login button exceeds row: button={aligned.login.Bounds}; row={loginParent.ClientSize}; dpi={aligned.DeviceDpi}");
+                throw new Exception($"Login button exceeds row: button={aligned.login.Bounds}; row={loginParent.ClientSize}; dpi={MonitorDpi.Of(aligned)}");
             var measuredTextSize = TextRenderer.MeasureText("로그인", aligned.login.Font, Size.Empty, TextFormatFlags.SingleLine);
             if (measuredTextSize.Height > aligned.login.ClientSize.Height)
                 throw new Exception("Login text exceeds button height");
@@ -288,7 +288,7 @@ internal sealed partial class OperatorForm : Form
                 throw new Exception("Embedded font fell back to a system font");
             lifecycleTask.Add("Embedded Pretendard loads without relying on an installed system font");
         }
-        using (var menu = new OperatorForm(installStartup: true))
+        using (var menu = new OperatorForm(testing: true))
         {
             if (Descendants(menu.loginPanel).Any(control => control.AccessibleName == "환경설정"))
                 throw new Exception("Login settings button remains");
@@ -316,7 +316,7 @@ internal sealed partial class OperatorForm : Form
         {
             using var handler = new SyntheticOperatorServer { Waiting = new HashSet<int>(), RejectWaiting = remember };
             handler.ReleaseLogout.TrySetResult();
-            using var form = new OperatorForm(installStartup: true, () => new OperatorApi(handler)) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true, () => new OperatorApi(handler)) { Opacity = 0, ShowInTaskbar = false };
             form.username.Text = OperatorForm.BundledCompany ?? "elmevio";
             form.password.Text = "synthetic";
             form.remember.Checked = false;
@@ -347,7 +347,7 @@ internal sealed partial class OperatorForm : Form
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 3 } })
         {
             server.ReleaseLogout.TrySetResult();
-            using var form = new OperatorForm(installStartup: true) { Opacity = 0, ShowInTaskbar = false };
+            using var form = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false };
             form.Show(); form.api = new OperatorApi(server);
             await form.api.Login("elmevio", "synthetic");
             await form.RefreshCustomers();
@@ -375,7 +375,7 @@ internal sealed partial class OperatorForm : Form
         lifecycleTask.Add("Arrow popup opens directly below its button and stays within the monitor");
 
         using (var windowServer = new SyntheticOperatorServer())
-        using (var viewer = new RemoteViewerForm(new OperatorApi(windowServer), new string('a', 32), new string('b', 48), "Window test", agentConfirmsEnd: true, allowCombinedView: false))
+        using (var viewer = new RemoteViewerForm(new OperatorApi(windowServer), new string('a', 32), new string('b', 48), "Window test", resumeAcknowledged: true, initializeBrowser: false))
         {
             if (viewer.WindowState != FormWindowState.Maximized) throw new Exception("Remote viewer did not start maximized");
             viewer.CloseAfterLogout();
@@ -383,7 +383,7 @@ internal sealed partial class OperatorForm : Form
         lifecycleTask.Add("Remote viewer opens maximized on the operator monitor");
 
         using (var hostServer = new SyntheticOperatorServer())
-        using (var viewerHost = new RemoteViewerForm(new OperatorApi(hostServer), new string('a', 32), new string('b', 48), "Maximized geometry test", agentConfirmsEnd: false, allowCombinedView: false) { Opacity = 0, ShowInTaskbar = false })
+        using (var viewerHost = new RemoteViewerForm(new OperatorApi(hostServer), new string('a', 32), new string('b', 48), "Maximized geometry test", resumeAcknowledged: false, initializeBrowser: false) { Opacity = 0, ShowInTaskbar = false })
         {
             viewerHost.WindowState = FormWindowState.Normal;
             viewerHost.Size = new Size(900, 640);
@@ -395,11 +395,11 @@ internal sealed partial class OperatorForm : Form
 
             viewerHost.WindowState = FormWindowState.Normal;
             viewerHost.Size = new Size(900, 640);
-            await viewerHost.HandleViewerUiMessage(JsonSerializer.SerializeToElement(new { id = new string('a', 32), sid = new string('c', 48), type = "maximize-ensure" }), "valsavel-viewer-window");
+            await viewerHost.HandleViewerUiMessage(JsonSerializer.SerializeToElement(new { id = new string('a', 32), sid = new string('c', 48), action = "maximize-ensure" }), "valsavel-viewer-window");
             if (viewerHost.WindowState != FormWindowState.Normal) throw new Exception("Wrong session changed viewer window");
             lifecycleTask.Add("Only the matching support session can request viewer maximization");
 
-            var maximizeMessage = JsonSerializer.SerializeToElement(new { id = new string('a', 32), sid = new string('b', 48), type = "maximize-ensure" });
+            var maximizeMessage = JsonSerializer.SerializeToElement(new { id = new string('a', 32), sid = new string('b', 48), action = "maximize-ensure" });
             await viewerHost.HandleViewerUiMessage(maximizeMessage, "valsavel-viewer-window");
             await viewerHost.HandleViewerUiMessage(maximizeMessage, "valsavel-viewer-window");
             await Task.Yield();
@@ -410,15 +410,15 @@ internal sealed partial class OperatorForm : Form
 
         using (var fullscreenServer = new SyntheticOperatorServer())
         {
-            using var viewer = new RemoteViewerForm(new OperatorApi(fullscreenServer), new string('a', 32), new string('b', 48), "Fullscreen fixture", agentConfirmsEnd: false, allowCombinedView: false) { Opacity = 0, ShowInTaskbar = false };
+            using var viewer = new RemoteViewerForm(new OperatorApi(fullscreenServer), new string('a', 32), new string('b', 48), "Fullscreen fixture", resumeAcknowledged: false, initializeBrowser: false) { Opacity = 0, ShowInTaskbar = false };
             viewer.Show();
             await Task.Yield();
             var normalBorderStyle = viewer.FormBorderStyle;
-            await viewer.HandleViewerUiMessage(FullscreenMessage("fullscreen-viewer", true), "valsavel-viewer-window");
-            await viewer.HandleViewerUiMessage(FullscreenMessage("fullscreen-viewer", false), "valsavel-viewer-window");
+            await viewer.HandleViewerUiMessage(Operation("fullscreen-topmost", true), "valsavel-viewer-window");
+            await viewer.HandleViewerUiMessage(Operation("fullscreen"), "valsavel-viewer-window");
             if (viewer.FormBorderStyle != FormBorderStyle.None || viewer.Bounds != Screen.FromControl(viewer).Bounds || !viewer.TopMost)
                 throw new Exception("Viewer did not enter true monitor-sized fullscreen");
-            await viewer.HandleViewerUiMessage(FullscreenMessage("fullscreen-viewer", false), "valsavel-viewer-window");
+            await viewer.HandleViewerUiMessage(Operation("fullscreen"), "valsavel-viewer-window");
             if (viewer.FormBorderStyle != normalBorderStyle || viewer.TopMost)
                 throw new Exception("Fullscreen did not restore viewer borders and pin state");
             lifecycleTask.Add("Fullscreen fills actual monitor bounds without borders and restores the previous viewer state");
@@ -426,20 +426,20 @@ internal sealed partial class OperatorForm : Form
         }
 
         using (var stateServer = new SyntheticOperatorServer())
-        using (var form = new OperatorForm(installStartup: true))
+        using (var form = new OperatorForm(testing: true))
         {
             form.api = new OperatorApi(stateServer);
             await form.api.Login("elmevio", "synthetic");
             var id = new string('a', 32);
             var sid = new string('b', 48);
-            stateServer.Devices = new object[] { Device("active", true, id, sid) };
+            stateServer.Devices = new object[] { FixtureRebootDevice("active", true, id, sid) };
             await form.RefreshCustomers();
             if (!form.viewers.TryGetValue(id, out var initialViewer)) throw new Exception("Initial viewer did not open");
             await initialViewer.HandleViewerUiMessage(JsonSerializer.SerializeToElement(new { id, sid }), "valsavel-viewer-confirmed");
 
-            stateServer.Devices = new object[] { Device("restarting", false, id, sid) };
+            stateServer.Devices = new object[] { FixtureRebootDevice("restarting", false, id, sid) };
             await form.RefreshCustomers();
-            if (form.viewers.Count != 0 || stateServer.Stops != 0 || !initialViewer.IsDisposed || !form.rebootViewers.TryGetValue(id, out var reboot) || !reboot.AgentConfirmsEnd)
+            if (form.viewers.Count != 0 || stateServer.Stops != 0 || !initialViewer.IsDisposed || !form.rebootViewers.TryGetValue(id, out var reboot) || !reboot.Confirmed)
                 throw new Exception("Reboot did not close only the window while preserving support");
             lifecycleTask.Add("Reboot closes the old viewer without ending the authorized support session");
 
@@ -448,7 +448,7 @@ internal sealed partial class OperatorForm : Form
             if (!form.grid.Rows.Cast<DataGridViewRow>().Any(row => row.Cells["status"].Value?.ToString() == "재부팅 중")) throw new Exception("Manager lost reboot status");
             lifecycleTask.Add("Viewer stays closed while manager reports reboot in progress");
 
-            stateServer.Devices = new object[] { Device("active", true, id, sid) };
+            stateServer.Devices = new object[] { FixtureRebootDevice("active", true, id, sid) };
             await form.RefreshCustomers();
             if (!form.viewers.TryGetValue(id, out var resumed) || ReferenceEquals(initialViewer, resumed) || resumed.WindowState != FormWindowState.Maximized || stateServer.Stops != 0)
                 throw new Exception("Resumed session did not create a new maximized viewer");
@@ -460,14 +460,14 @@ internal sealed partial class OperatorForm : Form
         }
 
         using (var agentStopServer = new SyntheticOperatorServer())
-        using (var form = new OperatorForm(installStartup: true))
+        using (var form = new OperatorForm(testing: true))
         {
             form.api = new OperatorApi(agentStopServer);
             await form.api.Login("elmevio", "synthetic");
             var id = new string('a', 32);
             var sid = new string('b', 48);
 
-            agentStopServer.Devices = new object[] { EndedDevice("active", sid, id) };
+            agentStopServer.Devices = new object[] { FixtureReplacementDevice("active", sid, id) };
             await form.RefreshCustomers();
             var viewer = form.viewers[id];
             agentStopServer.DelayStop = true;
@@ -482,13 +482,13 @@ internal sealed partial class OperatorForm : Form
 
             foreach (var remoteState in new[] { "active", "restarting", "active" })
             {
-                agentStopServer.Devices = new object[] { EndedDevice(remoteState, sid, id) };
+                agentStopServer.Devices = new object[] { FixtureReplacementDevice(remoteState, sid, id) };
                 await form.RefreshCustomers();
                 if (form.viewers.Count != 0 || form.rebootViewers.ContainsKey(id)) throw new Exception("Manually ended support reopened from a stale reboot response");
             }
             lifecycleTask.Add("Stale active and reboot responses cannot reopen a manually closed session");
 
-            agentStopServer.Devices = new object[] { EndedDevice("active", new string('c', 48), id) };
+            agentStopServer.Devices = new object[] { FixtureReplacementDevice("active", new string('c', 48), id) };
             await form.RefreshCustomers();
             if (form.viewers.Count != 1) throw new Exception("Manual-close suppression blocked a later authorized session");
             lifecycleTask.Add("A new support session can still open after the prior one was manually ended");
@@ -500,7 +500,7 @@ internal sealed partial class OperatorForm : Form
         using (var server = new SyntheticOperatorServer())
         {
             using var monitor = new RemoteViewerForm(new OperatorApi(server), new string('a', 32), new string('b', 48),
-                "Monitor child", agentConfirmsEnd: false, allowCombinedView: true, initialMonitorIndex: 1, initialScale: 1.0);
+                "Monitor child", resumeAcknowledged: false, initializeBrowser: false, monitorIndex: 1, initialScale: 1.0);
             if (monitor.WindowState != FormWindowState.Maximized) throw new Exception("Monitor child did not start maximized");
             await monitor.EndAsync();
             if (server.Stops != 0 || !monitor.IsDisposed) throw new Exception("Closing a monitor child stopped the support session");
@@ -510,7 +510,7 @@ internal sealed partial class OperatorForm : Form
         using (var server = new SyntheticOperatorServer())
         {
             using var primary = new RemoteViewerForm(new OperatorApi(server), new string('a', 32), new string('b', 48),
-                "Monitor root", agentConfirmsEnd: false, allowCombinedView: false);
+                "Monitor root", resumeAcknowledged: false, initializeBrowser: false);
             await primary.EndAsync();
             if (server.Stops != 1) throw new Exception("Root window failed to end support exactly once");
             lifecycleTask.Add("Closing the primary viewer still ends support exactly once");
@@ -519,18 +519,18 @@ internal sealed partial class OperatorForm : Form
         using (var server = new SyntheticOperatorServer())
         {
             using var primary = new RemoteViewerForm(new OperatorApi(server), new string('a', 32), new string('b', 48),
-                "Dual root", agentConfirmsEnd: false, allowCombinedView: false) { Opacity = 0, ShowInTaskbar = false };
+                "Dual root", resumeAcknowledged: false, initializeBrowser: false) { Opacity = 0, ShowInTaskbar = false };
             using var monitor = new RemoteViewerForm(new OperatorApi(server), new string('a', 32), new string('b', 48),
-                "Second monitor", agentConfirmsEnd: false, allowCombinedView: false, initialScale: 1.0, initialMonitorIndex: 1)
+                "Second monitor", resumeAcknowledged: false, initializeBrowser: false, initialScale: 1.0, monitorIndex: 1)
             { Opacity = 0, ShowInTaskbar = false };
             monitor.MonitorParent = primary;
             var secondaryRequest = JsonSerializer.SerializeToElement(new
             {
                 id = new string('a', 32),
                 sid = new string('b', 48),
-                monitorIndex = 0,
+                monitor = 0,
                 currentMonitorIndex = 0,
-                allowCombined = false
+                reuse = false
             });
             await monitor.HandleViewerUiMessage(secondaryRequest, "valsavel-viewer-open-monitor");
             if (primary.SelectedMonitorIndex != 0 || server.Stops != 0 || monitor.IsDisposed) throw new Exception("Secondary window failed to return to the primary viewer");
@@ -542,9 +542,9 @@ internal sealed partial class OperatorForm : Form
             {
                 id = new string('a', 32),
                 sid = new string('c', 48),
-                monitorIndex = 1,
+                monitor = 1,
                 currentMonitorIndex = 0,
-                allowCombined = true
+                reuse = true
             });
             await monitor.HandleViewerUiMessage(wrongSession, "valsavel-viewer-open-monitor");
             if (primary.SelectedMonitorIndex != 0) throw new Exception("Wrong session rerouted monitor viewer");
@@ -553,9 +553,9 @@ internal sealed partial class OperatorForm : Form
             {
                 id = new string('a', 32),
                 sid = new string('b', 48),
-                monitorIndex = 1,
+                monitor = 1,
                 currentMonitorIndex = 0,
-                allowCombined = true
+                reuse = true
             });
             await primary.HandleViewerUiMessage(primaryRequest, "valsavel-viewer-open-monitor");
             if (primary.SelectedMonitorIndex != 1) throw new Exception("Primary viewer could not select monitor two");
@@ -567,9 +567,9 @@ internal sealed partial class OperatorForm : Form
             {
                 id = new string('a', 32),
                 sid = new string('b', 48),
-                monitorIndex = 1,
+                monitor = 1,
                 currentMonitorIndex = 0,
-                allowCombined = true,
+                reuse = true,
                 scale = "fit"
             });
             await monitor.HandleViewerUiMessage(combinedRequest, "valsavel-viewer-open-monitor");
@@ -598,7 +598,7 @@ internal sealed partial class OperatorForm : Form
         using (var server = new SyntheticOperatorServer())
         {
             using var viewer = new RemoteViewerForm(new OperatorApi(server), new string('a', 32), new string('b', 48),
-                "Close confirmation", agentConfirmsEnd: false, allowCombinedView: false);
+                "Close confirmation", resumeAcknowledged: false, initializeBrowser: false);
             viewer.ConfirmViewerClose = () => false;
             await viewer.RequestCloseAsync();
             if (server.Stops != 0 || viewer.IsDisposed || viewer.ManualCloseRequested) throw new Exception("Cancelling close ended support");
@@ -612,7 +612,7 @@ internal sealed partial class OperatorForm : Form
         // the operator whether support should continue.
         using (var disconnectServer = new SyntheticOperatorServer())
         using (var viewer = new RemoteViewerForm(new OperatorApi(disconnectServer), new string('a', 32),
-            new string('b', 48), "Automatic close", agentConfirmsEnd: false, allowCombinedView: false))
+            new string('b', 48), "Automatic close", resumeAcknowledged: false, initializeBrowser: false))
         {
             viewer.ConfirmViewerClose = () => throw new Exception("Unexpected confirmation on customer disconnect");
             viewer.CloseAfterLogout();
@@ -625,7 +625,7 @@ internal sealed partial class OperatorForm : Form
         using (var server = new SyntheticOperatorServer())
         {
             using var viewer = new RemoteViewerForm(new OperatorApi(server), new string('a', 32),
-                new string('b', 48), "Ended notification", agentConfirmsEnd: false, allowCombinedView: false);
+                new string('b', 48), "Ended notification", resumeAcknowledged: false, initializeBrowser: false);
             var notices = 0;
             viewer.ConnectionEndedNotification = () => notices++;
             viewer.ConfirmViewerClose = () => throw new Exception("Customer disconnect asked for permission");
@@ -647,7 +647,7 @@ internal sealed partial class OperatorForm : Form
         // to its original non-pinned state.
         using (var attentionServer = new SyntheticOperatorServer())
         using (var viewer = new RemoteViewerForm(new OperatorApi(attentionServer), new string('a', 32),
-            new string('b', 48), "Incoming attention", agentConfirmsEnd: false, allowCombinedView: false) { Opacity = 0, ShowInTaskbar = false })
+            new string('b', 48), "Incoming attention", resumeAcknowledged: false, initializeBrowser: false) { Opacity = 0, ShowInTaskbar = false })
         {
             viewer.Show();
             viewer.WindowState = FormWindowState.Minimized;

@@ -35,6 +35,9 @@ static class OperatorTypography
   // Throws if no family name contains Pretendard; regular and bold share one family, so the first
   // match serves both.
   Family=fonts.Families.First(family=>family.Name.Contains("Pretendard",StringComparison.OrdinalIgnoreCase));
+  // libgdiplus (Mono) cannot measure a family of a private collection; the copy registered for
+  // this process by AddFontMemResourceEx above is then taken by name.
+  try{Family.GetLineSpacing(FontStyle.Regular);}catch(ArgumentException){Family=new FontFamily(Family.Name);}
  }
  [DllImport("gdi32.dll")]static extern IntPtr AddFontMemResourceEx(IntPtr bytes,uint size,IntPtr reserved,ref uint count);
  // Only regular and bold private fonts are installed above; FontStyle.Bold is the sole supported variation.

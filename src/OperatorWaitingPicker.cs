@@ -31,7 +31,7 @@ sealed class OperatorWaitingPicker:Form
    if(Width<1||Height<1)return;
    // The corner radius follows DPI, e.g. 11 at 96 dpi becomes 16.5 at 144 dpi; the previous region
    // is disposed only after the new one is set.
-   using var path=CustomerNumberButton.Rounded(new(0,0,Width,Height),11.0F*DeviceDpi/96);var previous=Region;Region=new(path);previous?.Dispose();
+   using var path=CustomerNumberButton.Rounded(new(0,0,Width,Height),11.0F*MonitorDpi.Of(this)/96);var previous=Region;Region=new(path);previous?.Dispose();
   }
   var table=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=4,Margin=Padding.Empty,BackColor=Color.White};table.ColumnStyles.Add(new(SizeType.Percent,100));table.RowStyles.Add(new(SizeType.Absolute,30));table.RowStyles.Add(new(SizeType.Absolute,31));table.RowStyles.Add(new(SizeType.Percent,100));table.RowStyles.Add(new(SizeType.Absolute,27));
   var title=new Panel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(0,131,185),Margin=Padding.Empty};var label=new Label{Text="대기번호 지정",Dock=DockStyle.Fill,ForeColor=Color.White,TextAlign=ContentAlignment.MiddleLeft,Padding=new(13,0,0,0),Font=OperatorTypography.Create(10,FontStyle.Bold)};

@@ -19,7 +19,7 @@ internal static class ReceivedFileStore{static readonly Regex reserved=new("^(CO
    // (1).txt". Other IO errors are thrown.
    try{output=new FileStream(candidate,FileMode.CreateNew,FileAccess.Write,FileShare.None,65536,FileOptions.Asynchronous);}catch(IOException)when(File.Exists(candidate)){continue;}
    // A failed or cancelled write deletes the partial file before the error is rethrown.
-   try{await using(output){await output.WriteAsync(bytes,cancellation);await output.FlushAsync(cancellation);}}catch{if(File.Exists(candidate))File.Delete(candidate);throw;}
+   try{using(output){await output.WriteAsync(bytes,cancellation);await output.FlushAsync(cancellation);}}catch{if(File.Exists(candidate))File.Delete(candidate);throw;}
    return candidate;
   }
   throw new IOException("중복되지 않는 파일 이름을 만들 수 없습니다.");

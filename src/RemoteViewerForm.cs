@@ -436,7 +436,7 @@ internal sealed class RemoteViewerForm : Form
         if (value.ValueKind == JsonValueKind.String && value.GetString() == "fit") return null;
         // Missing or out-of-range scales fall back to 1; only finite values from 0.1 to 3 are
         // kept.
-        return value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var scale) && double.IsFinite(scale) && scale >= .1 && scale <= 3 ? scale : 1;
+        return value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var scale) && !double.IsNaN(scale) && !double.IsInfinity(scale) && scale >= .1 && scale <= 3 ? scale : 1;
     }
 
     private async Task SelectMonitorDisplay(int index, double? scale)

@@ -27,7 +27,7 @@ static class StartupUpdate{
   // The declared length is checked early, and the running total is checked again, since the header
   // can be absent or wrong.
   if(response.Content.Headers.ContentLength>limit)throw new IOException("Update too large");
-  await using var input=await response.Content.ReadAsStreamAsync(token);
+  using var input=await response.Content.ReadAsStreamAsync(token);
   using var output=new MemoryStream();
   var buffer=new byte[64*1024];
   int read;
@@ -43,11 +43,11 @@ static class StartupUpdate{
   using var notice=new Form{Text="프로그램 업데이트",AutoScaleMode=AutoScaleMode.Dpi,AutoScaleDimensions=new SizeF(96,96),ClientSize=new Size(400,100),StartPosition=FormStartPosition.CenterScreen,FormBorderStyle=FormBorderStyle.FixedDialog,ControlBox=false,ShowInTaskbar=true};
   var label=new Label{Dock=DockStyle.Fill,Text="최신 버전을 확인하고 있습니다…",TextAlign=ContentAlignment.MiddleCenter,AutoSize=false};
   notice.Controls.Add(label);
-  void UpdateFont(){label.Font=OperatorTypography.CreatePixels(13*notice.DeviceDpi/96f);}
+  void UpdateFont(){label.Font=OperatorTypography.CreatePixels(13*MonitorDpi.Of(notice)/96f);}
   notice.Shown+=(_,_)=>UpdateFont();
   // The font is rebuilt after the DPI change has been applied, scaling 13 pixels at 96 DPI, e.g.
   // 19.5 at 144 DPI.
-  notice.DpiChanged+=(_,_)=>notice.BeginInvoke(UpdateFont);
+  MonitorDpi.OnChanged(notice,()=>notice.BeginInvoke(UpdateFont));
   UpdateFont();
   notice.Shown+=async(_,_)=>{string? directory=null;
    try{

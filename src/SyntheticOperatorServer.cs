@@ -34,12 +34,12 @@ sealed class SyntheticOperatorServer:HttpMessageHandler{
   var status=HttpStatusCode.OK;
   // Branches match by substring on the query, so order matters: the first action text found in the
   // query decides the reply.
-  if(query.Contains("action=login")){Logins++;result=new{token="synthetic"};}
-  else if(query.Contains("action=session"))result=new{state="dnds"};
+  if(query.Contains("action=login")){Logins++;result=new{csrf="synthetic"};}
+  else if(query.Contains("action=session"))result=new{account="dnds"};
   else if(query.Contains("action=list")&&ExpireLists-->0){status=HttpStatusCode.Unauthorized;result=new{error="Synthetic expired login"};}
-  else if(query.Contains("action=list"))result=new{waiting=new{queue=Waiting.Order().ToArray(),names=Waiting.ToDictionary(number=>number.ToString(),number=>(123400+number).ToString())},devices=Devices,sessions=Array.Empty<object>()};
-  else if(query.Contains("action=public-operators"))result=new{operators=Enumerable.Range(1,15).Select(number=>new{number,unavailable=Waiting.Contains(number)||RejectWaiting&&number==1})};
-  else if(query.Contains("action=waiting-set")){WaitingRequests++;using var body=JsonDocument.Parse(await request.Content!.ReadAsStringAsync(cancellation));var root=body.RootElement;var number=root.GetProperty("number").GetInt32();var auto=root.TryGetProperty("autoNext",out var automatic)&&automatic.GetBoolean();if(auto)number=Enumerable.Range(1,15).FirstOrDefault(n=>!Waiting.Contains(n)&&(!RejectWaiting||n!=1));if(number==0||!auto&&RejectWaiting&&number==1){status=HttpStatusCode.Conflict;result=new{error="이미 다른 상담원이 사용하는 번호입니다."};}else{if(root.GetProperty("enabled").GetBoolean())Waiting.Add(number);else Waiting.Remove(number);result=new{ok=true,waiting=new{number,queue=Waiting.Order().ToArray()}};}}
+  else if(query.Contains("action=list"))result=new{@operator=new{numbers=Waiting.Order().ToArray(),codes=Waiting.ToDictionary(number=>number.ToString(),number=>(123400+number).ToString())},devices=Devices,audit=Array.Empty<object>()};
+  else if(query.Contains("action=public-operators"))result=new{operators=Enumerable.Range(1,15).Select(number=>new{number,active=Waiting.Contains(number)||RejectWaiting&&number==1})};
+  else if(query.Contains("action=waiting-set")){WaitingRequests++;using var body=JsonDocument.Parse(await request.Content!.ReadAsStringAsync(cancellation));var root=body.RootElement;var number=root.GetProperty("number").GetInt32();var auto=root.TryGetProperty("on",out var automatic)&&automatic.GetBoolean();if(auto)number=Enumerable.Range(1,15).FirstOrDefault(n=>!Waiting.Contains(n)&&(!RejectWaiting||n!=1));if(number==0||!auto&&RejectWaiting&&number==1){status=HttpStatusCode.Conflict;result=new{error="이미 다른 상담원이 사용하는 번호입니다."};}else{if(!root.TryGetProperty("active",out var active)||active.GetBoolean())Waiting.Add(number);else Waiting.Remove(number);result=new{ok=true,@operator=new{number,numbers=Waiting.Order().ToArray()}};}}
   else if(query.Contains("action=logout")){Logouts++;LogoutStarted.TrySetResult();await ReleaseLogout.Task.WaitAsync(cancellation);if(FailLogout){status=HttpStatusCode.ServiceUnavailable;result=new{error="Synthetic outage"};}else Waiting.Clear();}
   else if(query.Contains("action=stop")){Stops++;StopStarted.TrySetResult();if(DelayStop)await ReleaseStop.Task.WaitAsync(cancellation);}
   // Every reply, errors included, is serialized JSON in UTF-8, so callers can always parse the

@@ -21,7 +21,7 @@ public sealed class FrameRelay:IDisposable{
  /// <summary>
  /// Each send, including the wait for the lock, is limited to 5 seconds.
  /// </summary>
- async Task Send(ReadOnlyMemory<byte> bytes,WebSocketMessageType kind,CancellationToken ct){using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct,stop.Token);timeout.CancelAfter(TimeSpan.FromSeconds(5));await sendLock.WaitAsync(timeout.Token);try{await socket.SendAsync(bytes,kind,true,timeout.Token);}finally{sendLock.Release();}}
+ async Task Send(ReadOnlyMemory<byte> bytes,WebSocketMessageType kind,CancellationToken ct){using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct,stop.Token);timeout.CancelAfter(TimeSpan.FromSeconds(5));await sendLock.WaitAsync(timeout.Token);try{await socket.SendAsync(new ArraySegment<byte>(bytes.ToArray()),kind,true,timeout.Token);}finally{sendLock.Release();}}
  Task Authenticate(string ticket,CancellationToken ct)=>Send(JsonSerializer.SerializeToUtf8Bytes(new{type="auth",ticket}),WebSocketMessageType.Text,ct);
  /// <summary>
  /// Messages are assembled from 16 KB chunks and refused once they exceed 1,000,000 bytes; a Close

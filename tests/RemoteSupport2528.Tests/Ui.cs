@@ -1,0 +1,87 @@
+using System.Runtime.ExceptionServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RemoteSupport2528.Tests;
+
+/// <summary>
+/// One STA thread with a message loop for every test, as the program has: forms, awaits and
+/// modal dialogs all run on it.
+/// </summary>
+internal static class Ui
+{
+    private static readonly Lazy<Form> host = new(() =>
+    {
+        Form? form = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            form = new Form { ShowInTaskbar = false, Opacity = 0, Size = new Size(1, 1) };
+            form.Shown += (_, _) => ready.Set();
+            Application.Run(form);
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return form!;
+    });
+
+    internal static void Run(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        host.Value.BeginInvoke(new Action(async () =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception error) { done.SetException(error); }
+        }));
+        if (!done.Task.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("UI test did not finish");
+        if (done.Task.Exception is { } failed) ExceptionDispatchInfo.Capture(failed.InnerException!).Throw();
+    }
+
+    /// <summary>Waits on the UI thread, letting its messages run, until the condition holds.</summary>
+    internal static async Task Until(Func<bool> condition, string what)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited > 5000) throw new TimeoutException(what);
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>Answers the next modal window of type T once it is shown, then closes it.</summary>
+    internal static void OnDialog<T>(Action<T> answer) where T : Form
+    {
+        var poll = new System.Windows.Forms.Timer { Interval = 20 };
+        poll.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible) is not { } dialog) return;
+            poll.Dispose();
+            answer(dialog);
+            if (!dialog.IsDisposed) dialog.Close();
+        };
+        poll.Start();
+    }
+
+    internal static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
+        OperatorForm.Descendants(root).OfType<T>().Single(match);
+
+    /// <summary>A shown manager backed by the in-process synthetic server.</summary>
+    internal static OperatorForm Manager(SyntheticOperatorServer server)
+    {
+        var form = new OperatorForm(testing: true, () => new OperatorApi(server)) { Opacity = 0, ShowInTaskbar = false };
+        form.Show();
+        return form;
+    }
+
+    /// <summary>Signs in through the login button, as an operator does.</summary>
+    internal static async Task SignIn(OperatorForm form, SyntheticOperatorServer server, string user = "elmevio")
+    {
+        form.username.Text = user;
+        form.password.Text = "synthetic";
+        form.login.PerformClick();
+        await Until(() => form.dashboard.Visible && form.timer.Enabled, "sign-in did not reach the dashboard");
+    }
+
+    internal static void Menu(OperatorForm form, string item) =>
+        Find<OperatorRoundMenuButton>(form, button => button.AccessibleName == "환경설정").ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(entry => entry.Text == item).PerformClick();
+}
