@@ -7,7 +7,7 @@ public class CloseTests
     {
         using var server = new SyntheticOperatorServer { Waiting = [2] };
         using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
+        await Ui.SignIn(form);
         var id = new string('a', 32);
         server.Devices = [new { id, name = "고객 PC", status = "active", online = true, sid = new string('b', 48), requestedForMe = true, preferredNumber = 1 }];
         Ui.Menu(form, "새로고침");
@@ -33,7 +33,7 @@ public class CloseTests
         using var server = new SyntheticOperatorServer { Waiting = [], FailLogout = true };
         server.ReleaseLogout.TrySetResult();
         using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
+        await Ui.SignIn(form);
         form.Close();
         await Ui.Until(() => form.loginPanel.Visible, "logout did not finish");
         Assert.Equal(1, server.Logouts);

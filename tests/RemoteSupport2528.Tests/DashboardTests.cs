@@ -21,9 +21,7 @@ public class DashboardTests
     {
         using var server = new SyntheticOperatorServer { Waiting = [] };
         server.ReleaseLogout.TrySetResult();
-        using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
-        form.timer.Stop();
+        using var form = await Ui.SignedIn(server);
         server.Devices = [Device("active", true, sid)];
         await Refresh(form, server);
         var first = form.viewers[id];
@@ -51,9 +49,7 @@ public class DashboardTests
     {
         using var server = new SyntheticOperatorServer { Waiting = [] };
         server.ReleaseLogout.TrySetResult();
-        using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
-        form.timer.Stop();
+        using var form = await Ui.SignedIn(server);
         server.Devices = [Device("active", true, sid)];
         await Refresh(form, server);
         await form.viewers[id].EndAsync();
@@ -75,9 +71,7 @@ public class DashboardTests
     {
         using var server = new SyntheticOperatorServer { Waiting = [5] };
         server.ReleaseLogout.TrySetResult();
-        using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
-        form.timer.Stop();
+        using var form = await Ui.SignedIn(server);
         var session = form.api;
         server.ExpireLists = 1;
         Ui.Menu(form, "새로고침");

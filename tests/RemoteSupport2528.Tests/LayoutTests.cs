@@ -20,7 +20,7 @@ public class LayoutTests
         Assert.InRange(form.login.Bounds.Bottom, 1, form.login.Parent!.ClientSize.Height);
         Assert.True(form.Region!.IsVisible(4 * MonitorDpi.Of(form) / 96F, form.Height - 2 * MonitorDpi.Of(form) / 96F));
 
-        await Ui.SignIn(form, server);
+        await Ui.SignIn(form);
         form.timer.Stop();
         form.Scale(new SizeF(1.5F, 1.5F));
         form.RestoreManagerLayout();

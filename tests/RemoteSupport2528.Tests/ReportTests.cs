@@ -17,7 +17,7 @@ public class ReportTests
         using var audited = new Audited(server);
         using var form = new OperatorForm(testing: true, () => new OperatorApi(audited)) { Opacity = 0, ShowInTaskbar = false };
         form.Show();
-        await Ui.SignIn(form, server);
+        await Ui.SignIn(form);
         form.timer.Stop();
         string[][]? rows = null;
         Ui.OnDialog<OperatorReportWindow>(report => rows = Rows(report));
@@ -32,9 +32,7 @@ public class ReportTests
     {
         using var server = new SyntheticOperatorServer { Waiting = [3] };
         server.ReleaseLogout.TrySetResult();
-        using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
-        form.timer.Stop();
+        using var form = await Ui.SignedIn(server);
         string[][]? rows = null;
         string? title = null;
         Ui.OnDialog<OperatorReportWindow>(report => { rows = Rows(report); title = report.Text; });

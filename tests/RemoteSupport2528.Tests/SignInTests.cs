@@ -12,7 +12,7 @@ public class SignInTests
         using var server = new SyntheticOperatorServer { Waiting = [] };
         using var form = Ui.Manager(server);
         form.remember.Checked = true;
-        await Ui.SignIn(form, server);
+        await Ui.SignIn(form);
         Assert.True(server.Waiting.SetEquals([1]));
         Assert.Equal(1, server.WaitingRequests);
         Assert.False(form.loginPanel.Visible);

@@ -74,12 +74,21 @@ internal static class Ui
     }
 
     /// <summary>Signs in through the login button, as an operator does.</summary>
-    internal static async Task SignIn(OperatorForm form, SyntheticOperatorServer server, string user = "elmevio")
+    internal static async Task SignIn(OperatorForm form)
     {
-        form.username.Text = user;
+        form.username.Text = "elmevio";
         form.password.Text = "synthetic";
         form.login.PerformClick();
         await Until(() => form.dashboard.Visible && form.timer.Enabled, "sign-in did not reach the dashboard");
+    }
+
+    /// <summary>A signed-in manager whose poll timer is stopped, so each test refreshes itself.</summary>
+    internal static async Task<OperatorForm> SignedIn(SyntheticOperatorServer server)
+    {
+        var form = Manager(server);
+        await SignIn(form);
+        form.timer.Stop();
+        return form;
     }
 
     internal static void Menu(OperatorForm form, string item) =>

@@ -9,9 +9,7 @@ public class WaitingTests
     {
         using var server = new SyntheticOperatorServer { Waiting = [3] };
         server.ReleaseLogout.TrySetResult();
-        using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
-        form.timer.Stop();
+        using var form = await Ui.SignedIn(server);
         var add = Action(form, "대기 추가");
         foreach (var expected in new[] { 2, 4 })
         {
@@ -34,9 +32,7 @@ public class WaitingTests
     {
         using var server = new SyntheticOperatorServer { Waiting = [2] };
         server.ReleaseLogout.TrySetResult();
-        using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
-        form.timer.Stop();
+        using var form = await Ui.SignedIn(server);
         bool[]? enabled = null;
         Ui.OnDialog<OperatorWaitingPicker>(picker =>
         {
@@ -53,9 +49,7 @@ public class WaitingTests
     public void CancelReleasesTheSelectedNumberAndTheLastOneLogsOut() => Ui.Run(async () =>
     {
         using var server = new SyntheticOperatorServer { Waiting = [2] };
-        using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
-        form.timer.Stop();
+        using var form = await Ui.SignedIn(server);
         var cancel = Action(form, "대기 취소");
         form.grid.CurrentCell = form.grid.Rows[0].Cells[0];
         cancel.PerformClick();
@@ -78,9 +72,7 @@ public class WaitingTests
     {
         using var server = new SyntheticOperatorServer { Waiting = [] };
         server.ReleaseLogout.TrySetResult();
-        using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
-        form.timer.Stop();
+        using var form = await Ui.SignedIn(server);
         server.RejectWaiting = true;
         form.grid.CurrentCell = form.grid.Rows[0].Cells[0];
         Action(form, "대기 취소").PerformClick();
@@ -95,9 +87,7 @@ public class WaitingTests
     {
         using var server = new SyntheticOperatorServer { Waiting = [4] };
         server.ReleaseLogout.TrySetResult();
-        using var form = Ui.Manager(server);
-        await Ui.SignIn(form, server);
-        form.timer.Stop();
+        using var form = await Ui.SignedIn(server);
         form.grid.CurrentCell = form.grid.Rows[1].Cells[0];
         Action(form, "코드 복사").PerformClick();
         Assert.Equal("123404", Clipboard.GetText());
