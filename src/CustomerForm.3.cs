@@ -274,11 +274,11 @@ internal sealed partial class CustomerForm : Form
         progress.UserCancelled=()=>CancelRemoteTransfer(tid,sid);
         cancellation=progress.Token;
         string receiveDirectory=runtime?.ReceiveDirectory ?? Path.Combine(GetDownloadsDirectory(),"valsavel 받은 파일");
-        if(transfer.TryGetProperty("targetId",out var rawTarget) && !string.IsNullOrEmpty(rawTarget.GetString()))
+        if(transfer.TryGetProperty("target_id",out var rawTarget) && !string.IsNullOrEmpty(rawTarget.GetString()))
             receiveDirectory=dropTargets.Resolve(rawTarget.GetString()!,sid);
         Directory.CreateDirectory(receiveDirectory);
         using MemoryStream memory=new();
-        int parts=transfer.GetProperty("parts").GetInt32();
+        int parts=(transfer.GetProperty("size").GetInt32()+192*1024-1)/(192*1024);
         for(int part=0;part<parts;part++)
         {
             if(!HasSession(sid))return;
@@ -341,7 +341,7 @@ internal sealed partial class CustomerForm : Form
             {
                 pendingTransfers[property.Name]=property.Value.Clone();
                 if(property.Value.GetProperty("status").GetString()=="ready"
-                    && property.Value.GetProperty("from").GetString()=="operator")
+                    && property.Value.GetProperty("uploader").GetString()=="operator")
                     ScheduleReceive(property.Name,approvedSession);
             }
     }

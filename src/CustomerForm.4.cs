@@ -106,7 +106,7 @@ sealed partial class CustomerForm : Form
     {
         // A zero-sized form, as when minimized, would give an empty rounded path.
         if (Width < 1 || Height < 1) return;
-        using GraphicsPath path = CustomerNumberButton.Rounded(new RectangleF(0f, 0f, Width, Height), 12 * DeviceDpi / 96f);
+        using GraphicsPath path = CustomerNumberButton.Rounded(new RectangleF(0f, 0f, Width, Height), 12 * MonitorDpi.Of(this) / 96f);
         // The old region is disposed only after the new one is assigned, so the form never holds a
         // disposed region.
         Region? previous = Region;

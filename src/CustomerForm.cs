@@ -34,7 +34,7 @@ sealed partial class CustomerForm : Form
         // Writes the layout once the form is first shown, because DPI scaling and the client size
         // are only final by then. Each new preview overwrites the same file in the temp folder.
         form.Shown += (_,_)=>File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(),"valsavel-preview-layout.json"),System.Text.Json.JsonSerializer.Serialize(new{
-            dpi=form.DeviceDpi,formWidth=form.Width,formHeight=form.Height,clientWidth=form.ClientSize.Width,clientHeight=form.ClientSize.Height,scaleWidth=form.AutoScaleDimensions.Width,scaleHeight=form.AutoScaleDimensions.Height,minimumWidth=form.MinimumSize.Width,maximumWidth=form.MaximumSize.Width,workArea=Screen.FromControl(form).WorkingArea.ToString(),
+            dpi=MonitorDpi.Of(form),formWidth=form.Width,formHeight=form.Height,clientWidth=form.ClientSize.Width,clientHeight=form.ClientSize.Height,scaleWidth=form.AutoScaleDimensions.Width,scaleHeight=form.AutoScaleDimensions.Height,minimumWidth=form.MinimumSize.Width,maximumWidth=form.MaximumSize.Width,workArea=Screen.FromControl(form).WorkingArea.ToString(),
             stop=new{visible=form.stop.Visible,disposed=form.stop.IsDisposed,width=form.stop.Width,height=form.stop.Height,bounds=form.stop.Bounds.ToString()}
         },new JsonSerializerOptions{WriteIndented=true}));
         return form;

@@ -33,7 +33,45 @@ static class Program
             case "--h264-check":
                 H264DecoderChecks.Run(args[1], args[2], args[3]);
                 return Environment.ExitCode;
+            case "--client-regression":
+                ClientRegression.Run(args[1]);
+                return Environment.ExitCode;
+            case "--client-preview":
+                Application.Run(CustomerForm.CreatePreview());
+                return 0;
+            case "--desktop-artifact-check":
+                return DesktopArtifactChecks.Run(args[1]);
+            case null or "--account" or "--number" or "--resume" or "--elevation" or "--wait-parent":
+                return RunCustomer(args);
         }
         return 2;
+    }
+
+    /// <summary>
+    /// The customer client, with the arguments that its desktop shortcut, resume entry and
+    /// elevation write: --account X --number N, --resume, --elevation and --wait-parent PID.
+    /// </summary>
+    static int RunCustomer(string[] args)
+    {
+        string? Value(string name) => Array.IndexOf(args, name) is var index and >= 0 && index + 1 < args.Length ? args[index + 1] : null;
+        // An elevated or restarted copy waits for the client that started it, so two clients never
+        // hold the session, tray and hotkeys at once.
+        if (int.TryParse(Value("--wait-parent"), out var parent))
+        {
+            try { using var process = System.Diagnostics.Process.GetProcessById(parent); process.WaitForExit(30000); }
+            catch (ArgumentException) { }
+        }
+        if (Value("--account") is { } account)
+        {
+            if (!CustomerIdentity.Valid(account))
+            {
+                MessageBox.Show("등록되지 않은 회사입니다: " + account, "원격지원", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 2;
+            }
+            CustomerIdentity.Account = account;
+        }
+        CustomerIdentity.Number = int.TryParse(Value("--number"), out var number) && number is >= 1 and <= 15 ? number : 0;
+        Application.Run(new CustomerForm(null, args.Contains("--resume")));
+        return 0;
     }
 }

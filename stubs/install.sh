@@ -11,7 +11,14 @@ entry() { printf '    <dllentry dll="%s" name="%s" target="%s"/>\n' "$here/libwi
   entry AddFontMemResourceEx
   echo '  </dllmap>'
   echo '  <dllmap dll="user32.dll" os="!windows">'
-  for name in SetForegroundWindow GetClipboardSequenceNumber ReleaseCapture SendMessage BeginPaint EndPaint; do entry "$name"; done
+  for name in SetForegroundWindow GetClipboardSequenceNumber ReleaseCapture SendMessage BeginPaint EndPaint \
+      SendInput LockWorkStation RegisterHotKey UnregisterHotKey SetWindowDisplayAffinity; do entry "$name"; done
+  echo '  </dllmap>'
+  echo '  <dllmap dll="kernel32.dll" os="!windows">'
+  entry SetThreadExecutionState
+  echo '  </dllmap>'
+  echo '  <dllmap dll="shell32.dll" os="!windows">'
+  entry SHGetKnownFolderPath
   echo '  </dllmap>'
   echo '</configuration>'
 } > ~/.mono/config

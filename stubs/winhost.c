@@ -1,9 +1,13 @@
-/* Stand-in for the Windows host: the few gdi32 and user32 entry points that the operator
-   manager reaches, for running it under Mono on Linux, where Mono's X11 driver manages the
-   windows and fontconfig the fonts. */
+/* Stand-in for the Windows host: the few gdi32, user32, kernel32 and shell32 entry points that
+   the operator manager and the customer client reach, for running them under Mono on Linux,
+   where Mono's X11 driver manages the windows and fontconfig the fonts. There is no Windows
+   input queue, lock screen or power manager here: those calls are printed to stderr, so a run
+   shows what the program asked Windows to do. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <pwd.h>
+#include <string.h>
 #include <unistd.h>
 
 /* libgdiplus draws text through pango over fontconfig. Its installed collection begins
@@ -54,3 +58,89 @@ intptr_t SendMessage(void *window, uint32_t message, intptr_t wparam, intptr_t l
 void *BeginPaint(void *window, void *paint) { return 0; }
 
 int EndPaint(void *window, const void *paint) { return 1; }
+
+/* INPUT as Windows lays it out on 64-bit: the union follows the type at offset 8, so the struct
+   is 40 bytes, which the same C declaration gives on LP64 Linux. */
+typedef struct {
+    uint32_t type;
+    union {
+        struct { int32_t dx, dy; uint32_t data, flags, time; uintptr_t extra; } mouse;
+        struct { uint16_t vk, scan; uint32_t flags, time; uintptr_t extra; } key;
+    };
+} INPUT;
+
+/* Nothing receives the input here: each event is printed, and all count as injected. A size
+   that does not match is refused as Windows refuses it, returning 0. */
+uint32_t SendInput(uint32_t count, const INPUT *inputs, int size)
+{
+    if (size != (int)sizeof(INPUT)) {
+        fprintf(stderr, "winhost SendInput size=%d, expected %zu\n", size, sizeof(INPUT));
+        return 0;
+    }
+    for (uint32_t i = 0; i < count; i++) {
+        const INPUT *in = &inputs[i];
+        if (in->type == 0)
+            fprintf(stderr, "winhost SendInput mouse dx=%d dy=%d flags=0x%x data=%d\n", in->mouse.dx, in->mouse.dy, in->mouse.flags, (int32_t)in->mouse.data);
+        else if (in->type == 1)
+            fprintf(stderr, "winhost SendInput key vk=0x%02x flags=0x%x\n", in->key.vk, in->key.flags);
+        else
+            fprintf(stderr, "winhost SendInput type=%u\n", in->type);
+    }
+    return count;
+}
+
+int LockWorkStation(void)
+{
+    fprintf(stderr, "winhost LockWorkStation\n");
+    return 1;
+}
+
+/* WM_HOTKEY never arrives here; registering only has to succeed. */
+int RegisterHotKey(void *window, int id, uint32_t modifiers, uint32_t key) { return 1; }
+
+int UnregisterHotKey(void *window, int id) { return 1; }
+
+/* Xvfb screenshots show everything; the affinity only has to be accepted. */
+int SetWindowDisplayAffinity(void *window, uint32_t affinity) { return 1; }
+
+/* Like Windows, the state is per thread and only ES_CONTINUOUS (0x80000000) calls keep it. */
+uint32_t SetThreadExecutionState(uint32_t flags)
+{
+    static __thread uint32_t state = 0x80000000;
+    uint32_t previous = state;
+    fprintf(stderr, "winhost SetThreadExecutionState flags=0x%x\n", flags);
+    if (flags & 0x80000000) state = flags;
+    return previous;
+}
+
+typedef struct { uint32_t data1; uint16_t data2, data3; uint8_t data4[8]; } GUID;
+
+static const GUID downloads = { 0x374DE290, 0x123F, 0x4565, { 0x91, 0x64, 0x39, 0xC4, 0x92, 0x5E, 0x46, 0x7B } };
+
+/* FOLDERID_Downloads is $HOME/Downloads; other folders fail with E_FAIL. The UTF-16LE copy is
+   malloc'ed: Mono's Marshal.FreeCoTaskMem frees it with g_free, which is free on Linux. */
+int32_t SHGetKnownFolderPath(const GUID *id, uint32_t flags, void *token, uint16_t **path)
+{
+    *path = 0;
+    const char *home = getenv("HOME");
+    if (!home || !*home) { struct passwd *user = getpwuid(getuid()); home = user ? user->pw_dir : 0; }
+    if (memcmp(id, &downloads, sizeof downloads) != 0 || !home) return (int32_t)0x80004005;
+    char text[4096];
+    int length = snprintf(text, sizeof text, "%s/Downloads", home);
+    if (length < 0 || length >= (int)sizeof text) return (int32_t)0x80004005;
+    /* UTF-8 to UTF-16: at most one 2-byte unit per input byte, plus the terminator. */
+    uint16_t *wide = malloc((length + 1) * sizeof *wide), *out = wide;
+    if (!wide) return (int32_t)0x8007000E;
+    for (const unsigned char *c = (const unsigned char *)text; *c;) {
+        uint32_t code = *c++;
+        int more = code >= 0xF0 ? 3 : code >= 0xE0 ? 2 : code >= 0xC0 ? 1 : 0;
+        if (more) code &= 0x3F >> more;
+        while (more-- > 0 && (*c & 0xC0) == 0x80) code = code << 6 | (*c++ & 0x3F);
+        if (code >= 0x10000) { code -= 0x10000; *out++ = 0xD800 | code >> 10; *out++ = 0xDC00 | (code & 0x3FF); }
+        else *out++ = code;
+    }
+    *out = 0;
+    *path = wide;
+    fprintf(stderr, "winhost SHGetKnownFolderPath Downloads %s\n", text);
+    return 0;
+}

@@ -1,0 +1,855 @@
+using System.Drawing.Imaging;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace RemoteSupport2528;
+
+sealed partial class CustomerForm : Form
+{
+    const string Api = "https://remote-support.example/api.php?action=";
+    const int HotkeyStop = 1, HotkeyControl = 2;
+
+    readonly bool resumeStartup;
+    Task? registration;
+
+    [DllImport("user32.dll")] static extern bool RegisterHotKey(nint window, int id, uint modifiers, uint key);
+    [DllImport("user32.dll")] static extern bool UnregisterHotKey(nint window, int id);
+
+    static class C
+    {
+        internal static readonly Color Dark = Color.FromArgb(15, 26, 43);
+        internal static readonly Color Blue = Color.FromArgb(0, 131, 185);
+        internal static readonly Color Red = Color.FromArgb(215, 57, 77);
+    }
+
+    internal sealed record ResumeLease(string Sid, string ResumeToken, long Expires, string Account, bool RestartAfterElevation, string ElevationBoot);
+
+    // Payloads of feature results; the property names are the JSON the server reads.
+#pragma warning disable CS8981
+    sealed record bp<T1>(T1 message);
+    sealed record ab<T1, T2>(T1 message, T2 error);
+    sealed record bq<T1, T2, T3, T4, T5>(T1 name, T2 path, T3 directory, T4 size, T5 modified);
+#pragma warning restore CS8981
+
+    static Button Btn(string text, Color back)
+    {
+        var button = new Button { Text = text, BackColor = back, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, AutoSize = true, Height = 34, Margin = new Padding(6, 0, 0, 0) };
+        button.FlatAppearance.BorderSize = 0;
+        return button;
+    }
+
+    /// <summary>
+    /// A null runtime is the real client: its HTTP clients follow the customer's proxy settings and
+    /// it captures and injects on this desktop. Tests and the preview hand in their own runtime.
+    /// </summary>
+    internal CustomerForm(ClientRuntime? runtime, bool resumeStartup)
+    {
+        this.runtime = runtime!;
+        this.resumeStartup = resumeStartup;
+        http = runtime?.Control ?? ClientProxyOptions.CreateClient(TimeSpan.FromSeconds(30));
+        bulkHttp = runtime?.Bulk ?? ClientProxyOptions.CreateClient(TimeSpan.FromMinutes(10));
+        supportCancellation = new CancellationTokenSource();
+        approvedSession = "";
+        pauseControl = Btn("제어 차단", C.Dark);
+        stop = Btn("지원 종료", C.Red);
+        status = new Label { Dock = DockStyle.Top, Height = 28, TextAlign = ContentAlignment.MiddleCenter, ForeColor = C.Dark, Font = new Font(Font.FontFamily, 10.5f, FontStyle.Bold) };
+        detail = new Label { Dock = DockStyle.Top, Height = 40, TextAlign = ContentAlignment.TopCenter, ForeColor = Color.DimGray };
+        name = new TextBox { Text = Environment.MachineName, Dock = DockStyle.Fill };
+        timer = new System.Windows.Forms.Timer { Interval = 1000 };
+        screenTimer = new System.Windows.Forms.Timer { Interval = 300 };
+        AutoScaleMode = AutoScaleMode.Dpi;
+        AutoScaleDimensions = new SizeF(96, 96);
+        ClientSize = new Size(420, 520);
+        StartPosition = FormStartPosition.CenterScreen;
+        BackColor = Color.White;
+        Icon = AppIcons.Customer;
+        Text = CustomerIdentity.DisplayName + " 원격지원";
+        // A resume start lives in the tray until the session is back or has failed.
+        ShowInTaskbar = !resumeStartup;
+        timer.Tick += OnTimer;
+        screenTimer.Tick += OnScreenTimer;
+        stop.Click += OnStopSupport;
+        // Hide() only sticks once the form is shown, so the start runs on Shown and not on Load.
+        Shown += OnLoad;
+        FormClosing += OnFormClosing;
+        FormClosed += OnFormClosed;
+        if (resumeStartup)
+        {
+            try { pendingResume = JsonSerializer.Deserialize<ResumeLease>(ProtectedData.Unprotect(File.ReadAllBytes(resumeFile), null, DataProtectionScope.CurrentUser)); }
+            catch (Exception error) when (error is IOException or CryptographicException or JsonException) { ClientDiagnostics.Record("resume-lease", error); }
+        }
+        InitializeFeatures();
+        UpdateFeatureButtons();
+        RefreshLauncherMessage();
+    }
+
+    Task<JsonElement> Call(string action, object body) => Call(action, body, false, CancellationToken.None, http);
+
+    /// <summary>
+    /// Posts JSON with the customer credential. Control calls get the same 8-second limit as the
+    /// manager's; long-running file calls are bounded by their own token and the bulk client only.
+    /// </summary>
+    async Task<JsonElement> Call(string action, object body, bool longRunning, CancellationToken cancellation, HttpClient client)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, Api + action) { Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
+        if (credential is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", credential);
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        if (!longRunning) timeout.CancelAfter(TimeSpan.FromSeconds(8));
+        using var response = await client.SendAsync(request, timeout.Token);
+        // Error replies carry their message in "error", so the body is read before the status.
+        using var json = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync(), cancellationToken: timeout.Token);
+        if (!response.IsSuccessStatusCode)
+            throw new ApiRequestException(json.RootElement.ValueKind == JsonValueKind.Object && json.RootElement.TryGetProperty("error", out var message) ? message.GetString() : null, (int)response.StatusCode);
+        return json.RootElement.Clone();
+    }
+
+    /// <summary>
+    /// One poll: its session, inputs, transfers, chat and feature requests. It never throws, runs
+    /// once at a time, and stops after each await once the client is exiting.
+    /// </summary>
+    internal async Task TickAsync()
+    {
+        if (busy || exiting) return;
+        busy = true;
+        try
+        {
+            if (pendingResume is not null)
+            {
+                await TryResume();
+                if (exiting || IsDisposed) return;
+            }
+            if (runtime is null)
+            {
+                if (credential is null) LoadCredential();
+                if (registration is not null) await registration;
+                if (credential is null || exiting) return;
+                if (PrivilegeSupport.Elevated && !bootRegistered && DateTime.UtcNow >= nextBootRegistration)
+                {
+                    // Registration talks to the local service and is retried a few minutes later
+                    // when the service is not there.
+                    nextBootRegistration = DateTime.UtcNow.AddMinutes(5);
+                    _ = BootSupport.Store(credential, CustomerIdentity.Account).ContinueWith(task => bootRegistered = task.Status == TaskStatus.RanToCompletion && task.Result, TaskScheduler.FromCurrentSynchronizationContext());
+                }
+            }
+            JsonElement poll;
+            try
+            {
+                poll = await Call("poll", new { account = CustomerIdentity.Account, number = preferredNumber, name = name.Text, version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3), elevated = runtime is null && PrivilegeSupport.Elevated, sid = approvedSession });
+            }
+            catch (ApiRequestException error) when (error.StatusCode == 401)
+            {
+                // A revoked credential ends support at once; the real client registers again.
+                ClientDiagnostics.Record("poll", error);
+                ResetLocal();
+                credential = null;
+                if (runtime is null) File.Delete(CredentialFile);
+                detail.Text = "고객 인증이 만료되어 다시 등록합니다.";
+                return;
+            }
+            catch (Exception error)
+            {
+                ClientDiagnostics.Record("poll", error);
+                detail.Text = "서버에 다시 연결하는 중입니다.";
+                return;
+            }
+            if (exiting || IsDisposed) return;
+            lastSuccess = DateTime.UtcNow;
+            if (detail.Text.StartsWith("서버에 다시 연결")) detail.Text = "";
+            JsonElement? command = poll.TryGetProperty("command", out var commandValue) && commandValue.ValueKind == JsonValueKind.Object ? commandValue : null;
+            if (HasOperatorTermination(poll, command))
+            {
+                await EndFromOperator();
+                return;
+            }
+            if (poll.TryGetProperty("operators", out _)) UpdateOperators(poll);
+            if (poll.TryGetProperty("session", out var session) && session.ValueKind == JsonValueKind.Object)
+            {
+                string sid = session.GetProperty("id").GetString()!;
+                // Only an offer can start support; an active session that this client did not
+                // approve is never taken over.
+                if (approvedSession.Length == 0 && session.TryGetProperty("state", out var state) && state.GetString() == "offer")
+                    await AnswerOffer(session, sid);
+                if (HasSession(sid)) await ServeSession(poll, session, sid);
+            }
+            else if (approvedSession.Length == 0 && pendingResume is null && !initialNumberRequested && CustomerIdentity.Number > 0)
+            {
+                initialNumberRequested = true;
+                await ChooseOperator(CustomerIdentity.Number);
+            }
+        }
+        catch (Exception error)
+        {
+            ClientDiagnostics.Record("tick", error);
+            if (!IsDisposed) detail.Text = error.Message;
+        }
+        finally { busy = false; }
+    }
+
+    async Task AnswerOffer(JsonElement session, string sid)
+    {
+        string company = session.TryGetProperty("company", out var value) ? value.GetString() ?? "" : "";
+        bool accepted = CanStartAutomatically(session, company) || MessageBox.Show(this,
+            "상담원이 원격지원 연결을 요청했습니다.\n\n화면 공유와 원격제어를 허용하시겠습니까?",
+            CustomerIdentity.DisplayName + " 원격지원 요청", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+        if (exiting || approvedSession.Length > 0) return;
+        if (!accepted)
+        {
+            await Call("client-reject", new { sid });
+            return;
+        }
+        await Call("client-approve", new { sid });
+        if (exiting || approvedSession.Length > 0) return;
+        approvedSession = sid;
+        lastSupportSid = sid;
+        initialNumberRequested = true;
+        UpdateFeatureButtons();
+        HideForSupport(true);
+    }
+
+    async Task ServeSession(JsonElement poll, JsonElement session, string sid)
+    {
+        jointSupportActive = session.TryGetProperty("joint", out var joint) && joint.ValueKind == JsonValueKind.True;
+        monitorRequests.Clear();
+        if (session.TryGetProperty("monitors", out var monitors) && monitors.ValueKind == JsonValueKind.Object)
+            foreach (var monitor in monitors.EnumerateObject())
+                if (int.TryParse(monitor.Name, out var index)) monitorRequests.Add(index);
+        if (poll.TryGetProperty("inputs", out var inputs) && inputs.ValueKind == JsonValueKind.Array)
+            foreach (var input in inputs.EnumerateArray())
+            {
+                // Inputs that arrive while the customer blocks control are dropped, not queued.
+                if (!allowControl || !HasSession(sid)) break;
+                try { await Inject(input); }
+                catch (Exception error) { ClientDiagnostics.Record("input", error); }
+            }
+        UpdateTransfers(session);
+        await FeaturesTick(session, sid);
+        if (poll.TryGetProperty("features", out var features) && features.ValueKind == JsonValueKind.Array)
+            foreach (var request in features.EnumerateArray())
+                if (HasSession(sid)) await HandleFeature(request, sid);
+        RefreshLauncherMessage();
+    }
+
+    /// <summary>
+    /// Coordinates are fractions of the monitor the operator is looking at: the one named by
+    /// monitorIndex, else the captured area.
+    /// </summary>
+    async Task Inject(JsonElement input)
+    {
+        Rectangle bounds = CaptureBounds;
+        if (input.TryGetProperty("monitorIndex", out var monitor) && monitor.ValueKind == JsonValueKind.Number)
+        {
+            Screen[] screens = Screen.AllScreens;
+            bounds = screens[Math.Clamp(monitor.GetInt32(), 0, screens.Length - 1)].Bounds;
+        }
+        if (runtime is not null) runtime.Input(input, bounds);
+        else if (secureDesktop?.Connected == true) await secureDesktop.Input(input, bounds);
+        else Native.Input(input, bounds);
+    }
+
+    /// <summary>
+    /// Sends one frame. The session and its generation are taken before the capture, so a frame
+    /// finished after a stop or a new session is dropped. Capture and upload failures are kept
+    /// apart: only a failed DirectX capture falls back to GDI.
+    /// </summary>
+    internal async Task SendScreenAsync()
+    {
+        if (screenBusy || exiting || approvedSession.Length == 0) return;
+        screenBusy = true;
+        string sid = approvedSession;
+        int generation = sessionGeneration;
+        try
+        {
+            // Joint viewers each read HTTP frames, so the single-viewer relay is not used then.
+            if (!jointSupportActive) StartRelay(sid);
+            string frame;
+            try { frame = await CaptureFrame(CaptureBounds); }
+            catch (Exception error)
+            {
+                ClientDiagnostics.Record("capture", error);
+                if (useDxgi && HasSession(sid) && generation == sessionGeneration)
+                {
+                    useDxgi = false;
+                    DxgiCapture.Clear();
+                    inventorySent = false;
+                    await FeatureResult(sid, "capture", new { mode = "gdi", message = "DirectX 화면 캡처에 실패해 GDI 화면 캡처로 전환했습니다.", restarting = false });
+                }
+                return;
+            }
+            if (!HasSession(sid) || generation != sessionGeneration) return;
+            try
+            {
+                await SendFrame(sid, -1, frame);
+                Screen[] screens = Screen.AllScreens;
+                foreach (int index in monitorRequests.ToArray())
+                {
+                    string extra = await CaptureFrame(screens[Math.Clamp(index, 0, screens.Length - 1)].Bounds);
+                    if (!HasSession(sid) || generation != sessionGeneration) return;
+                    await Call("upload", new { sid, monitor = index, jpeg = extra });
+                }
+            }
+            catch (Exception error) { ClientDiagnostics.Record("upload", error); }
+        }
+        catch (Exception error) { ClientDiagnostics.Record("screen", error); }
+        finally { screenBusy = false; }
+    }
+
+    async Task SendFrame(string sid, int monitor, string frame)
+    {
+        if (!jointSupportActive && frameRelay?.Connected == true)
+        {
+            await frameRelay.SendFrameAsync(Convert.FromBase64String(frame));
+            // The relay carries the live view; an HTTP copy every few seconds keeps the server's
+            // latest frame fresh.
+            if (DateTime.UtcNow - lastHttpMirror < TimeSpan.FromSeconds(5)) return;
+        }
+        lastHttpMirror = DateTime.UtcNow;
+        await Call("upload", new { sid, monitor, jpeg = frame });
+    }
+
+    /// <summary>
+    /// Starts the relay handshake without waiting for it: frames go over HTTP until it is
+    /// connected. The ticket request carries the stop token itself, because the relay asks for
+    /// tickets without one; ResetLocal cancels it.
+    /// </summary>
+    void StartRelay(string sid)
+    {
+        if (frameRelay is not null || DateTime.UtcNow < relayRetryAt) return;
+        CancellationTokenSource stopRelay = relayConnectStop = new CancellationTokenSource();
+        Sdk.FrameRelay relay = frameRelay = new Sdk.FrameRelay(async () =>
+        {
+            JsonElement ticket = await Call("relay-ticket", new { sid }, false, stopRelay.Token, http);
+            return new Sdk.RelayTicket(ticket.GetProperty("url").GetString()!, ticket.GetProperty("ticket").GetString()!);
+        }, runtime is null ? ClientProxyOptions.RelayProxy() : null);
+        relayConnecting = relay.ConnectAsync(stopRelay.Token).ContinueWith(task =>
+        {
+            if (task.Status == TaskStatus.RanToCompletion) return;
+            ClientDiagnostics.Record("relay", task.Exception?.GetBaseException() ?? new OperationCanceledException());
+            relay.Dispose();
+            if (frameRelay != relay) return;
+            frameRelay = null;
+            relayRetryAt = DateTime.UtcNow.AddSeconds(30);
+        }, TaskScheduler.FromCurrentSynchronizationContext());
+    }
+
+    async Task<string> CaptureFrame(Rectangle bounds)
+    {
+        if (runtime is not null) return await runtime.Capture(bounds, captureWidth, captureQuality);
+        if (secureDesktop?.Connected == true) return await secureDesktop.Capture(bounds, captureWidth, captureQuality, captureBits);
+        bool dxgi = useDxgi;
+        int width = captureWidth, quality = captureQuality, bits = captureBits;
+        return await Task.Run(() =>
+        {
+            using Bitmap screen = dxgi ? DxgiCapture.Capture(bounds) : CaptureGdi(bounds);
+            // A width of 0 keeps the native size; frames are only ever scaled down.
+            int targetWidth = width > 0 && width < bounds.Width ? width : bounds.Width;
+            int targetHeight = Math.Max(1, (int)((long)bounds.Height * targetWidth / bounds.Width));
+            using Bitmap frame = new(targetWidth, targetHeight, PixelFormat.Format32bppArgb);
+            using (Graphics graphics = Graphics.FromImage(frame))
+            {
+                graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
+                graphics.DrawImage(screen, 0, 0, targetWidth, targetHeight);
+            }
+            FrameColors.Apply(frame, bits);
+            using MemoryStream jpeg = new();
+            using EncoderParameters parameters = new(1);
+            parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
+            frame.Save(jpeg, ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid), parameters);
+            return Convert.ToBase64String(jpeg.ToArray());
+        });
+    }
+
+    static Bitmap CaptureGdi(Rectangle bounds)
+    {
+        Bitmap bitmap = new(bounds.Width, bounds.Height, PixelFormat.Format32bppArgb);
+        try
+        {
+            using Graphics graphics = Graphics.FromImage(bitmap);
+            graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
+            return bitmap;
+        }
+        catch
+        {
+            bitmap.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Drops the session on this side only: no server call and no window closed, so it is safe
+    /// while a frame is pending and on a form that was never shown.
+    /// </summary>
+    internal void ResetLocal()
+    {
+        sessionGeneration++;
+        approvedSession = "";
+        jointSupportActive = false;
+        ResetFeatures();
+        relayConnectStop?.Cancel();
+        relayConnectStop = null;
+        frameRelay?.Dispose();
+        frameRelay = null;
+        relayConnecting = null;
+        monitorRequests.Clear();
+        pendingTransfers.Clear();
+        privacyScreen?.Close();
+        privacyScreen = null;
+        customerAudio?.Dispose();
+        customerAudio = null;
+        if (keepAwake)
+        {
+            keepAwake = false;
+            SetThreadExecutionState(0x80000000);
+        }
+        Native.ReleaseAll();
+        UnregisterHotkeys();
+        RestoreAfterSupport();
+    }
+
+    async Task StopSupport()
+    {
+        string sid = approvedSession;
+        if (sid.Length == 0) return;
+        localStop = true;
+        ResetLocal();
+        try { await Call("client-disconnect", new { sid }); }
+        catch (Exception error) { ClientDiagnostics.Record("disconnect", error); }
+        DeleteResumeLease();
+        localStop = false;
+    }
+
+    /// <summary>
+    /// Numbers the server lists as available can be chosen; a busy counselor shows red and
+    /// disabled, and unlisted numbers are grey.
+    /// </summary>
+    internal void UpdateOperators(JsonElement poll)
+    {
+        Dictionary<int, JsonElement> listed = new();
+        if (poll.TryGetProperty("operators", out var operators) && operators.ValueKind == JsonValueKind.Array)
+            foreach (var entry in operators.EnumerateArray()) listed[entry.GetProperty("number").GetInt32()] = entry;
+        foreach (var pair in operatorButtons)
+        {
+            bool available = listed.TryGetValue(pair.Key, out var entry) && entry.TryGetProperty("available", out var value) && value.ValueKind == JsonValueKind.True;
+            bool busyCounselor = available && entry.TryGetProperty("is_busy", out var busyValue) && busyValue.ValueKind == JsonValueKind.True;
+            pair.Value.Enabled = available && !busyCounselor;
+            ((CustomerNumberButton)pair.Value).Busy = busyCounselor;
+        }
+    }
+
+    async Task ChooseOperator(int number)
+    {
+        preferredNumber = number;
+        RefreshLauncherMessage();
+        try { await Call("client-request", new { number }); }
+        catch (Exception error) { detail.Text = error.Message; }
+    }
+
+    /// <summary>
+    /// The operator's close counts for this client's own session only: the approved one, or the
+    /// last one when support has already stopped here.
+    /// </summary>
+    internal bool HasOperatorTermination(JsonElement poll, JsonElement? command)
+    {
+        string own = approvedSession.Length > 0 ? approvedSession : lastSupportSid ?? "";
+        if (own.Length == 0) return false;
+        if (command is JsonElement given && given.TryGetProperty("action", out var action) && action.GetString() == "operator-closed") return true;
+        return poll.TryGetProperty("customer_exit", out var exit) && exit.ValueKind == JsonValueKind.Object
+            && exit.TryGetProperty("reason", out var reason) && reason.GetString() == "operator-closed"
+            && exit.TryGetProperty("session_id", out var session) && session.GetString() == own;
+    }
+
+    /// <summary>
+    /// Capture stops and the server hears one disconnect before the single end notice; then the
+    /// client exits.
+    /// </summary>
+    async Task EndFromOperator()
+    {
+        closingFromOperator = true;
+        exiting = true;
+        string sid = approvedSession.Length > 0 ? approvedSession : lastSupportSid ?? "";
+        timer.Stop();
+        screenTimer.Stop();
+        ResetLocal();
+        try { await Call("client-disconnect", new { sid }); }
+        catch (Exception error) { ClientDiagnostics.Record("disconnect", error); }
+        serverDisconnected = true;
+        DeleteResumeLease();
+        const string notice = "원격연결이 종료되었습니다.";
+        if (runtime is null) MessageBox.Show(notice, CustomerIdentity.DisplayName + " 원격지원", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        else runtime.EndNotice?.Invoke(notice);
+        Close();
+    }
+
+    internal async Task HandleFeature(JsonElement request, string sid)
+    {
+        string requestId = request.TryGetProperty("requestId", out var id) && id.ValueKind == JsonValueKind.String ? id.GetString()! : "";
+        try
+        {
+            string feature = request.GetProperty("feature").GetString() ?? "";
+            JsonElement value = request.TryGetProperty("value", out var given) ? given : default;
+            switch (feature)
+            {
+                case "gdi":
+                case "dxgi":
+                    await ChangeCaptureMode(feature, sid, requestId);
+                    break;
+                case "draw":
+                    // Strokes are fractions of the captured area, as the operator saw it.
+                    if (annotations is null || annotations.IsDisposed) annotations = new AnnotationWindow(CaptureBounds);
+                    if (value.ValueKind == JsonValueKind.Object && value.TryGetProperty("clear", out var clear) && clear.ValueKind == JsonValueKind.True) annotations.ClearStrokes();
+                    else annotations.AddStroke(value.GetProperty("points").EnumerateArray().Select(ReadPoint).ToArray(),
+                        value.TryGetProperty("color", out var color) ? ColorTranslator.FromHtml(color.GetString()!) : C.Red,
+                        value.TryGetProperty("width", out var width) ? (float)width.GetDouble() : 3f);
+                    annotations.Show();
+                    break;
+                default:
+                    throw new InvalidOperationException("지원하지 않는 기능입니다: " + feature);
+            }
+        }
+        catch (Exception error)
+        {
+            ClientDiagnostics.Record("feature", error);
+            try { await FeatureResult(sid, "notice", new ab<string, bool>(error.Message, true), requestId); }
+            catch (Exception notice) { ClientDiagnostics.Record("feature-notice", notice); }
+        }
+    }
+
+    /// <summary>
+    /// The lease is not checked against the local clock: the server decides whether the grant is
+    /// still valid. A refusal drops the lease; any other failure keeps it for the next tick.
+    /// </summary>
+    internal async Task ResumeCore()
+    {
+        if (pendingResume is not ResumeLease lease) return;
+        try { await Call("client-resume", new { sid = lease.Sid, resumeToken = lease.ResumeToken }); }
+        catch (ApiRequestException error) when (error.StatusCode is 403 or 404 or 409 or 410)
+        {
+            ClientDiagnostics.Record("resume", error);
+            pendingResume = null;
+            DeleteResumeLease();
+            return;
+        }
+        catch (Exception error)
+        {
+            ClientDiagnostics.Record("resume", error);
+            return;
+        }
+        if (exiting) return;
+        pendingResume = null;
+        DeleteResumeLease();
+        approvedSession = lease.Sid;
+        lastSupportSid = lease.Sid;
+        initialNumberRequested = true;
+        UpdateFeatureButtons();
+        HideForSupport(false);
+        // An elevation that was the first step of a reboot goes on to the reboot, in this boot only.
+        if (runtime is null && lease.RestartAfterElevation && PrivilegeSupport.Elevated)
+        {
+            try
+            {
+                if (ShouldRestartAfterElevation(lease, BootSupport.BootIdentifier())) await RestartAndResume(lease.Sid);
+            }
+            catch (Exception error)
+            {
+                ClientDiagnostics.Record("resume-restart", error);
+                await FeatureResult(lease.Sid, "notice", new ab<string, bool>("재부팅 요청 실패: " + error.Message, true));
+            }
+        }
+    }
+
+    static bool CanStartAutomatically(JsonElement session, string account)
+        => session.TryGetProperty("source", out var source) && source.GetString() == "dashboard-auto" && account == CustomerIdentity.Account;
+
+    static bool ShouldRestartAfterElevation(ResumeLease lease, string boot)
+        => lease.RestartAfterElevation && lease.ElevationBoot.Length > 0 && lease.ElevationBoot == boot;
+
+    /// <summary>
+    /// Borderless rounded window with its own title bar, and the tray icon with its menu. It does
+    /// not rely on the launcher controls, which may be built before or after it.
+    /// </summary>
+    internal void InitializeCustomerShell()
+    {
+        FormBorderStyle = FormBorderStyle.None;
+        Panel title = new() { Dock = DockStyle.Top, Height = 36, BackColor = C.Dark };
+        titleLabel = new Label { Dock = DockStyle.Fill, Text = Text, ForeColor = Color.White, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 0, 0, 0) };
+        CustomerWindowButton minimize = new(false) { Dock = DockStyle.Right, Width = 40, BackColor = C.Dark, AccessibleName = "최소화" };
+        CustomerWindowButton close = new(true) { Dock = DockStyle.Right, Width = 40, BackColor = C.Dark, AccessibleName = "닫기" };
+        title.MouseDown += OnDragMouseDown;
+        titleLabel.MouseDown += OnDragMouseDown;
+        minimize.Click += OnMinimizeClick;
+        close.Click += OnCloseClick;
+        title.Controls.Add(titleLabel);
+        title.Controls.Add(minimize);
+        title.Controls.Add(close);
+        Controls.Add(title);
+        SizeChanged += OnShapeChanged;
+        HandleCreated += OnShapeChanged;
+        ContextMenuStrip menu = new();
+        menu.Items.Add(CustomerIdentity.DisplayName + " 정보", null, (_, _) => MessageBox.Show(this,
+            CustomerIdentity.DisplayName + " 원격지원\n버전 " + Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) + "\n고객 번호 " + (customerId ?? "-") + "\nPC " + Environment.MachineName,
+            CustomerIdentity.DisplayName + " 정보", MessageBoxButtons.OK, MessageBoxIcon.Information));
+        controlMenu = new ToolStripMenuItem("원격제어 막기  Ctrl+Alt+Home", null, (_, _) => InvokeOnClick(pauseControl, EventArgs.Empty));
+        drawMenu = new ToolStripMenuItem("화면에 그리기", null, (_, _) => ToggleLocalDrawing());
+        menu.Items.Add(controlMenu);
+        menu.Items.Add(drawMenu);
+        menu.Items.Add("파일 전송 기록", null, (_, _) =>
+        {
+            if (transferWindow is null || transferWindow.IsDisposed) transferWindow = new TransferWindow(transferHistory);
+            transferWindow.Show();
+            transferWindow.Activate();
+        });
+        menu.Items.Add("프록시 설정", null, (_, _) =>
+        {
+            using ClientProxyWindow proxy = new();
+            proxy.ShowDialog(this);
+        });
+        menu.Items.Add(new ToolStripSeparator());
+        menu.Items.Add("지원 종료", null, OnStopSupport);
+        menu.Items.Add("프로그램 종료", null, (_, _) => Close());
+        customerTray = new NotifyIcon { Icon = AppIcons.Customer, Text = CustomerIdentity.DisplayName + " 원격지원", Visible = true, ContextMenuStrip = menu };
+        customerTray.DoubleClick += (_, _) =>
+        {
+            Show();
+            Activate();
+        };
+    }
+
+    void ToggleLocalDrawing()
+    {
+        localDrawing = !localDrawing;
+        if (annotations is null || annotations.IsDisposed) annotations = new AnnotationWindow(CaptureBounds);
+        annotations.LocalDrawing = localDrawing;
+        if (localDrawing) annotations.Show();
+        else annotations.ClearStrokes();
+        drawMenu!.Checked = localDrawing;
+    }
+
+    /// <summary>The launcher: company badge, guide, the fifteen counselor numbers and status.</summary>
+    void BuildCustomerLayout(FlowLayoutPanel featurePanel)
+    {
+        accountBar = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Color.White };
+        accountBar.Paint += (_, e) => AppBrand.DrawCompany(e.Graphics, new RectangleF(16, 10, accountBar.Width - 32, accountBar.Height - 20), CustomerIdentity.Account);
+        accountBar.MouseDown += OnDragMouseDown;
+        launchGuide = new Label { Dock = DockStyle.Top, Height = 56, TextAlign = ContentAlignment.MiddleCenter, ForeColor = C.Dark, Text = LaunchInstructions };
+        TableLayoutPanel numbers = new() { Dock = DockStyle.Top, Height = 150, ColumnCount = 5, RowCount = 3, Padding = new Padding(16, 4, 16, 4) };
+        for (int column = 0; column < 5; column++) numbers.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20));
+        for (int row = 0; row < 3; row++) numbers.RowStyles.Add(new RowStyle(SizeType.Percent, 33.3f));
+        foreach (int number in Enumerable.Range(1, 15))
+        {
+            int slot = number;
+            CustomerNumberButton button = new() { Text = number.ToString(), Enabled = false, Dock = DockStyle.Fill, Margin = new Padding(4), Font = new Font(Font.FontFamily, 13f, FontStyle.Bold), AccessibleName = number + "번 상담원" };
+            button.Click += (_, _) => OnOperatorChosen(slot);
+            operatorButtons[slot] = button;
+            numbers.Controls.Add(button, (number - 1) % 5, (number - 1) / 5);
+        }
+        TableLayoutPanel nameRow = new() { Dock = DockStyle.Top, Height = 34, ColumnCount = 2, Padding = new Padding(16, 2, 16, 2) };
+        nameRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90));
+        nameRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        nameRow.Controls.Add(new Label { Text = "표시 이름", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
+        nameRow.Controls.Add(name, 1, 0);
+        name.TextChanged += OnLauncherChanged;
+        CheckBox shortcut = new() { Text = "바탕화면 바로가기", Dock = DockStyle.Top, Height = 28, Padding = new Padding(18, 0, 0, 0) };
+        try { shortcut.Checked = CustomerDesktopShortcut.Exists(CustomerIdentity.Account, null); }
+        catch (Exception error) { ClientDiagnostics.Record("shortcut", error); }
+        shortcut.CheckedChanged += (_, _) => OnShortcutChanged(shortcut);
+        featurePanel.Controls.Add(stop);
+        Panel body = new() { Dock = DockStyle.Fill, BackColor = Color.White };
+        // Top-docked controls stack in reverse order of adding.
+        body.Controls.Add(shortcut);
+        body.Controls.Add(detail);
+        body.Controls.Add(status);
+        body.Controls.Add(nameRow);
+        body.Controls.Add(numbers);
+        body.Controls.Add(launchGuide);
+        body.Controls.Add(accountBar);
+        Controls.Add(featurePanel);
+        Controls.Add(body);
+        // The fill panel is laid out last so the title bar and the feature row keep their room,
+        // whether the shell was built before or after the launcher.
+        body.BringToFront();
+    }
+
+    internal void HideForSupport(bool notify)
+    {
+        customerAutoHidden = true;
+        Hide();
+        if (customerTray is not null)
+        {
+            customerTray.Visible = true;
+            customerTray.Text = CustomerIdentity.DisplayName + " 원격지원 중 · F12로 종료";
+            if (notify) customerTray.ShowBalloonTip(4000, CustomerIdentity.DisplayName + " 원격지원", "상담원이 연결되었습니다. F12를 누르면 지원을 종료합니다.", ToolTipIcon.Info);
+        }
+        RegisterHotkeys();
+        RefreshLauncherMessage();
+    }
+
+    void RestoreAfterSupport()
+    {
+        if (customerTray is not null) customerTray.Text = CustomerIdentity.DisplayName + " 원격지원";
+        RefreshLauncherMessage();
+        if (!customerAutoHidden || exiting || IsDisposed) return;
+        customerAutoHidden = false;
+        if (!ShowInTaskbar) ShowInTaskbar = true;
+        Show();
+        Activate();
+    }
+
+    /// <summary>F12 stops support and Ctrl+Alt+Home toggles control, also while the window is hidden.</summary>
+    void RegisterHotkeys()
+    {
+        if (registeredHotkey) return;
+        const uint NoRepeat = 0x4000, Alt = 0x1, Control = 0x2;
+        registeredHotkey = RegisterHotKey(Handle, HotkeyStop, NoRepeat, (uint)Keys.F12) | RegisterHotKey(Handle, HotkeyControl, NoRepeat | Alt | Control, (uint)Keys.Home);
+    }
+
+    void UnregisterHotkeys()
+    {
+        if (!registeredHotkey) return;
+        registeredHotkey = false;
+        UnregisterHotKey(Handle, HotkeyStop);
+        UnregisterHotKey(Handle, HotkeyControl);
+    }
+
+    protected override void WndProc(ref Message message)
+    {
+        const int WmHotkey = 0x0312;
+        if (message.Msg == WmHotkey && message.WParam == (nint)HotkeyStop) OnStopSupport(this, EventArgs.Empty);
+        else if (message.Msg == WmHotkey && message.WParam == (nint)HotkeyControl) InvokeOnClick(pauseControl, EventArgs.Empty);
+        base.WndProc(ref message);
+    }
+
+    string CredentialFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "valsavel", "credential-" + CustomerIdentity.Account + ".bin");
+
+    /// <summary>
+    /// The credential is kept per company under DPAPI for this Windows user; without one a
+    /// registration is started, which the next tick waits for.
+    /// </summary>
+    void LoadCredential()
+    {
+        try { credential = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(CredentialFile), null, DataProtectionScope.CurrentUser)); }
+        catch (Exception error) when (error is IOException or CryptographicException) { credential = null; }
+        if (credential is null)
+        {
+            registration ??= Register();
+            return;
+        }
+        customerId = credential.Split('.')[0];
+        // An elevated client takes the transport over from the pre-logon agent.
+        if (PrivilegeSupport.Elevated) _ = BootSupport.Claim();
+    }
+
+    async Task Register()
+    {
+        try
+        {
+            JsonElement reply = await Call("client-register", new { account = CustomerIdentity.Account, name = Environment.MachineName });
+            string registered = reply.GetProperty("credential").GetString()!;
+            Directory.CreateDirectory(Path.GetDirectoryName(CredentialFile)!);
+            File.WriteAllBytes(CredentialFile, ProtectedData.Protect(Encoding.UTF8.GetBytes(registered), null, DataProtectionScope.CurrentUser));
+            credential = registered;
+            customerId = registered.Split('.')[0];
+        }
+        catch (Exception error)
+        {
+            ClientDiagnostics.Record("register", error);
+            detail.Text = "서버에 연결하지 못했습니다. 잠시 후 다시 시도합니다.";
+        }
+        finally { registration = null; }
+    }
+
+    void RefreshLauncherMessage()
+    {
+        launchGuide.Text = approvedSession.Length > 0 ? "상담원과 원격지원 중입니다.\nF12를 누르면 지원을 종료합니다."
+            : pendingResume is not null ? "이전 원격지원에 다시 연결하는 중입니다."
+            : preferredNumber > 0 ? preferredNumber + "번 상담원의 연결을 기다리고 있습니다.\n상담원 화면에 '" + name.Text + "'(으)로 표시됩니다."
+            : LaunchInstructions;
+        if (approvedSession.Length == 0) status.Text = preferredNumber > 0 ? "연결 대기 중" : "";
+    }
+
+    static string GetDownloadsDirectory()
+    {
+        Guid downloads = new("374DE290-123F-4565-9164-39C4925E467B");
+        if (SHGetKnownFolderPath(ref downloads, 0, 0, out nint path) == 0)
+        {
+            try { return Marshal.PtrToStringUni(path)!; }
+            finally { Marshal.FreeCoTaskMem(path); }
+        }
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+    }
+
+    ClientTransfer TrackTransfer(string name, string direction, long size)
+    {
+        // Linked to the support token, so ending support cancels the transfer too.
+        ClientTransfer transfer = new(name, direction, size, supportCancellation.Token);
+        transferHistory.Insert(0, transfer);
+        return transfer;
+    }
+
+    async Task CancelRemoteTransfer(string tid, string sid)
+    {
+        cancelledTransfers.Add(tid);
+        if (HasSession(sid)) await Call("client-file-cancel", new { sid, tid });
+    }
+
+    void DeleteResumeLease()
+    {
+        try { File.Delete(resumeFile); }
+        catch (Exception error) { ClientDiagnostics.Record("resume-lease", error); }
+        if (runtime is not null) return;
+        try
+        {
+            using Microsoft.Win32.RegistryKey? runOnce = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\RunOnce", true);
+            runOnce?.DeleteValue("2528SupportResume", false);
+        }
+        catch (Exception error) { ClientDiagnostics.Record("resume-lease", error); }
+    }
+
+    /// <summary>
+    /// Closing during support tells the server once before the window goes; a close for a planned
+    /// restart keeps the session and its lease for the next start.
+    /// </summary>
+    async void OnFormClosing(object? sender, FormClosingEventArgs e)
+    {
+        exiting = true;
+        string sid = approvedSession;
+        bool disconnect = sid.Length > 0 && !restartPlanned && !serverDisconnected && !closingFromOperator;
+        // A normal exit of the elevated client also stops the pre-logon agent from reconnecting.
+        bool disable = runtime is null && !restartPlanned && !serverDisconnected && !closingFromOperator && PrivilegeSupport.Elevated;
+        if (!disconnect && !disable) return;
+        e.Cancel = true;
+        serverDisconnected = true;
+        timer.Stop();
+        screenTimer.Stop();
+        ResetLocal();
+        try
+        {
+            if (disconnect) await Call("client-disconnect", new { sid });
+            if (disable) await BootSupport.Disable();
+        }
+        catch (Exception error) { ClientDiagnostics.Record("disconnect", error); }
+        if (disconnect) DeleteResumeLease();
+        Close();
+    }
+
+    void OnFormClosed(object? sender, FormClosedEventArgs e)
+    {
+        UnregisterHotkeys();
+        if (customerTray is not null)
+        {
+            customerTray.Visible = false;
+            customerTray.Dispose();
+        }
+        timer.Dispose();
+        screenTimer.Dispose();
+        relayConnectStop?.Cancel();
+        frameRelay?.Dispose();
+        customerAudio?.Dispose();
+        secureDesktop?.Dispose();
+        privacyScreen?.Close();
+        annotations?.Dispose();
+        transferWindow?.Dispose();
+    }
+}
