@@ -54,6 +54,7 @@ sealed partial class CustomerForm : Form
         bulkHttp = runtime?.Bulk ?? ClientProxyOptions.CreateClient(TimeSpan.FromMinutes(10));
         supportCancellation = new CancellationTokenSource();
         approvedSession = "";
+        Font = new Font("Malgun Gothic", 10f);
         pauseControl = Btn("제어 차단", C.Dark);
         stop = Btn("지원 종료", C.Red);
         status = new Label { Dock = DockStyle.Top, Height = 28, TextAlign = ContentAlignment.MiddleCenter, ForeColor = C.Dark, Font = new Font(Font.FontFamily, 10.5f, FontStyle.Bold) };
@@ -180,6 +181,8 @@ sealed partial class CustomerForm : Form
                 initialNumberRequested = true;
                 await ChooseOperator(CustomerIdentity.Number);
             }
+            // A resume start with nothing left to resume comes back as the launcher.
+            if (approvedSession.Length == 0 && pendingResume is null && customerAutoHidden && !exiting) RestoreAfterSupport();
         }
         catch (Exception error)
         {
@@ -418,6 +421,9 @@ sealed partial class CustomerForm : Form
         try { await Call("client-disconnect", new { sid }); }
         catch (Exception error) { ClientDiagnostics.Record("disconnect", error); }
         DeleteResumeLease();
+        // The customer is no longer waiting either, so the dashboard does not ask again at once.
+        preferredNumber = 0;
+        RefreshLauncherMessage();
         localStop = false;
     }
 
@@ -767,6 +773,7 @@ sealed partial class CustomerForm : Form
             : preferredNumber > 0 ? preferredNumber + "번 상담원의 연결을 기다리고 있습니다.\n상담원 화면에 '" + name.Text + "'(으)로 표시됩니다."
             : LaunchInstructions;
         if (approvedSession.Length == 0) status.Text = preferredNumber > 0 ? "연결 대기 중" : "";
+        stop.Enabled = approvedSession.Length > 0;
     }
 
     static string GetDownloadsDirectory()

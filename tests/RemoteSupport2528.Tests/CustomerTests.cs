@@ -192,11 +192,14 @@ public class CustomerTests
     });
 
     [Fact]
-    public void StopButtonEndsSupportOnceAndBringsTheLauncherBack() => Ui.Run(async () =>
+    public void StopButtonEndsSupportOnceAndStopsWaiting() => Ui.Run(async () =>
     {
-        using var server = new CustomerServer();
+        using var server = new CustomerServer { Poll = new { status = (object?)null, operators = new object[] { new { number = 1, available = true } } } };
         using var form = Client(server);
         form.Show();
+        var one = Find<CustomerNumberButton>(form, button => button.Text == "1");
+        await Ui.Until(() => one.Enabled, "the waiting counselor was not offered");
+        one.PerformClick();
         server.Poll = new { session = new { id = Sid, state = "offer", source = "dashboard-auto", company = CustomerIdentity.Account } };
         await Ui.Until(() => server.Bodies("client-approve").Length == 1 && !form.Visible, "support did not start");
         server.Poll = new { status = (object?)null };
@@ -204,6 +207,10 @@ public class CustomerTests
         await Ui.Until(() => server.Bodies("client-disconnect").Length == 1, "stopping did not reach the server");
         Assert.True(form.Visible);
         Assert.Equal(Sid, server.Bodies("client-disconnect")[0].GetProperty("sid").GetString());
+        // The dashboard asks again for customers that still wait, so the number is given up too.
+        var polls = server.Bodies("poll").Length;
+        await Ui.Until(() => server.Bodies("poll").Length > polls, "polling did not go on");
+        Assert.Equal(0, server.Bodies("poll").Last().GetProperty("number").GetInt32());
         form.Close();
         Assert.Single(server.Bodies("client-disconnect"));
     });
@@ -251,6 +258,15 @@ public class CustomerTests
             form.Show();
             await Ui.Until(() => server.Bodies("client-resume").Length == 2 && form.Visible, "a refused resume did not bring the launcher back");
             Assert.False(File.Exists(lease));
+            form.Close();
+        }
+        // Without a saved lease there is nothing to resume: the first answered poll shows the launcher.
+        var polls = server.Bodies("poll").Length;
+        using (var form = Client(server, directory, resume: true))
+        {
+            form.Show();
+            await Ui.Until(() => server.Bodies("poll").Length > polls && form.Visible, "a resume start without a lease stayed hidden");
+            Assert.Equal(2, server.Bodies("client-resume").Length);
             form.Close();
         }
         Directory.Delete(directory, true);
