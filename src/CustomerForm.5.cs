@@ -233,7 +233,6 @@ sealed partial class CustomerForm : Form
         if (poll.TryGetProperty("features", out var features) && features.ValueKind == JsonValueKind.Array)
             foreach (var request in features.EnumerateArray())
                 if (HasSession(sid)) await HandleFeature(request, sid);
-        RefreshLauncherMessage();
     }
 
     /// <summary>
@@ -242,15 +241,17 @@ sealed partial class CustomerForm : Form
     /// </summary>
     async Task Inject(JsonElement input)
     {
-        Rectangle bounds = CaptureBounds;
-        if (input.TryGetProperty("monitorIndex", out var monitor) && monitor.ValueKind == JsonValueKind.Number)
-        {
-            Screen[] screens = Screen.AllScreens;
-            bounds = screens[Math.Clamp(monitor.GetInt32(), 0, screens.Length - 1)].Bounds;
-        }
+        Rectangle bounds = input.TryGetProperty("monitorIndex", out var monitor) && monitor.ValueKind == JsonValueKind.Number ? MonitorBounds(monitor.GetInt32()) : CaptureBounds;
         if (runtime is not null) runtime.Input(input, bounds);
         else if (secureDesktop?.Connected == true) await secureDesktop.Input(input, bounds);
         else Native.Input(input, bounds);
+    }
+
+    // Clamped, because monitors can be unplugged after the operator asked for one.
+    static Rectangle MonitorBounds(int index)
+    {
+        Screen[] screens = Screen.AllScreens;
+        return screens[Math.Clamp(index, 0, screens.Length - 1)].Bounds;
     }
 
     /// <summary>
@@ -285,11 +286,10 @@ sealed partial class CustomerForm : Form
             if (!HasSession(sid) || generation != sessionGeneration) return;
             try
             {
-                await SendFrame(sid, -1, frame);
-                Screen[] screens = Screen.AllScreens;
+                await SendFrame(sid, frame);
                 foreach (int index in monitorRequests.ToArray())
                 {
-                    string extra = await CaptureFrame(screens[Math.Clamp(index, 0, screens.Length - 1)].Bounds);
+                    string extra = await CaptureFrame(MonitorBounds(index));
                     if (!HasSession(sid) || generation != sessionGeneration) return;
                     await Call("upload", new { sid, monitor = index, jpeg = extra });
                 }
@@ -300,7 +300,7 @@ sealed partial class CustomerForm : Form
         finally { screenBusy = false; }
     }
 
-    async Task SendFrame(string sid, int monitor, string frame)
+    async Task SendFrame(string sid, string frame)
     {
         if (!jointSupportActive && frameRelay?.Connected == true)
         {
@@ -310,7 +310,7 @@ sealed partial class CustomerForm : Form
             if (DateTime.UtcNow - lastHttpMirror < TimeSpan.FromSeconds(5)) return;
         }
         lastHttpMirror = DateTime.UtcNow;
-        await Call("upload", new { sid, monitor, jpeg = frame });
+        await Call("upload", new { sid, monitor = -1, jpeg = frame });
     }
 
     /// <summary>
@@ -360,10 +360,12 @@ sealed partial class CustomerForm : Form
             using MemoryStream jpeg = new();
             using EncoderParameters parameters = new(1);
             parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
-            frame.Save(jpeg, ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid), parameters);
+            frame.Save(jpeg, JpegEncoder, parameters);
             return Convert.ToBase64String(jpeg.ToArray());
         });
     }
+
+    static readonly ImageCodecInfo JpegEncoder = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
 
     static Bitmap CaptureGdi(Rectangle bounds)
     {
@@ -418,13 +420,19 @@ sealed partial class CustomerForm : Form
         if (sid.Length == 0) return;
         localStop = true;
         ResetLocal();
-        try { await Call("client-disconnect", new { sid }); }
-        catch (Exception error) { ClientDiagnostics.Record("disconnect", error); }
+        await Disconnect(sid);
         DeleteResumeLease();
         // The customer is no longer waiting either, so the dashboard does not ask again at once.
         preferredNumber = 0;
         RefreshLauncherMessage();
         localStop = false;
+    }
+
+    // A failed disconnect is only recorded: ending support here does not wait on the server.
+    async Task Disconnect(string sid)
+    {
+        try { await Call("client-disconnect", new { sid }); }
+        catch (Exception error) { ClientDiagnostics.Record("disconnect", error); }
     }
 
     /// <summary>
@@ -479,8 +487,7 @@ sealed partial class CustomerForm : Form
         timer.Stop();
         screenTimer.Stop();
         ResetLocal();
-        try { await Call("client-disconnect", new { sid }); }
-        catch (Exception error) { ClientDiagnostics.Record("disconnect", error); }
+        await Disconnect(sid);
         serverDisconnected = true;
         DeleteResumeLease();
         const string notice = "원격연결이 종료되었습니다.";
@@ -831,13 +838,13 @@ sealed partial class CustomerForm : Form
         timer.Stop();
         screenTimer.Stop();
         ResetLocal();
-        try
+        if (disconnect)
         {
-            if (disconnect) await Call("client-disconnect", new { sid });
-            if (disable) await BootSupport.Disable();
+            await Disconnect(sid);
+            DeleteResumeLease();
         }
-        catch (Exception error) { ClientDiagnostics.Record("disconnect", error); }
-        if (disconnect) DeleteResumeLease();
+        // Disable reports a missing service as false; it does not throw.
+        if (disable) await BootSupport.Disable();
         Close();
     }
 

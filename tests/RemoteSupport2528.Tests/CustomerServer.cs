@@ -35,6 +35,9 @@ internal sealed class CustomerServer : HttpMessageHandler
 
     internal JsonElement[] Bodies(string action) => Requests.Where(entry => entry.Action == action).Select(entry => entry.Body).ToArray();
 
+    /// <summary>A session offer from this client's own company.</summary>
+    internal static object Offer(string source) => new { session = new { id = Sid, state = "offer", source, company = CustomerIdentity.Account } };
+
     /// <summary>An approved session's poll: the session with the given extras, plus root fields.</summary>
     internal static object Session(object? transfers = null, object[]? messages = null, object[]? inputs = null, object[]? features = null) => new
     {

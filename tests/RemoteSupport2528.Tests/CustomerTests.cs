@@ -19,7 +19,7 @@ public class CustomerTests
     private static async Task<CustomerForm> Supporting(CustomerServer server, string? directory = null, List<(JsonElement Input, Rectangle Bounds)>? inputs = null, List<string>? notices = null)
     {
         var form = Client(server, directory, inputs, notices);
-        server.Poll = new { session = new { id = Sid, state = "offer", source = "dashboard-auto", company = CustomerIdentity.Account } };
+        server.Poll = CustomerServer.Offer("dashboard-auto");
         await form.TickAsync();
         Assert.Single(server.Bodies("client-approve"));
         return form;
@@ -59,7 +59,7 @@ public class CustomerTests
     [Fact]
     public void DashboardOfferFromTheOwnCompanyStartsSupportAndHidesTheLauncher() => Ui.Run(async () =>
     {
-        using var server = new CustomerServer { Poll = new { session = new { id = Sid, state = "offer", source = "dashboard-auto", company = CustomerIdentity.Account } } };
+        using var server = new CustomerServer { Poll = CustomerServer.Offer("dashboard-auto") };
         using var form = Client(server);
         form.Show();
         await Ui.Until(() => server.Bodies("client-approve").Length == 1 && !form.Visible, "the dashboard offer did not start support");
@@ -73,7 +73,7 @@ public class CustomerTests
     [Fact]
     public void OfferThatNeedsApprovalAsksAndNoRefusesIt() => Ui.Run(async () =>
     {
-        using var server = new CustomerServer { Poll = new { session = new { id = Sid, state = "offer", source = "approval-required", company = CustomerIdentity.Account } } };
+        using var server = new CustomerServer { Poll = CustomerServer.Offer("approval-required") };
         using var form = Client(server);
         string? prompt = null;
         var poll = new System.Windows.Forms.Timer { Interval = 20 };
@@ -101,7 +101,7 @@ public class CustomerTests
         var pending = new TaskCompletionSource<string>();
         var captures = 0;
         using var form = Client(server, capture: (_, _, _) => ++captures == 2 ? pending.Task : Task.FromResult(Jpeg));
-        server.Poll = new { session = new { id = Sid, state = "offer", source = "dashboard-auto", company = CustomerIdentity.Account } };
+        server.Poll = CustomerServer.Offer("dashboard-auto");
         await form.TickAsync();
         await form.SendScreenAsync();
         Assert.Single(server.Bodies("relay-ticket"));
@@ -200,7 +200,7 @@ public class CustomerTests
         var one = Find<CustomerNumberButton>(form, button => button.Text == "1");
         await Ui.Until(() => one.Enabled, "the waiting counselor was not offered");
         one.PerformClick();
-        server.Poll = new { session = new { id = Sid, state = "offer", source = "dashboard-auto", company = CustomerIdentity.Account } };
+        server.Poll = CustomerServer.Offer("dashboard-auto");
         await Ui.Until(() => server.Bodies("client-approve").Length == 1 && !form.Visible, "support did not start");
         server.Poll = new { status = (object?)null };
         Click(Find<Button>(form, button => button.Text == "지원 종료"));
