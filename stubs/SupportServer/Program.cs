@@ -1,7 +1,7 @@
 // Stand-in for the support server that the operator manager talks to, for running it on this
 // machine: https://remote-support.example/api.php?action=... and the update downloads under
 // https://valsavel.example/downloads/. All state is in memory and lost when it stops.
-// It also plays the customer client's side (/work/notes/protocol.md) and has console-* actions for
+// It also answers the customer client's actions and has console-* actions for
 // driving a customer with curl after an operator login.
 // Usage: dotnet run --project stubs/SupportServer -- DOWNLOADS_FOLDER (after stubs/setup-server.sh)
 using System.Net;
@@ -212,7 +212,7 @@ IResult CustomerAction(string action, JsonElement body, HttpContext context)
                 {
                     id = support.Id, state = support.State, source = support.Source, company = support.Company,
                     transfers = support.Transfers.ToDictionary(transfer => transfer.Key, transfer => Describe(transfer.Value)),
-                    messages = support.Messages, monitors = support.Frames.ToDictionary(frame => frame.Key.ToString(), frame => frame.Value.Time), joint = false
+                    messages = support.Messages, monitors = new Dictionary<string, long>(), joint = false
                 },
                 inputs, features, command = (object?)null, customer_exit = exit
             });
