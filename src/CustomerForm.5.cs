@@ -503,6 +503,7 @@ sealed partial class CustomerForm : Form
         {
             string feature = request.GetProperty("feature").GetString() ?? "";
             JsonElement value = request.TryGetProperty("value", out var given) ? given : default;
+            bool Enabled() => value.GetProperty("enabled").GetBoolean();
             switch (feature)
             {
                 case "gdi":
@@ -517,6 +518,108 @@ sealed partial class CustomerForm : Form
                         value.TryGetProperty("color", out var color) ? ColorTranslator.FromHtml(color.GetString()!) : C.Red,
                         value.TryGetProperty("width", out var width) ? (float)width.GetDouble() : 3f);
                     annotations.Show();
+                    break;
+                case "monitor":
+                    // -1 captures every monitor at once.
+                    int monitor = value.GetProperty("index").GetInt32();
+                    if (monitor < -1 || monitor >= Screen.AllScreens.Length) throw new InvalidOperationException("없는 모니터입니다.");
+                    selectedMonitor = monitor;
+                    await FeatureResult(sid, "monitor", new { index = monitor, width = CaptureBounds.Width, height = CaptureBounds.Height }, requestId);
+                    break;
+                case "quality":
+                    int bits = value.GetProperty("bits").GetInt32(), quality = value.GetProperty("quality").GetInt32(), targetWidth = value.GetProperty("width").GetInt32();
+                    if (bits is not (0 or 32 or 6 or 8 or 16) || quality is < 1 or > 100 || targetWidth < 0) throw new InvalidOperationException("지원하지 않는 화면 품질입니다.");
+                    (captureBits, captureQuality, captureWidth) = (bits, quality, targetWidth);
+                    await FeatureResult(sid, "quality", new { width = targetWidth, quality, bits }, requestId);
+                    break;
+                case "presentation":
+                    if (!Enabled()) { presentation?.Finish(); presentation = null; }
+                    else if (presentation is null)
+                    {
+                        presentation = new PresentationWindow(body => Call("client-presentation", new { sid, action = JsonSerializer.SerializeToElement(body).GetProperty("action").GetString() }), () => presentation = null);
+                        presentation.Show();
+                    }
+                    await FeatureResult(sid, "presentation", new { active = presentation is not null }, requestId);
+                    break;
+                case "audio.voice":
+                case "audio.sound":
+                    // Mapped like the viewer's audio call; the operator's voice is played here and this PC's sound sent.
+                    customerAudio ??= new RemoteAudioSession(async body =>
+                    {
+                        JsonElement audio = JsonSerializer.SerializeToElement(body);
+                        return await Call("client-audio", new
+                        {
+                            sid,
+                            op = audio.GetProperty("operation").GetString(),
+                            after = audio.TryGetProperty("after", out var after) ? after.GetInt64() : 0,
+                            kind = audio.TryGetProperty("kind", out var kind) ? kind.GetString() : null,
+                            data = audio.TryGetProperty("data", out var data) ? data.GetString() : null
+                        });
+                    }, true, message => BeginInvoke(new Action(async () =>
+                    {
+                        customerAudio?.Dispose();
+                        customerAudio = null;
+                        try { await FeatureResult(sid, "notice", new ab<string, bool>(message, true)); } catch (Exception notice) { ClientDiagnostics.Record("audio-notice", notice); }
+                    })));
+                    if (feature == "audio.voice") customerAudio.SetVoice(Enabled()); else customerAudio.SetSound(Enabled());
+                    await FeatureResult(sid, "audio", new { voice = customerAudio.Voice, sound = customerAudio.Sound }, requestId);
+                    break;
+                case "privacy":
+                    if (Enabled())
+                    {
+                        privacyScreen ??= new PrivacyScreen();
+                        try { privacyScreen.Open(); }
+                        catch { privacyScreen.Dispose(); privacyScreen = null; throw; }
+                    }
+                    else { privacyScreen?.Close(); privacyScreen = null; }
+                    await FeatureResult(sid, "privacy", new { active = privacyScreen is not null }, requestId);
+                    break;
+                case "shortcut":
+                    // The same path and the same block as the poll's inputs.
+                    if (!allowControl) throw new InvalidOperationException("고객이 원격제어를 막았습니다.");
+                    await Inject(ToolbarShortcuts.Create(value.GetProperty("name").GetString()!));
+                    await FeatureResult(sid, "shortcut", new { name = value.GetProperty("name").GetString() }, requestId);
+                    break;
+                case "keep-awake":
+                    keepAwake = Enabled();
+                    SetThreadExecutionState(keepAwake ? 0x80000003 : 0x80000000);
+                    await FeatureResult(sid, "notice", new bp<string>(keepAwake ? "PC가 절전 모드로 들어가지 않게 했습니다." : "절전 방지를 해제했습니다."), requestId);
+                    break;
+                case "lock":
+                    if (!LockWorkStation()) throw new InvalidOperationException("PC를 잠그지 못했습니다.");
+                    await FeatureResult(sid, "notice", new bp<string>("PC를 잠갔습니다."), requestId);
+                    break;
+                case "restart":
+                    Confirm("상담원이 PC 재시작을 요청했습니다.\n\n재시작 후 원격지원에 다시 연결합니다. 지금 재시작하시겠습니까?", sid);
+                    await RestartAndResume(sid);
+                    break;
+                case "elevate":
+                    await RequestAdministrator(sid, requestId);
+                    break;
+                case "virus-scan":
+                    // Not awaited: the scan's end is reported by itself, and polling goes on meanwhile.
+                    _ = SendVirusScanStart(sid, requestId);
+                    break;
+                case "file-request":
+                    string requested = value.GetProperty("path").GetString()!;
+                    fileTransferQueue = RunQueuedTransfer(fileTransferQueue, sid, () => SendRequestedFile(requested, sid));
+                    break;
+                case "clipboard-files":
+                    string[] copied = Clipboard.GetFileDropList().Cast<string>().ToArray();
+                    if (copied.Length == 0) throw new InvalidOperationException("클립보드에 복사한 파일이 없습니다.");
+                    foreach (string path in copied) fileTransferQueue = RunQueuedTransfer(fileTransferQueue, sid, () => SendFilePreview(path, sid, requestId));
+                    break;
+                case "folder":
+                    string folder = value.GetProperty("path").GetString()!;
+                    var entries = await Task.Run(() => new DirectoryInfo(folder).EnumerateFileSystemInfos().Select(DescribeEntry).ToArray());
+                    await FeatureResult(sid, "files", new { path = folder, entries }, requestId);
+                    break;
+                case "drop-target":
+                    // The operator's next file lands in the Explorer folder under this point.
+                    Point point = FileDropTargetResolver.MapPoint(value.TryGetProperty("monitorIndex", out var screen) ? MonitorBounds(screen.GetInt32()) : CaptureBounds, value.GetProperty("x").GetDouble(), value.GetProperty("y").GetDouble());
+                    string targetId = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24)), target = FileDropTargetResolver.Resolve(point);
+                    dropTargets.Remember(targetId, sid, target);
+                    await FeatureResult(sid, "drop-target", new { targetId, folder = Path.GetFileName(target.TrimEnd(Path.DirectorySeparatorChar)) }, requestId);
                     break;
                 default:
                     throw new InvalidOperationException("지원하지 않는 기능입니다: " + feature);

@@ -123,9 +123,14 @@ app.Map("/api.php", async (HttpContext context) =>
             case "console-chat":
             case "console-file":
             case "console-state":
+            case "console-presentation":
             {
                 var sid = body.ValueKind == JsonValueKind.Object ? Text(body, "sid") : context.Request.Query["sid"].ToString();
                 if (!supports.TryGetValue(sid, out var support) || devices[support.DeviceId].Account != account) return Error(404, "고객 PC를 찾을 수 없습니다.");
+                // Reading one monitor's frames is what a monitor window of the console does: the
+                // customer's poll then asks for that monitor for the next 10 seconds.
+                if (action == "console-state" && body.ValueKind == JsonValueKind.Object && body.TryGetProperty("monitor", out _) && Number(body, "monitor") is var watched and >= 0 and <= 15)
+                    support.MonitorRequests[watched] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 if (action == "console-state")
                     return Results.Json(new
                     {
@@ -143,6 +148,12 @@ app.Map("/api.php", async (HttpContext context) =>
                     support.Inputs.Add(input);
                     return Results.Json(new { ok = true });
                 }
+                if (action == "console-presentation")
+                {
+                    // The operator's screen shown to the customer; no jpeg ends the presentation.
+                    support.Presentation = Bytes(body, "jpeg");
+                    return Results.Json(new { ok = true });
+                }
                 if (action == "console-chat")
                 {
                     support.Messages.Add(new { id = Token(8), from = "operator", text = Text(body, "text") });
@@ -158,12 +169,7 @@ app.Map("/api.php", async (HttpContext context) =>
                 return Results.Json(new { ok = true, transfer = Describe(transfer) });
             }
             case "audio":
-            {
-                var queue = audio.TryGetValue((Text(body, "sid"), Text(body, "kind")), out var found) ? found : audio[(Text(body, "sid"), Text(body, "kind"))] = [];
-                if (Text(body, "op") == "push") queue.Add(Text(body, "data"));
-                var after = body.TryGetProperty("after", out var cursor) ? (int)Math.Min(cursor.GetInt64(), queue.Count) : 0;
-                return Results.Json(new { after = queue.Count, chunks = Text(body, "op") == "pull" ? queue.Skip(after) : [] });
-            }
+                return Audio(body);
         }
         return Error(400, "알 수 없는 요청입니다.");
     }
@@ -212,7 +218,8 @@ IResult CustomerAction(string action, JsonElement body, HttpContext context)
                 {
                     id = support.Id, state = support.State, source = support.Source, company = support.Company,
                     transfers = support.Transfers.ToDictionary(transfer => transfer.Key, transfer => Describe(transfer.Value)),
-                    messages = support.Messages, monitors = new Dictionary<string, long>(), joint = false
+                    messages = support.Messages, joint = false,
+                    monitors = support.MonitorRequests.Where(request => request.Value > now - 10).ToDictionary(request => request.Key.ToString(), request => request.Value)
                 },
                 inputs, features, command = (object?)null, customer_exit = exit
             });
@@ -290,6 +297,10 @@ IResult CustomerAction(string action, JsonElement body, HttpContext context)
         case "client-feature":
             session.Results.Add(new { kind = Text(body, "kind"), data = Json(body, "data"), requestId = Text(body, "requestId"), time = now });
             return Results.Json(new { ok = true });
+        case "client-audio":
+            return Audio(body);
+        case "client-presentation":
+            return Results.Json(new { active = session.Presentation is not null, jpeg = session.Presentation is { } shown ? Convert.ToBase64String(shown) : null });
         case "client-restarting":
             device.Resume = (current, Token(24), now + 600);
             device.Status = "restarting";
@@ -307,6 +318,15 @@ static IResult? Complete(Support session, Transfer upload)
     upload.Status = "done";
     session.Transfers[upload.Id] = upload;
     return null;
+}
+
+// Voice and sound chunks of a session, pushed by one side and pulled by the other from a cursor.
+IResult Audio(JsonElement body)
+{
+    var queue = audio.TryGetValue((Text(body, "sid"), Text(body, "kind")), out var found) ? found : audio[(Text(body, "sid"), Text(body, "kind"))] = [];
+    if (Text(body, "op") == "push") queue.Add(Text(body, "data"));
+    var after = body.TryGetProperty("after", out var cursor) ? (int)Math.Min(cursor.GetInt64(), queue.Count) : 0;
+    return Results.Json(new { after = queue.Count, chunks = Text(body, "op") == "pull" ? queue.Skip(after) : [] });
 }
 
 void Record(string name, string device) => audit.Add(new { time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), @event = name, device });
@@ -360,6 +380,8 @@ class Support(string id, string deviceId, string @operator, string company, stri
     public List<JsonElement> Inputs { get; } = [];
     public List<object> Features { get; } = [];
     public List<object> Results { get; } = [];
+    public Dictionary<long, long> MonitorRequests { get; } = [];
+    public byte[]? Presentation { get; set; }
 }
 
 class Transfer(string id, string name, byte[] data, string sha256, string uploader)

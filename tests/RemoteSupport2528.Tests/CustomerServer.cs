@@ -39,10 +39,10 @@ internal sealed class CustomerServer : HttpMessageHandler
     internal static object Offer(string source) => new { session = new { id = Sid, state = "offer", source, company = CustomerIdentity.Account } };
 
     /// <summary>An approved session's poll: the session with the given extras, plus root fields.</summary>
-    internal static object Session(object? transfers = null, object[]? messages = null, object[]? inputs = null, object[]? features = null) => new
+    internal static object Session(object? transfers = null, object[]? messages = null, object[]? inputs = null, object[]? features = null, object? monitors = null) => new
     {
         status = (object?)null,
-        session = new { id = Sid, state = "active", source = "dashboard-auto", transfers = transfers ?? new { }, messages = messages ?? [], joint = false },
+        session = new { id = Sid, state = "active", source = "dashboard-auto", transfers = transfers ?? new { }, messages = messages ?? [], joint = false, monitors = monitors ?? new { } },
         inputs = inputs ?? [],
         features = features ?? [],
         command = (object?)null

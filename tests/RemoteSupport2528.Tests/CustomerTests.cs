@@ -10,15 +10,15 @@ public class CustomerTests
     private const string Sid = CustomerServer.Sid;
     private static readonly string Jpeg = Convert.ToBase64String([0xff, 0xd8, 0xff, 0xd9]);
 
-    private static CustomerForm Client(CustomerServer server, string? directory = null, List<(JsonElement Input, Rectangle Bounds)>? inputs = null,
+    internal static CustomerForm Client(CustomerServer server, string? directory = null, List<(JsonElement Input, Rectangle Bounds)>? inputs = null,
         List<string>? notices = null, Func<Rectangle, int, int, Task<string>>? capture = null, bool resume = false) =>
         new(new ClientRuntime(new HttpClient(server, false), new HttpClient(server, false), capture ?? ((_, _, _) => Task.FromResult(Jpeg)),
             (input, bounds) => inputs?.Add((input.Clone(), bounds)), directory, text => notices?.Add(text)), resume) { Opacity = 0 };
 
     /// <summary>A client in support: the server offers a dashboard session, which it takes.</summary>
-    private static async Task<CustomerForm> Supporting(CustomerServer server, string? directory = null, List<(JsonElement Input, Rectangle Bounds)>? inputs = null, List<string>? notices = null)
+    internal static async Task<CustomerForm> Supporting(CustomerServer server, string? directory = null, List<(JsonElement Input, Rectangle Bounds)>? inputs = null, List<string>? notices = null, Func<Rectangle, int, int, Task<string>>? capture = null)
     {
-        var form = Client(server, directory, inputs, notices);
+        var form = Client(server, directory, inputs, notices, capture);
         server.Poll = CustomerServer.Offer("dashboard-auto");
         await form.TickAsync();
         Assert.Single(server.Bodies("client-approve"));
@@ -28,11 +28,11 @@ public class CustomerTests
     private static T Find<T>(Control root, Func<T, bool> match) where T : Control => Ui.Find(root, match);
 
     /// <summary>Raises Click as a mouse click does, also on a hidden window.</summary>
-    private static void Click(Control control) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [EventArgs.Empty]);
+    internal static void Click(Control control) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [EventArgs.Empty]);
 
-    private static string Hash(byte[] bytes) => string.Concat(SHA256.Create().ComputeHash(bytes).Select(value => value.ToString("x2")));
+    internal static string Hash(byte[] bytes) => string.Concat(SHA256.Create().ComputeHash(bytes).Select(value => value.ToString("x2")));
 
-    private static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "customer-test-" + Guid.NewGuid().ToString("N"))).FullName;
+    internal static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "customer-test-" + Guid.NewGuid().ToString("N"))).FullName;
 
     [Fact]
     public void RegressionChecksPass() => Ui.Run(async () => Assert.Contains("Ending support restores the customer window", await CustomerForm.VerifyRuntime()));
