@@ -596,6 +596,11 @@ sealed partial class CustomerForm : Form
                 case "elevate":
                     await RequestAdministrator(sid, requestId);
                     break;
+                case "sas":
+                    // Ctrl+Alt+Del can't be injected: the service sends it for the secure desktop.
+                    if (!await BootSupport.Command(new { action = "sas" })) throw new InvalidOperationException("Ctrl+Alt+Del을 보내지 못했습니다. 원격지원 서비스가 관리자 권한으로 실행 중인지 확인해 주세요.");
+                    await FeatureResult(sid, "notice", new bp<string>("Ctrl+Alt+Del을 보냈습니다."), requestId);
+                    break;
                 case "virus-scan":
                     // Not awaited: the scan's end is reported by itself, and polling goes on meanwhile.
                     _ = SendVirusScanStart(sid, requestId);
