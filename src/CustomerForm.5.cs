@@ -555,12 +555,12 @@ sealed partial class CustomerForm : Form
                             kind = audio.TryGetProperty("kind", out var kind) ? kind.GetString() : null,
                             data = audio.TryGetProperty("data", out var data) ? data.GetString() : null
                         });
-                    }, true, message => BeginInvoke(new Action(async () =>
+                    }, true, message => { if (!IsDisposed) BeginInvoke(new Action(async () =>
                     {
                         customerAudio?.Dispose();
                         customerAudio = null;
                         try { await FeatureResult(sid, "notice", new ab<string, bool>(message, true)); } catch (Exception notice) { ClientDiagnostics.Record("audio-notice", notice); }
-                    })));
+                    })); });
                     if (feature == "audio.voice") customerAudio.SetVoice(Enabled()); else customerAudio.SetSound(Enabled());
                     await FeatureResult(sid, "audio", new { voice = customerAudio.Voice, sound = customerAudio.Sound }, requestId);
                     break;
