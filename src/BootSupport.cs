@@ -237,7 +237,7 @@ internal static class BootSupport
         ? Command(new { action = "boot-clear" })
         : Task.FromResult(false);
 
-    private static async Task<bool> Command(object command)
+    internal static async Task<bool> Command(object command)
     {
         try
         {

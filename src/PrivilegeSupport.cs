@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Reflection;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Xml.Linq;
 
@@ -23,6 +25,22 @@ internal static class PrivilegeSupport
     });
 
     internal static bool Elevated => elevated.Value;
+
+    /// <summary>
+    /// The service's control pipe, one waiting instance: only Local System and Administrators may
+    /// open it, so a customer that is not elevated never reaches the service.
+    /// </summary>
+    internal static NamedPipeServerStream CreateAdminPipe(string name)
+    {
+        // Off Windows a pipe is a Unix socket file, which takes no Windows ACL: Mono creates the
+        // pipe and then refuses any PipeSecurity. There the file's own mode decides who connects.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            return new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        PipeSecurity security = new();
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        return new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
+    }
 
     internal static string ProtectedDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "valsavel", "Protected");

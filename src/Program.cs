@@ -1,3 +1,4 @@
+using System.ServiceProcess;
 using System.Text.Json;
 
 namespace RemoteSupport2528;
@@ -9,6 +10,28 @@ static class Program
     {
         // The update helper is a copy of this program started from the update folder.
         if (args.Contains("--apply-startup-update")) return StartupUpdate.Apply();
+        // The service side sets up no Windows Forms: the self-test and the probe block on async code.
+        switch (args.FirstOrDefault())
+        {
+            case "--service":
+                ServiceBase.Run(new SupportService());
+                return 0;
+            case "--secure-desktop-worker":
+                return SecureDesktopWorker.Run(args[1], args[2]);
+            case "--self-test":
+                return ProgramSelfTests.Run(args[1]);
+            case "--boot-probe":
+                // A fixture, {"endpoint", "binding"}, has the service try its transport against the
+                // verification server; without one it shows the sign-in screen's monitors.
+                try
+                {
+                    JsonElement? fixture = args.Length > 2 ? JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(args[2])) : null;
+                    JsonElement answer = BootSupport.Probe(fixture).GetAwaiter().GetResult();
+                    File.WriteAllText(args[1], answer.GetRawText());
+                    return answer.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True ? 0 : 1;
+                }
+                catch (Exception error) { File.WriteAllText(args[1], JsonSerializer.Serialize(new { ok = false, error = error.ToString() })); return 1; }
+        }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         switch (args.FirstOrDefault())

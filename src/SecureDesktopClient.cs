@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -27,6 +28,82 @@ internal sealed class SecureDesktopClient : IBootDesktop
         DesktopName = desktopName;
         reader = new StreamReader(pipe, Utf8, false, 4096, true);
         _ = ReadAnswers();
+    }
+
+    /// <summary>
+    /// The service's own worker in the given session, for the sign-in screen before logon. The
+    /// worker exits when this client closes the pipe.
+    /// </summary>
+    internal static async Task<SecureDesktopClient> ConnectSession(int sessionId, CancellationToken cancellation)
+    {
+        // WTSGetActiveConsoleSessionId's 0xFFFFFFFF, no session at the console, arrives as -1.
+        if (sessionId < 0) throw new InvalidOperationException("콘솔에 연결된 Windows 세션이 없습니다.");
+        (NamedPipeServerStream pipe, string name, string nonce) = CreatePipe();
+        try
+        {
+            SessionLauncher.StartWorker(sessionId, name, nonce, true);
+            return await Accept(pipe, nonce, cancellation).ConfigureAwait(false);
+        }
+        catch
+        {
+            pipe.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// For the elevated customer client: asks the service for a worker in this session, so support
+    /// goes on over the UAC and sign-in screens. Null when none connects; the reason is logged.
+    /// </summary>
+    internal static async Task<SecureDesktopClient?> RequestWorker(CancellationToken cancellation)
+    {
+        (NamedPipeServerStream pipe, string name, string nonce) = CreatePipe();
+        try
+        {
+            if (!await BootSupport.Command(new { pipe = name, nonce }).ConfigureAwait(false))
+                throw new IOException("서비스가 보안 데스크톱 작업자를 시작하지 않았습니다.");
+            return await Accept(pipe, nonce, cancellation).ConfigureAwait(false);
+        }
+        catch (Exception error)
+        {
+            pipe.Dispose();
+            ClientDiagnostics.Record("secure-desktop", error);
+            return null;
+        }
+    }
+
+    // The pipe keeps Windows' default DACL: only Local System, Administrators and its creator may
+    // write to it, and the worker runs as Local System.
+    private static (NamedPipeServerStream Pipe, string Name, string Nonce) CreatePipe()
+    {
+        string name = "valsavel.Secure." + Guid.NewGuid().ToString("N");
+        string nonce = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24));
+        return (new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous), name, nonce);
+    }
+
+    /// <summary>
+    /// Waits for the worker and checks the nonce on its first line before any request is sent.
+    /// </summary>
+    internal static async Task<SecureDesktopClient> Accept(NamedPipeServerStream pipe, string nonce, CancellationToken cancellation)
+    {
+        using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        timeout.CancelAfter(TimeSpan.FromSeconds(15));
+        await pipe.WaitForConnectionAsync(timeout.Token).ConfigureAwait(false);
+        // Read byte by byte: the client's own reader must get everything after this line.
+        List<byte> line = new();
+        byte[] next = new byte[1];
+        while (true)
+        {
+            if (await pipe.ReadAsync(next, 0, 1, timeout.Token).ConfigureAwait(false) == 0) throw new IOException("보안 데스크톱 작업자가 연결을 닫았습니다.");
+            if (next[0] == (byte)'\n') break;
+            if (line.Count == 1024) throw new IOException("보안 데스크톱 작업자의 인사가 너무 깁니다.");
+            line.Add(next[0]);
+        }
+        using JsonDocument hello = JsonDocument.Parse(line.ToArray());
+        string given = hello.RootElement.TryGetProperty("nonce", out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "";
+        if (!CryptographicOperations.FixedTimeEquals(Utf8.GetBytes(given), Utf8.GetBytes(nonce)))
+            throw new UnauthorizedAccessException("보안 데스크톱 작업자를 확인하지 못했습니다.");
+        return new SecureDesktopClient(pipe, hello.RootElement.TryGetProperty("desktop", out JsonElement desktop) ? desktop.GetString() ?? "" : "");
     }
 
     internal string DesktopName { get; }

@@ -20,7 +20,7 @@ internal sealed class SupportService : ServiceBase
             Exception? failure = null;
             try
             {
-                await using var pipe = PrivilegeSupport.CreateAdminPipe("valsavel.Support.Control.v1");
+                using var pipe = PrivilegeSupport.CreateAdminPipe("valsavel.Support.Control.v1");
                 await pipe.WaitForConnectionAsync(cancellation.Token);
                 using var reader = new StreamReader(pipe, Encoding.UTF8, false, 4096, true);
                 using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, true) { AutoFlush = true };
@@ -30,7 +30,7 @@ internal sealed class SupportService : ServiceBase
                 if (!SessionLauncher.GetNamedPipeClientProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out var callerPid)) throw new System.ComponentModel.Win32Exception();
                 using var caller = Process.GetProcessById((int)callerPid);
                 if (caller.SessionId == 0) throw new InvalidOperationException("대화형 고객 세션이 필요합니다.");
-                if (doc.RootElement.TryGetProperty("op", out var opElement) && opElement.GetString() == "boot-probe")
+                if (doc.RootElement.TryGetProperty("action", out var opElement) && opElement.GetString() == "boot-probe")
                 {
                     if (doc.RootElement.TryGetProperty("fixture", out var fixture) && fixture.ValueKind == JsonValueKind.Object)
                     {
@@ -66,7 +66,7 @@ internal sealed class SupportService : ServiceBase
                     }
                     continue;
                 }
-                if (doc.RootElement.TryGetProperty("op", out var boot) && (boot.GetString() == "boot-save" || boot.GetString() == "boot-clear" || boot.GetString() == "boot-claim"))
+                if (doc.RootElement.TryGetProperty("action", out var boot) && (boot.GetString() == "boot-save" || boot.GetString() == "boot-clear" || boot.GetString() == "boot-claim"))
                 {
                     if (boot.GetString() == "boot-clear") BootSupport.Clear(null);
                     else if (boot.GetString() == "boot-save") BootSupport.Save(JsonSerializer.Deserialize<BootBinding>(doc.RootElement.GetProperty("binding")) ?? throw new InvalidOperationException("부팅 정보 오류"));
@@ -76,7 +76,7 @@ internal sealed class SupportService : ServiceBase
                     await writer.WriteLineAsync(JsonSerializer.Serialize(new { ok = true }));
                     continue;
                 }
-                if (doc.RootElement.TryGetProperty("op", out var op) && op.GetString() == "sas")
+                if (doc.RootElement.TryGetProperty("action", out var op) && op.GetString() == "sas")
                 {
                     SecureAttention.SendFromService(pipe);
                     await writer.WriteLineAsync(JsonSerializer.Serialize(new { ok = true }));
