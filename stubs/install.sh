@@ -12,13 +12,16 @@ entry() { printf '    <dllentry dll="%s" name="%s" target="%s"/>\n' "$here/libwi
   echo '  </dllmap>'
   echo '  <dllmap dll="user32.dll" os="!windows">'
   for name in SetForegroundWindow GetClipboardSequenceNumber ReleaseCapture SendMessage BeginPaint EndPaint \
-      SendInput LockWorkStation RegisterHotKey UnregisterHotKey SetWindowDisplayAffinity; do entry "$name"; done
+      SendInput LockWorkStation RegisterHotKey UnregisterHotKey SetWindowDisplayAffinity \
+      OpenInputDesktop SetThreadDesktop CloseDesktop GetUserObjectInformation; do entry "$name"; done
   echo '  </dllmap>'
   echo '  <dllmap dll="kernel32.dll" os="!windows">'
-  entry SetThreadExecutionState
+  for name in SetThreadExecutionState WTSGetActiveConsoleSessionId GetNamedPipeClientProcessId; do entry "$name"; done
   echo '  </dllmap>'
   echo '  <dllmap dll="shell32.dll" os="!windows">'
   entry SHGetKnownFolderPath
   echo '  </dllmap>'
   echo '</configuration>'
 } > ~/.mono/config
+# The BootId registry value that the service side reads (Mono's machine store is written as root).
+if [ "$(id -u)" = 0 ]; then "$here/bootid.sh"; else sudo "$here/bootid.sh"; fi

@@ -1,14 +1,16 @@
 /* Stand-in for the Windows host: the few gdi32, user32, kernel32 and shell32 entry points that
-   the operator manager and the customer client reach, for running them under Mono on Linux,
-   where Mono's X11 driver manages the windows and fontconfig the fonts. There is no Windows
-   input queue, lock screen or power manager here: those calls are printed to stderr, so a run
-   shows what the program asked Windows to do. */
+   the operator manager, the customer client, the service and its secure-desktop worker reach,
+   for running them under Mono on Linux, where Mono's X11 driver manages the windows and
+   fontconfig the fonts. There is no Windows input queue, lock screen or power manager here:
+   those calls are printed to stderr, so a run shows what the program asked Windows to do. */
+#define _GNU_SOURCE
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <pwd.h>
 #include <string.h>
 #include <unistd.h>
+#include <sys/socket.h>
 
 /* libgdiplus draws text through pango over fontconfig. Its installed collection begins
    {FcFontSet *fontset; FcConfig *config; PangoFontMap *pango_font_map;} in libgdiplus 6.1. */
@@ -143,4 +145,36 @@ int32_t SHGetKnownFolderPath(const GUID *id, uint32_t flags, void *token, uint16
     *path = wide;
     fprintf(stderr, "winhost SHGetKnownFolderPath Downloads %s\n", text);
     return 0;
+}
+
+/* One X display is one console session: session 1, as Windows numbers the first one. */
+uint32_t WTSGetActiveConsoleSessionId(void) { return 1; }
+
+/* Mono's named pipes are Unix sockets and the pipe handle is the connected socket: the client's
+   pid is the socket peer's, as the kernel records it. */
+int GetNamedPipeClientProcessId(intptr_t pipe, uint32_t *pid)
+{
+    struct ucred peer;
+    socklen_t size = sizeof peer;
+    if (getsockopt((int)pipe, SOL_SOCKET, SO_PEERCRED, &peer, &size) != 0) return 0;
+    *pid = (uint32_t)peer.pid;
+    return 1;
+}
+
+/* X11 has one desktop, with no separate sign-in or UAC desktop: it is always the input desktop,
+   named "Default" as the user's desktop is on Windows. */
+void *OpenInputDesktop(uint32_t flags, int inherit, uint32_t access) { return (void *)1; }
+
+int SetThreadDesktop(void *desktop) { return desktop != 0; }
+
+int CloseDesktop(void *desktop) { return desktop != 0; }
+
+/* UOI_NAME (2) in UTF-16, as the W entry point returns it. */
+int GetUserObjectInformation(void *object, int index, uint16_t *info, uint32_t length, uint32_t *needed)
+{
+    static const char name[] = "Default";
+    if (needed) *needed = sizeof name * 2;
+    if (index != 2 || length < sizeof name * 2) return 0;
+    for (size_t i = 0; i < sizeof name; i++) info[i] = (uint16_t)name[i];
+    return 1;
 }
