@@ -215,6 +215,23 @@ sealed partial class CustomerForm : Form
 
     async Task ServeSession(JsonElement poll, JsonElement session, string sid)
     {
+        // An elevated client also serves the UAC and sign-in screens, through a worker that the
+        // service starts on the input desktop; without the service it asks again a minute later.
+        if (runtime is null && PrivilegeSupport.Elevated && secureDesktop?.Connected != true && DateTime.UtcNow >= nextSecureDesktop)
+        {
+            nextSecureDesktop = DateTime.UtcNow.AddMinutes(1);
+            _ = SecureDesktopClient.RequestWorker(supportCancellation!.Token).ContinueWith(task =>
+            {
+                // An exiting client has closed its own already; a broken one is replaced.
+                if (exiting)
+                {
+                    task.Result?.Dispose();
+                    return;
+                }
+                secureDesktop?.Dispose();
+                secureDesktop = task.Result;
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+        }
         jointSupportActive = session.TryGetProperty("joint", out var joint) && joint.ValueKind == JsonValueKind.True;
         monitorRequests.Clear();
         if (session.TryGetProperty("monitors", out var monitors) && monitors.ValueKind == JsonValueKind.Object)

@@ -40,6 +40,7 @@ sealed partial class CustomerForm : Form
         return form;
     }
     SecureDesktopClient? secureDesktop;
+    DateTime nextSecureDesktop;
     bool restartPlanned;
     ResumeLease? pendingResume;
     int selectedMonitor=0;
