@@ -88,9 +88,9 @@ internal static class SecureDesktopWorker
             }
             return 0;
         }
-        catch (IOException)
+        catch (Exception gone) when (gone is IOException or TimeoutException)
         {
-            // The client went away: nothing is left to serve.
+            // The client never came or went away: nothing is left to serve.
             return 0;
         }
     }
