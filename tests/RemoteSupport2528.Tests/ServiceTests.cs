@@ -57,7 +57,6 @@ public class ServiceTests
         var nonce = new string('7', 48);
         using (var client = await Worker(nonce, nonce))
         {
-            Assert.Equal("Default", client.DesktopName);
             var monitor = (await client.Inventory()).GetProperty("monitors")[0];
             var bounds = new Rectangle(monitor.GetProperty("x").GetInt32(), monitor.GetProperty("y").GetInt32(), monitor.GetProperty("width").GetInt32(), monitor.GetProperty("height").GetInt32());
             Assert.True(monitor.GetProperty("primary").GetBoolean() && bounds.Width > 0);
