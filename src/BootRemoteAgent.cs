@@ -56,7 +56,9 @@ internal sealed class BootRemoteAgent : IDisposable
                 bool serving = false;
                 try
                 {
-                    serving = grants() is BootBinding binding && await Cycle(binding, revoke, cancellation) > 0;
+                    // A cleared binding releases the worker as well.
+                    if (grants() is BootBinding binding) serving = await Cycle(binding, revoke, cancellation) == 2;
+                    else CloseDesktop();
                 }
                 catch (Exception failure) when (failure is not OperationCanceledException || !cancellation.IsCancellationRequested)
                 {
