@@ -52,6 +52,22 @@ public class ServiceTests
     }
 
     [Fact]
+    public async Task ProbeTriesTheTransportOnceAndOnlyReportsARefusal()
+    {
+        using var server = new CustomerServer { Poll = new { company = "dnds", session = (object?)null } };
+        using (var probe = new BootRemoteAgent(new HttpClient(server, false), null, null, () => (1, false), (_, _) => Task.FromResult<IBootDesktop>(new Desktop()), "https://valsavel.example/__manager-verification-" + new string('0', 32) + "/api.php?action="))
+        {
+            var answer = await probe.VerifyTransport(Grant, CancellationToken.None);
+            Assert.True(answer.GetProperty("ok").GetBoolean() && answer.GetProperty("resumed").GetBoolean() && !answer.GetProperty("serving").GetBoolean());
+            Assert.DoesNotContain('\n', answer.GetRawText());
+        }
+        Assert.Equal(["client-resume", "upload", "poll"], server.Requests.Select(request => request.Action));
+        server.Failing["client-resume"] = HttpStatusCode.Forbidden;
+        using (var probe = new BootRemoteAgent(new HttpClient(server, false), null, _ => throw new Exception("revoked"), () => (1, false), (_, _) => Task.FromResult<IBootDesktop>(new Desktop()), null))
+            await Assert.ThrowsAsync<InvalidOperationException>(() => probe.VerifyTransport(Grant, CancellationToken.None));
+    }
+
+    [Fact]
     public async Task WorkerAnswersItsClientOnTheInputDesktopAndRefusesAWrongNonce()
     {
         var nonce = new string('7', 48);
