@@ -364,27 +364,33 @@ sealed partial class CustomerForm : Form
         return await Task.Run(() =>
         {
             using Bitmap screen = dxgi ? DxgiCapture.Capture(bounds) : CaptureGdi(bounds);
-            // A width of 0 keeps the native size; frames are only ever scaled down.
-            int targetWidth = width > 0 && width < bounds.Width ? width : bounds.Width;
-            int targetHeight = Math.Max(1, (int)((long)bounds.Height * targetWidth / bounds.Width));
-            using Bitmap frame = new(targetWidth, targetHeight, PixelFormat.Format32bppArgb);
-            using (Graphics graphics = Graphics.FromImage(frame))
-            {
-                graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
-                graphics.DrawImage(screen, 0, 0, targetWidth, targetHeight);
-            }
-            FrameColors.Apply(frame, bits);
-            using MemoryStream jpeg = new();
-            using EncoderParameters parameters = new(1);
-            parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
-            frame.Save(jpeg, JpegEncoder, parameters);
-            return Convert.ToBase64String(jpeg.ToArray());
+            return EncodeFrame(screen, width, quality, bits);
         });
+    }
+
+    /// <summary>The frame as a base64 JPEG, scaled down to width (0 keeps the size), colours reduced to bits.</summary>
+    internal static string EncodeFrame(Bitmap screen, int width, int quality, int bits)
+    {
+        // Frames are only ever scaled down.
+        int targetWidth = width > 0 && width < screen.Width ? width : screen.Width;
+        int targetHeight = Math.Max(1, (int)((long)screen.Height * targetWidth / screen.Width));
+        using Bitmap frame = new(targetWidth, targetHeight, PixelFormat.Format32bppArgb);
+        using (Graphics graphics = Graphics.FromImage(frame))
+        {
+            graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
+            graphics.DrawImage(screen, 0, 0, targetWidth, targetHeight);
+        }
+        FrameColors.Apply(frame, bits);
+        using MemoryStream jpeg = new();
+        using EncoderParameters parameters = new(1);
+        parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
+        frame.Save(jpeg, JpegEncoder, parameters);
+        return Convert.ToBase64String(jpeg.ToArray());
     }
 
     static readonly ImageCodecInfo JpegEncoder = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
 
-    static Bitmap CaptureGdi(Rectangle bounds)
+    internal static Bitmap CaptureGdi(Rectangle bounds)
     {
         Bitmap bitmap = new(bounds.Width, bounds.Height, PixelFormat.Format32bppArgb);
         try

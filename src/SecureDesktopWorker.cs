@@ -1,4 +1,3 @@
-using System.Drawing.Imaging;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -19,7 +18,6 @@ internal static class SecureDesktopWorker
     private const int UoiName = 2;
     private const uint GenericAll = 0x10000000;
     private static readonly UTF8Encoding Utf8 = new(false);
-    private static readonly ImageCodecInfo JpegEncoder = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
     private static IntPtr desktop;
 
     [DllImport("user32.dll", SetLastError = true)]
@@ -115,22 +113,8 @@ internal static class SecureDesktopWorker
     // As the customer client captures: scaled down to width only, colours reduced, then JPEG.
     private static string Capture(Rectangle bounds, int width, int quality, int bits)
     {
-        using Bitmap screen = new(bounds.Width, bounds.Height, PixelFormat.Format32bppArgb);
-        using (Graphics graphics = Graphics.FromImage(screen)) graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
-        int targetWidth = width > 0 && width < bounds.Width ? width : bounds.Width;
-        int targetHeight = Math.Max(1, (int)((long)bounds.Height * targetWidth / bounds.Width));
-        using Bitmap frame = new(targetWidth, targetHeight, PixelFormat.Format32bppArgb);
-        using (Graphics graphics = Graphics.FromImage(frame))
-        {
-            graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
-            graphics.DrawImage(screen, 0, 0, targetWidth, targetHeight);
-        }
-        FrameColors.Apply(frame, bits);
-        using MemoryStream jpeg = new();
-        using EncoderParameters parameters = new(1);
-        parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
-        frame.Save(jpeg, JpegEncoder, parameters);
-        return Convert.ToBase64String(jpeg.ToArray());
+        using Bitmap screen = CustomerForm.CaptureGdi(bounds);
+        return CustomerForm.EncodeFrame(screen, width, quality, bits);
     }
 
     // return: the input desktop's name, e.g. "Winlogon" or "Default".
