@@ -258,11 +258,14 @@ sealed partial class CustomerForm : Form
     /// </summary>
     async Task Inject(JsonElement input)
     {
-        Rectangle bounds = input.TryGetProperty("monitorIndex", out var monitor) && monitor.ValueKind == JsonValueKind.Number ? MonitorBounds(monitor.GetInt32()) : CaptureBounds;
+        Rectangle bounds = PointBounds(input);
         if (runtime is not null) runtime.Input(input, bounds);
         else if (secureDesktop?.Connected == true) await secureDesktop.Input(input, bounds);
         else Native.Input(input, bounds);
     }
+
+    Rectangle PointBounds(JsonElement point) =>
+        point.TryGetProperty("monitorIndex", out var monitor) && monitor.ValueKind == JsonValueKind.Number ? MonitorBounds(monitor.GetInt32()) : CaptureBounds;
 
     // Clamped, because monitors can be unplugged after the operator asked for one.
     static Rectangle MonitorBounds(int index)
@@ -547,7 +550,8 @@ sealed partial class CustomerForm : Form
                     int monitor = value.GetProperty("index").GetInt32();
                     if (monitor < -1 || monitor >= Screen.AllScreens.Length) throw new InvalidOperationException("없는 모니터입니다.");
                     selectedMonitor = monitor;
-                    await FeatureResult(sid, "monitor", new { index = monitor, width = CaptureBounds.Width, height = CaptureBounds.Height }, requestId);
+                    Rectangle captured = CaptureBounds;
+                    await FeatureResult(sid, "monitor", new { index = monitor, width = captured.Width, height = captured.Height }, requestId);
                     break;
                 case "quality":
                     int bits = value.GetProperty("bits").GetInt32(), quality = value.GetProperty("quality").GetInt32(), targetWidth = value.GetProperty("width").GetInt32();
@@ -600,8 +604,9 @@ sealed partial class CustomerForm : Form
                 case "shortcut":
                     // The same path and the same block as the poll's inputs.
                     if (!allowControl) throw new InvalidOperationException("고객이 원격제어를 막았습니다.");
-                    await Inject(ToolbarShortcuts.Create(value.GetProperty("name").GetString()!));
-                    await FeatureResult(sid, "shortcut", new { name = value.GetProperty("name").GetString() }, requestId);
+                    string shortcut = value.GetProperty("name").GetString()!;
+                    await Inject(ToolbarShortcuts.Create(shortcut));
+                    await FeatureResult(sid, "shortcut", new { name = shortcut }, requestId);
                     break;
                 case "keep-awake":
                     keepAwake = Enabled();
@@ -644,7 +649,7 @@ sealed partial class CustomerForm : Form
                     break;
                 case "drop-target":
                     // The operator's next file lands in the Explorer folder under this point.
-                    Point point = FileDropTargetResolver.MapPoint(value.TryGetProperty("monitorIndex", out var screen) ? MonitorBounds(screen.GetInt32()) : CaptureBounds, value.GetProperty("x").GetDouble(), value.GetProperty("y").GetDouble());
+                    Point point = FileDropTargetResolver.MapPoint(PointBounds(value), value.GetProperty("x").GetDouble(), value.GetProperty("y").GetDouble());
                     string targetId = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(24)), target = FileDropTargetResolver.Resolve(point);
                     dropTargets.Remember(targetId, sid, target);
                     await FeatureResult(sid, "drop-target", new { targetId, folder = Path.GetFileName(target.TrimEnd(Path.DirectorySeparatorChar)) }, requestId);
