@@ -111,8 +111,8 @@ internal sealed class BootRemoteAgent : IDisposable
             CloseDesktop();
             desktop = await openDesktop(session, cancellation);
             desktopSession = session;
-            using JsonDocument inventory = JsonDocument.Parse((await desktop.Inventory()).GetRawText());
-            monitors = inventory.RootElement.GetProperty("monitors").EnumerateArray()
+            JsonElement inventory = await desktop.Inventory();
+            monitors = inventory.GetProperty("monitors").EnumerateArray()
                 .Select(monitor => (monitor.GetProperty("index").GetInt32(), new Rectangle(monitor.GetProperty("x").GetInt32(), monitor.GetProperty("y").GetInt32(),
                     monitor.GetProperty("width").GetInt32(), monitor.GetProperty("height").GetInt32()), monitor.GetProperty("primary").GetBoolean())).ToList();
         }
