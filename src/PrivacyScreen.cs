@@ -12,7 +12,8 @@ internal sealed class PrivacyScreen : Form
         FormBorderStyle = FormBorderStyle.None;
         ShowInTaskbar = false;
         TopMost = true;
-        // Spans every monitor.
+        // Spans every monitor; a manual start position keeps the bounds given here.
+        StartPosition = FormStartPosition.Manual;
         Bounds = SystemInformation.VirtualScreen;
         BackColor = Color.Black;
 
