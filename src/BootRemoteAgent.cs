@@ -136,8 +136,12 @@ internal sealed class BootRemoteAgent : IDisposable
         if (poll.Status is < 200 or > 299) throw new IOException("상태 확인 실패: HTTP " + poll.Status);
         JsonElement reply = poll.Body;
         // The operator's close ends this support for good; nothing else in the answer is served.
+        // It comes as a command, or as a customer exit for this binding's own session.
         if (reply.TryGetProperty("command", out var command) && command.ValueKind == JsonValueKind.Object
-            && command.TryGetProperty("action", out var action) && action.GetString() == "operator-closed")
+            && command.TryGetProperty("action", out var action) && action.GetString() == "operator-closed"
+            || reply.TryGetProperty("customer_exit", out var exit) && exit.ValueKind == JsonValueKind.Object
+            && exit.TryGetProperty("reason", out var reason) && reason.GetString() == "operator-closed"
+            && exit.TryGetProperty("session_id", out var closed) && closed.GetString() == binding.Sid)
         {
             remove(binding.Revision);
             CloseDesktop();

@@ -25,9 +25,11 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task BootAgentResumesOnceThenServesAndDropsARefusedGrant()
+    public async Task BootAgentResumesOnceThenServesAndDropsARefusedOrClosedGrant()
     {
-        using var server = new CustomerServer { Poll = new { company = "dnds", session = new { id = CustomerServer.Sid, state = "active", monitors = new Dictionary<string, long>() }, inputs = new[] { new { type = "move", x = 0.5, y = 0.5 } } } };
+        // Another session's close is not this grant's.
+        using var server = new CustomerServer { Poll = new { company = "dnds", session = new { id = CustomerServer.Sid, state = "active", monitors = new Dictionary<string, long>() }, inputs = new[] { new { type = "move", x = 0.5, y = 0.5 } },
+            customer_exit = new { reason = "operator-closed", session_id = new string('f', 48) } } };
         var desktop = new Desktop();
         using (var stop = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
         using (var agent = new BootRemoteAgent(new HttpClient(server, false), () => Grant, _ => throw new Exception("revoked"), () => (1, false), (_, _) => Task.FromResult<IBootDesktop>(desktop), null))
@@ -49,6 +51,17 @@ public class ServiceTests
             await agent.Run(stop.Token);
         Assert.Equal(Grant.Revision, revoked);
         Assert.Equal(["client-resume"], server.Requests.Select(request => request.Action));
+
+        // The operator's close, sent as the customer's exit from this session, removes the grant.
+        server.Requests.Clear();
+        server.Failing.Clear();
+        server.Poll = new { company = "dnds", customer_exit = new { reason = "operator-closed", session_id = CustomerServer.Sid } };
+        revoked = null;
+        using (var stop = new CancellationTokenSource(TimeSpan.FromMilliseconds(500)))
+        using (var agent = new BootRemoteAgent(new HttpClient(server, false), () => revoked is null ? Grant : null, revision => revoked = revision, () => (1, false), (_, _) => Task.FromResult<IBootDesktop>(new Desktop()), null))
+            await agent.Run(stop.Token);
+        Assert.Equal(Grant.Revision, revoked);
+        Assert.Equal(["client-resume", "upload", "poll"], server.Requests.Select(request => request.Action));
     }
 
     [Fact]
