@@ -95,6 +95,41 @@ public class CustomerTests
     });
 
     [Fact]
+    public void ProxySettingsRefuseAManualEntryWithoutAServerAndKeepOneWithIt() => Ui.Run(() =>
+    {
+        // Mono takes LocalApplicationData from XDG_DATA_HOME: the saved file stays in a test folder.
+        var folder = Folder();
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        try
+        {
+            using var window = new ClientProxyWindow();
+            window.Show();
+            var list = Find<TableLayoutPanel>(window, _ => true);
+            ((ComboBox)list.GetControlFromPosition(1, 0)).SelectedIndex = 1;
+            string? message = null;
+            FeatureTests.Answer("OK", text => message = text);
+            Click(Find<Button>(window, button => button.Text == "저장"));
+            Assert.Equal("프록시 서버 이름 또는 IP를 입력해 주세요.", message);
+            Assert.Empty(Directory.GetFileSystemEntries(folder));
+            list.GetControlFromPosition(1, 1).Text = " proxy.test ";
+            ((NumericUpDown)list.GetControlFromPosition(1, 2)).Value = 3128;
+            list.GetControlFromPosition(1, 3).Text = "kim";
+            list.GetControlFromPosition(1, 4).Text = "secret";
+            Click(Find<Button>(window, button => button.Text == "저장"));
+            Assert.Equal(new ClientProxyOptions("manual", "proxy.test", 3128, "kim", "secret"), ClientProxyOptions.Load());
+            var proxy = Assert.IsType<System.Net.WebProxy>(ClientProxyOptions.RelayProxy());
+            Assert.Equal((new Uri("http://proxy.test:3128/"), "kim"), (proxy.Address, ((System.Net.NetworkCredential)proxy.Credentials!).UserName));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            Directory.Delete(folder, true);
+        }
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public void FramesGoOverHttpWithoutARelayAndAStoppedSessionUploadsNothing() => Ui.Run(async () =>
     {
         using var server = new CustomerServer();

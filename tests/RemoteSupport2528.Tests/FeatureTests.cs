@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Reflection;
 using System.Text.Json;
 
 namespace RemoteSupport2528.Tests;
@@ -21,14 +22,15 @@ public class FeatureTests
 
     private static string Message(JsonElement result) => result.GetProperty("data").GetProperty("message").GetString()!;
 
-    /// <summary>Presses a button of the next message box (Mono's is a form of its own), as the customer does.</summary>
-    private static void Answer(string button)
+    /// <summary>Presses a button of the next message box (Mono's is a form of its own), as the customer does; read gets its text.</summary>
+    internal static void Answer(string button, Action<string>? read = null)
     {
         var poll = new System.Windows.Forms.Timer { Interval = 20 };
         poll.Tick += (_, _) =>
         {
             if (Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Visible && open.GetType().Name == "MessageBoxForm") is not { } box) return;
             poll.Dispose();
+            read?.Invoke((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(box));
             CustomerTests.Click(OperatorForm.Descendants(box).OfType<Button>().Single(found => found.Text == button));
         };
         poll.Start();
@@ -66,10 +68,47 @@ public class FeatureTests
         await Request(server, form, "presentation", new { enabled = false });
         Assert.True(presentation.IsDisposed);
         Assert.True((await Request(server, form, "privacy", new { enabled = true })).GetProperty("data").GetProperty("active").GetBoolean());
-        Assert.Single(Application.OpenForms.OfType<PrivacyScreen>());
+        Assert.Equal(SystemInformation.VirtualScreen, Application.OpenForms.OfType<PrivacyScreen>().Single().Bounds);
         form.ResetLocal();
         Assert.Empty(Application.OpenForms.OfType<PrivacyScreen>());
     });
+
+    [Fact]
+    public void OperatorStrokesAndTheTraysDrawingShowOnTheOverlay() => Ui.Run(async () =>
+    {
+        using var server = new CustomerServer();
+        using var form = await CustomerTests.Supporting(server);
+        await Request(server, form, "draw", new { points = new[] { new { x = 0.25, y = 0.5 }, new { x = 0.75, y = 0.5 } }, color = "#0000ff", width = 9 });
+        var overlay = Application.OpenForms.OfType<AnnotationWindow>().Single();
+        Assert.True(overlay.Visible);
+        Assert.Equal((Color.Blue.ToArgb(), Color.Magenta.ToArgb()), (Pixel(overlay, 0.5, 0.5), Pixel(overlay, 0.5, 0.25)));
+        await Request(server, form, "draw", new { clear = true });
+        Assert.Equal(Color.Magenta.ToArgb(), Pixel(overlay, 0.5, 0.5));
+        // The tray's item lays the layer that takes the customer's own drags, and takes it away again.
+        form.InitializeCustomerShell();
+        var item = (ToolStripMenuItem)((NotifyIcon)typeof(CustomerForm).GetField("customerTray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!)
+            .ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(entry => entry.Text == "화면에 그리기");
+        item.PerformClick();
+        var layer = Application.OpenForms.Cast<Form>().Single(open => open.GetType().Name == "DrawingLayer");
+        Assert.True(item.Checked && overlay.LocalDrawing && layer.Visible);
+        Mouse(layer, "OnMouseDown", 0.5, 0.25);
+        Mouse(layer, "OnMouseMove", 0.5, 0.75);
+        Mouse(layer, "OnMouseUp", 0.5, 0.75);
+        Assert.Equal(Color.Red.ToArgb(), Pixel(overlay, 0.5, 0.5));
+        item.PerformClick();
+        Assert.False(item.Checked || overlay.LocalDrawing || layer.Visible);
+        Assert.Equal(Color.Magenta.ToArgb(), Pixel(overlay, 0.5, 0.5));
+    });
+
+    private static int Pixel(Form overlay, double x, double y)
+    {
+        using var shot = new Bitmap(overlay.ClientSize.Width, overlay.ClientSize.Height);
+        overlay.DrawToBitmap(shot, new Rectangle(Point.Empty, shot.Size));
+        return shot.GetPixel((int)(x * shot.Width), (int)(y * shot.Height)).ToArgb();
+    }
+
+    private static void Mouse(Form layer, string handler, double x, double y) => typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)!
+        .Invoke(layer, [new MouseEventArgs(MouseButtons.Left, 1, (int)(x * layer.ClientSize.Width), (int)(y * layer.ClientSize.Height), 0)]);
 
     [Fact]
     public void ShortcutIsInjectedAsKeysAndRefusedWhileControlIsBlocked() => Ui.Run(async () =>
