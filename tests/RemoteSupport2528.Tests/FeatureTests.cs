@@ -79,15 +79,16 @@ public class FeatureTests
         using var server = new CustomerServer();
         using var form = await CustomerTests.Supporting(server);
         await Request(server, form, "draw", new { points = new[] { new { x = 0.25, y = 0.5 }, new { x = 0.75, y = 0.5 } }, color = "#0000ff", width = 9 });
-        var overlay = Application.OpenForms.OfType<AnnotationWindow>().Single();
+        // Disposing the form does not close its overlay, which would stay over the later tests.
+        using var overlay = Application.OpenForms.OfType<AnnotationWindow>().Single();
         Assert.True(overlay.Visible);
         Assert.Equal((Color.Blue.ToArgb(), Color.Magenta.ToArgb()), (Pixel(overlay, 0.5, 0.5), Pixel(overlay, 0.5, 0.25)));
         await Request(server, form, "draw", new { clear = true });
         Assert.Equal(Color.Magenta.ToArgb(), Pixel(overlay, 0.5, 0.5));
         // The tray's item lays the layer that takes the customer's own drags, and takes it away again.
         form.InitializeCustomerShell();
-        var item = (ToolStripMenuItem)((NotifyIcon)typeof(CustomerForm).GetField("customerTray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!)
-            .ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(entry => entry.Text == "화면에 그리기");
+        using var tray = (NotifyIcon)typeof(CustomerForm).GetField("customerTray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+        var item = (ToolStripMenuItem)tray.ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(entry => entry.Text == "화면에 그리기");
         item.PerformClick();
         var layer = Application.OpenForms.Cast<Form>().Single(open => open.GetType().Name == "DrawingLayer");
         Assert.True(item.Checked && overlay.LocalDrawing && layer.Visible);

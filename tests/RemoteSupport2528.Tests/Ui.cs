@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,15 +27,25 @@ internal static class Ui
         return form!;
     });
 
-    internal static void Run(Func<Task> body)
+    private static string? stuck;
+
+    internal static void Run(Func<Task> body, [CallerMemberName] string test = "")
     {
+        // Once the UI thread has not come back, the later tests fail at once and name where it stuck.
+        if (stuck is not null) throw new TimeoutException(stuck);
         var done = new TaskCompletionSource<bool>();
         host.Value.BeginInvoke(new Action(async () =>
         {
             try { await body(); done.SetResult(true); }
             catch (Exception error) { done.SetException(error); }
         }));
-        if (!done.Task.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("UI test did not finish");
+        if (!done.Task.Wait(TimeSpan.FromSeconds(60)))
+        {
+            string open;
+            try { open = string.Join(", ", Application.OpenForms.Cast<Form>().Select(form => form.GetType().Name + " \"" + form.Text + "\"")); }
+            catch (Exception error) { open = error.Message; }
+            throw new TimeoutException(stuck = "UI test " + test + " did not finish; open windows: " + open);
+        }
         if (done.Task.Exception is { } failed) ExceptionDispatchInfo.Capture(failed.InnerException!).Throw();
     }
 
