@@ -2,7 +2,7 @@
 # Builds the Windows-host stand-in (winhost.c) and maps its entry points for Mono in ~/.mono/config.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-gcc -shared -fPIC -O2 -o "$here/libwinhost.so" "$here/winhost.c" -l:libfontconfig.so.1 -l:libgdiplus.so.0 -l:libpangoft2-1.0.so.0
+gcc -shared -fPIC -O2 -o "$here/libwinhost.so" "$here/winhost.c" -l:libfontconfig.so.1 -l:libgdiplus.so.0 -l:libpangocairo-1.0.so.0
 mkdir -p ~/.mono
 entry() { printf '    <dllentry dll="%s" name="%s" target="%s"/>\n' "$here/libwinhost.so" "$1" "$1"; }
 {

@@ -16,7 +16,7 @@
    {FcFontSet *fontset; FcConfig *config; PangoFontMap *pango_font_map;} in libgdiplus 6.1. */
 int FcConfigAppFontAddFile(void *config, const unsigned char *file);
 int GdipNewInstalledFontCollection(void ***collection);
-void pango_fc_font_map_config_changed(void *map);
+void *pango_cairo_font_map_new_for_font_type(int type);
 
 static char files[16][32];
 static int count_files;
@@ -28,7 +28,10 @@ static void remove_files(void)
 
 /* As GDI does on Windows, makes the font in memory usable by name for this process only: the
    bytes go to a private temporary file that fontconfig loads, removed when the process exits,
-   and the font map that libgdiplus already built is told to read the configuration again. */
+   and libgdiplus gets a new font map (for FreeType fonts, as it makes its own), which reads the
+   configuration with the font. The old map is left as it is, never cleared or freed: pango's
+   match and sort threads may still hold its patterns, and dropping the last of them removes it
+   from that map's own tables. */
 void *AddFontMemResourceEx(void *bytes, uint32_t size, void *reserved, uint32_t *count)
 {
     if (bytes == 0 || size == 0 || count_files == 16) return 0;
@@ -41,7 +44,7 @@ void *AddFontMemResourceEx(void *bytes, uint32_t size, void *reserved, uint32_t 
     if (!written || !FcConfigAppFontAddFile(0, (const unsigned char *)path)) { unlink(path); return 0; }
     if (count_files++ == 0) atexit(remove_files);
     void **installed;
-    if (GdipNewInstalledFontCollection(&installed) == 0 && installed[2]) pango_fc_font_map_config_changed(installed[2]);
+    if (GdipNewInstalledFontCollection(&installed) == 0) installed[2] = pango_cairo_font_map_new_for_font_type(1 /* CAIRO_FONT_TYPE_FT */);
     if (count) *count = 1;
     return (void *)(uintptr_t)count_files;
 }
