@@ -108,8 +108,10 @@ public class ServiceTests
         try
         {
             // Mono gives every process session 0, the services' session on Windows, which the
-            // service refuses before it reads the command: the pipe closes without an answer.
-            Assert.Equal("서비스 진단 응답 없음", (await Assert.ThrowsAsync<IOException>(() => BootSupport.Probe())).Message);
+            // service refuses before it acts on the command: the pipe closes without an answer,
+            // and when that close comes before the probe's write or read, its IOException tells
+            // of a broken pipe instead of the missing answer.
+            await Assert.ThrowsAsync<IOException>(() => BootSupport.Probe());
             Assert.False(await BootSupport.Command(new { action = "boot-clear" }));
         }
         finally { typeof(SupportService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, []); }
@@ -117,13 +119,13 @@ public class ServiceTests
 
     /// <summary>
     /// The worker process, started as SessionLauncher starts it, with the nonce it is given. The
-    /// program is started from the test folder: xunit runs a shadow copy without its libraries.
+    /// program is started from the test assembly's folder, where the build puts it with its libraries.
     /// </summary>
     private static async Task<SecureDesktopClient> Worker(string expected, string given)
     {
         var name = "valsavel.Secure." + Guid.NewGuid().ToString("N");
         var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        using var worker = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RemoteSupport2528.exe")}\" --secure-desktop-worker {name} {given}") { UseShellExecute = false })!;
+        using var worker = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Path.GetDirectoryName(typeof(ServiceTests).Assembly.Location)!, "RemoteSupport2528.exe")}\" --secure-desktop-worker {name} {given}") { UseShellExecute = false })!;
         try { return await SecureDesktopClient.Accept(pipe, expected, CancellationToken.None); }
         catch
         {
