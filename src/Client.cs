@@ -15,8 +15,8 @@ internal static class ClientDiagnostics
     /// Services running as SYSTEM log under the machine-wide data folder; every other identity logs
     /// under its own local profile.
     /// </summary>
-    internal static string DirectoryPath => Path.Combine(Environment.GetFolderPath(WindowsIdentity.GetCurrent().IsSystem
-        ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.LocalApplicationData), "valsavel", "Logs");
+    internal static string DirectoryPath { get { using var identity = WindowsIdentity.GetCurrent(); return Path.Combine(Environment.GetFolderPath(identity.IsSystem
+        ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.LocalApplicationData), "valsavel", "Logs"); } }
 
     internal static void Record(string stage, Exception error) => Write(stage, error.GetType().Name + ": " + error.Message, true);
 

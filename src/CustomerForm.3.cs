@@ -172,7 +172,7 @@ internal sealed partial class CustomerForm : Form
                     // The chat window only opens by itself for operator messages. The customer's
                     // own echoed messages are only shown if the window already exists.
                     // shownMessages stops a message from being added again on later polls.
-                    if(chat is null && message.GetProperty("from").GetString()=="operator")ShowChat();
+                    if((chat is null || chat.IsDisposed) && message.GetProperty("from").GetString()=="operator")ShowChat();
                     chat?.AddMessage(message.GetProperty("from").GetString()=="operator"?"상담원":"나",message.GetProperty("text").GetString()??"");
                 }
             }

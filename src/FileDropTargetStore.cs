@@ -5,9 +5,9 @@ namespace RemoteSupport2528;
 /// </summary>
 internal sealed class FileDropTargetStore{readonly Dictionary<string,(string Session,string Path,DateTime Expires)>targets=new();
 /// <summary>
-/// When full, the first key in enumeration order is evicted to make room.
+/// When full, the oldest target, the first to expire, is evicted to make room.
 /// </summary>
-internal void Remember(string id,string session,string path){path=FileDropTargetResolver.ExistingDirectory(path);if(targets.Count>=32)targets.Remove(targets.Keys.First());targets[id]=(session,path,DateTime.UtcNow.AddHours(1));}
+internal void Remember(string id,string session,string path){path=FileDropTargetResolver.ExistingDirectory(path);if(targets.Count>=32)targets.Remove(targets.OrderBy(target=>target.Value.Expires).First().Key);targets[id]=(session,path,DateTime.UtcNow.AddHours(1));}
 /// <summary>
 /// The folder is checked again here, because it may have been removed since it was remembered.
 /// </summary>

@@ -432,9 +432,10 @@ internal sealed partial class OperatorForm : Form
 
     private void HideManager_Click(object? _, EventArgs __) => Hide();
 
-    private void Grid_RowEnter(object? _, DataGridViewCellEventArgs __)
+    private void Grid_RowEnter(object? _, DataGridViewCellEventArgs e)
     {
-        if (grid.CurrentRow?.Cells["customer"].Tag is string id && viewers.TryGetValue(id, out var viewer))
+        // The current row is still the previous one while the row is entered.
+        if (grid.Rows[e.RowIndex].Cells["customer"].Tag is string id && viewers.TryGetValue(id, out var viewer))
         {
             viewer.Show();
             viewer.Activate();

@@ -399,8 +399,8 @@ internal sealed class RemoteViewerForm : Form
         var enabled = kind == "voice" ? !viewerAudio.Voice : !viewerAudio.Sound;
         try
         {
-            // Voice is started locally before the server call and stopped only after it, so a
-            // failed enable can be rolled back below.
+            // Voice is started locally before the server call and stopped only after it; a failed
+            // call turns the local side off below, as the page is told.
             if (kind == "voice" && enabled) viewerAudio.SetVoice(true);
             await operatorApi.Call("feature", new { id = deviceId, sid = sessionId, name = kind == "voice" ? "audio.voice" : "audio.sound", value = new { enabled } });
             if (kind == "voice" && !enabled) viewerAudio?.SetVoice(false);
@@ -409,7 +409,8 @@ internal sealed class RemoteViewerForm : Form
         }
         catch (Exception exception)
         {
-            if (kind == "voice" && enabled) viewerAudio?.SetVoice(false);
+            if (kind == "voice") viewerAudio?.SetVoice(false);
+            else viewerAudio?.SetSound(false);
             PostMedia(kind, false, exception.Message);
         }
     }

@@ -86,12 +86,13 @@ internal sealed class SupportService : ServiceBase
                 var nonce = doc.RootElement.GetProperty("nonce").GetString()!;
                 if (!System.Text.RegularExpressions.Regex.IsMatch(name, "^valsavel\\.Secure\\.[0-9a-f]{32}$") || !System.Text.RegularExpressions.Regex.IsMatch(nonce, "^[0-9a-f]{48}$")) continue;
                 var pid = SessionLauncher.StartWorker(caller.SessionId, name, nonce, false);
-                lock (workers) { workers.RemoveAll(p => { try { return p.HasExited; } catch { return true; } }); workers.Add(Process.GetProcessById(pid)); }
+                lock (workers) { workers.RemoveAll(p => { bool exited; try { exited = p.HasExited; } catch { exited = true; } if (exited) p.Dispose(); return exited; }); workers.Add(Process.GetProcessById(pid)); }
                 await writer.WriteLineAsync(JsonSerializer.Serialize(new { ok = true }));
             }
             catch (OperationCanceledException) { return; }
             catch (Exception caught)
             {
+                ClientDiagnostics.Record("service-control", caught);
                 failure = caught;
             }
             if (failure is not null) await Task.Delay(300, cancellation.Token).ContinueWith(_ => { });

@@ -175,19 +175,23 @@ public class CustomerTests
         var directory = Folder();
         var bytes = Encoding.UTF8.GetBytes("상담원이 보낸 파일");
         string good = new('3', 32), bad = new('4', 32);
-        object Record(string id, string name, string sha256) => new { transfer_id = id, name, size = bytes.Length, sha256, version = 1, uploader = "operator", status = "ready" };
+        object Record(string id, string name, string sha256, string? target_id = null) => new { transfer_id = id, name, size = bytes.Length, sha256, version = 1, uploader = "operator", status = "ready", target_id };
         using var server = new CustomerServer { Download = bytes };
         using var form = await Supporting(server, directory);
-        server.Poll = CustomerServer.Session(transfers: new Dictionary<string, object> { [good] = Record(good, "받은 파일.txt", Hash(bytes)), [bad] = Record(bad, "손상 파일.txt", new string('0', 64)) });
+        // The good file goes to a drop target; a full store gives up its oldest targets, not the newest.
+        var dropped = Directory.CreateDirectory(Path.Combine(directory, "놓은 폴더")).FullName;
+        var targets = (FileDropTargetStore)typeof(CustomerForm).GetField("dropTargets", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+        for (var index = 0; index < 34; index++) targets.Remember(index.ToString("x48"), Sid, dropped);
+        server.Poll = CustomerServer.Session(transfers: new Dictionary<string, object> { [good] = Record(good, "받은 파일.txt", Hash(bytes), 32.ToString("x48")), [bad] = Record(bad, "손상 파일.txt", new string('0', 64)) });
         await form.TickAsync();
         await Ui.Until(() => server.Bodies("client-file-get").Length == 2, "the transfers did not run");
         // The second download is refused after it arrives, so it gets a moment to be checked.
         await Task.Delay(300);
-        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(directory, "받은 파일.txt")));
+        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(dropped, "받은 파일.txt")));
         Assert.False(File.Exists(Path.Combine(directory, "손상 파일.txt")));
         var ack = Assert.Single(server.Bodies("client-file-ack"));
         Assert.Equal(good, ack.GetProperty("tid").GetString());
-        Assert.Equal(Path.Combine(directory, "받은 파일.txt"), ack.GetProperty("destination").GetString());
+        Assert.Equal(Path.Combine(dropped, "받은 파일.txt"), ack.GetProperty("destination").GetString());
         Directory.Delete(directory, true);
     });
 
@@ -222,6 +226,13 @@ public class CustomerTests
         Find<Button>(chat, button => button.Text == "보내기").PerformClick();
         await Ui.Until(() => server.Bodies("client-chat").Length == 1, "the customer's text was not sent");
         Assert.Equal((Sid, "네, 도와주세요."), (server.Bodies("client-chat")[0].GetProperty("sid").GetString(), server.Bodies("client-chat")[0].GetProperty("text").GetString()));
+        // Closed by the customer, it opens again for the operator's next message.
+        chat.Close();
+        server.Poll = CustomerServer.Session(messages: [new { id = "m2", from = "operator", text = "다시 연락드립니다." }]);
+        await form.TickAsync();
+        await form.TickAsync();
+        chat = Application.OpenForms.OfType<ChatWindow>().Single();
+        Assert.Equal("상담원: 다시 연락드립니다.", Find<TextBox>(chat, box => box.ReadOnly).Text);
         form.ResetLocal();
         Assert.True(chat.IsDisposed);
     });
