@@ -95,8 +95,7 @@ sealed partial class CustomerForm : Form
             file.Report(512);
             if (!file.Progress.Contains("50%")) throw new Exception("Transfer progress incorrect");
             file.Cancel();
-            var token = file.Token;
-            if (!token.IsCancellationRequested || file.State != "취소") throw new Exception("Transfer cancel failed");
+            if (!file.Token.IsCancellationRequested || file.State != "취소") throw new Exception("Transfer cancel failed");
         }
         checks.Add("File transfer progress and customer cancellation work");
         // A size of 0 checks that completing an empty transfer reaches the completed state even

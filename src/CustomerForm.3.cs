@@ -282,7 +282,7 @@ internal sealed partial class CustomerForm : Form
         for(int part=0;part<parts;part++)
         {
             if(!HasSession(sid))return;
-            using HttpRequestMessage request=new(HttpMethod.Get,"https://remote-support.example/api.php?action=client-file-get&sid="+Uri.EscapeDataString(sid)+"&transferId="+tid+"&part="+part);
+            using HttpRequestMessage request=new(HttpMethod.Get,Api+"client-file-get&sid="+Uri.EscapeDataString(sid)+"&transferId="+tid+"&part="+part);
             request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",credential);
             using HttpResponseMessage response=await bulkHttp.SendAsync(request,cancellation);
             response.EnsureSuccessStatusCode();

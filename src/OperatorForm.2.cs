@@ -33,7 +33,7 @@ internal sealed partial class OperatorForm : Form
                 recentAudit = result.TryGetProperty("audit", out var audit) ? audit.EnumerateArray().Select(item => item.Clone()).ToArray() : [];
                 // The grid is rebuilt from scratch, so the selected slot number is remembered here
                 // and reselected below by number, not by row index.
-                var selectedWaiting = (grid.CurrentRow?.Tag as int?);
+                var selectedWaiting = grid.CurrentRow?.Tag as int?;
                 grid.Rows.Clear();
                 foreach (var n in enabledNumbers)
                 {

@@ -23,7 +23,7 @@ internal sealed class OperatorReportWindow : Form
             // The header row is written first, then the data rows, all through Csv. The UTF-8
             // encoding is constructed to emit a byte-order mark, so spreadsheet programs detect
             // the Korean text correctly.
-            File.WriteAllLines(dialog.FileName, (new[] { columns }.Concat(rows)).Select(row => string.Join(",", row.Select(Csv))), new UTF8Encoding(true));
+            File.WriteAllLines(dialog.FileName, new[] { columns }.Concat(rows).Select(row => string.Join(",", row.Select(Csv))), new UTF8Encoding(true));
         };
         Controls.Add(table);
         Controls.Add(save);
@@ -187,7 +187,7 @@ internal sealed class OperatorSoftButton : Button
         using var path = CustomerNumberButton.Rounded(rect, 4 * dpi);
         using var fill = new LinearGradientBrush(rect,
             dark ? (hovering ? Color.FromArgb(40, 166, 211) : Color.FromArgb(32, 153, 198)) : Color.White,
-            dark ? Color.FromArgb(00, 126, 178) : (hovering ? Color.FromArgb(230, 238, 244) : Color.FromArgb(233, 237, 241)), 90f);
+            dark ? Color.FromArgb(0, 126, 178) : (hovering ? Color.FromArgb(230, 238, 244) : Color.FromArgb(233, 237, 241)), 90f);
         // The corners outside the rounded path are cleared to the parent's colour so they blend
         // in.
         e.Graphics.Clear(Parent?.BackColor ?? Color.FromArgb(235, 237, 239));

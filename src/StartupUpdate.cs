@@ -18,7 +18,7 @@ static class StartupUpdate{
  internal static bool Valid(Entry e){
   if(!Version.TryParse(e.version,out _)||!e.file.StartsWith("updates/",StringComparison.Ordinal)||!e.file.EndsWith(".exe",StringComparison.Ordinal))return false;
   if(!e.file.All(c=>char.IsAsciiLetterOrDigit(c)||"/._-".Contains(c))||e.file.Contains(".."))return false;
-  long n=e.size;return n>1024&&n<150_000_000&&e.sha256.Length==64&&e.sha256.All(Uri.IsHexDigit);
+  return e.size>1024&&e.size<150_000_000&&e.sha256.Length==64&&e.sha256.All(Uri.IsHexDigit);
  }
  static HttpClient Client()=>new(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromSeconds(90)};
  static async Task<byte[]> Get(HttpClient client,string path,int limit,CancellationToken token){
