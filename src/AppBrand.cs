@@ -21,9 +21,9 @@ internal static class AppBrand
     {
         var shown = account.ToUpperInvariant();
         // The icon is a square whose side equals the badge height.
-        var icon = bounds.Height;
+        var iconSize = bounds.Height;
         var gap = bounds.Height * 0.18f;   // the measured standard gap: 29 px at 162 px height
-        var maxTextWidth = bounds.Width - icon - gap;
+        var maxTextWidth = bounds.Width - iconSize - gap;
         // Stop when the icon and gap leave no width for text, so nothing is drawn partly.
         if (maxTextWidth <= 0)
         {
@@ -48,10 +48,10 @@ internal static class AppBrand
         // Measure again with the final font, and centre on the wider of name and title.
         var nameWidth = graphics.MeasureString(shown, bold, PointF.Empty, format2).Width;
         var titleWidth = graphics.MeasureString("REMOTE SUPPORT", regular, PointF.Empty, format2).Width;
-        var unitWidth = icon + gap + Math.Max(nameWidth, titleWidth);
+        var unitWidth = iconSize + gap + Math.Max(nameWidth, titleWidth);
         var unitX = bounds.X + (bounds.Width - unitWidth) / 2f;
-        graphics.DrawImage(companyIcon.Value, new RectangleF(unitX, bounds.Y, icon, icon));
-        var textX = unitX + icon + gap;
+        graphics.DrawImage(companyIcon.Value, new RectangleF(unitX, bounds.Y, iconSize, iconSize));
+        var textX = unitX + iconSize + gap;
         using var name = new SolidBrush(Color.FromArgb(24, 55, 84));
         using var title = new SolidBrush(Color.FromArgb(126, 157, 198));
         graphics.DrawString(shown, bold, name,

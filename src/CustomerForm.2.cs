@@ -382,20 +382,20 @@ sealed partial class CustomerForm : Form
         if (!form.Visible || form.customerAutoHidden) throw new Exception("Customer window did not return after support ended");
         form.Hide();
         checks.Add("Ending support restores the customer window");
-        using (var failureServer = new SyntheticClientServer { JointSupport = true })
-        using (var startupHttp = new HttpClient(failureServer, false))
+        using (var jointServer = new SyntheticClientServer { JointSupport = true })
+        using (var startupHttp = new HttpClient(jointServer, false))
         using (var startup = new CustomerForm(new ClientRuntime(startupHttp, startupHttp, (_, _, _) => Task.FromResult(Convert.ToBase64String([0xff, 0xd8, 0xff, 0xd9])), (_, _) => { }), false))
         {
             startup.credential = "synthetic";
             startup.customerId = new string('a', 32);
-            startup.approvedSession = failureServer.Sid;
+            startup.approvedSession = jointServer.Sid;
             startup.inventorySent = true;
             await startup.TickAsync();
             if (!startup.jointSupportActive) throw new Exception("Joint support poll flag was not applied");
             // Three sends must mean three HTTP uploads and no relay tickets while joint support is
             // active.
             for (var index = 0; index < 3; index++) await startup.SendScreenAsync();
-            if (failureServer.Uploads != 3 || failureServer.RelayTickets != 0) throw new Exception("Joint viewers did not get each fresh HTTP frame");
+            if (jointServer.Uploads != 3 || jointServer.RelayTickets != 0) throw new Exception("Joint viewers did not get each fresh HTTP frame");
             checks.Add("Joint support sends every captured frame to all HTTP viewers without a single-viewer relay conflict");
             startup.ResetLocal();
             if (startup.jointSupportActive) throw new Exception("Joint transport survived support stop");

@@ -16,7 +16,7 @@ sealed partial class CustomerForm : Form
 
     bool changingShortcut;
 
-    static bq<string, string, bool, long, string> DescribeEntry(FileSystemInfo entry)
+    static FileEntry DescribeEntry(FileSystemInfo entry)
         => new(entry.Name, entry.FullName, (entry.Attributes & FileAttributes.Directory) != 0, entry is FileInfo file ? file.Length : 0L, entry.LastWriteTimeUtc.ToString("o"));
 
     static PointF ReadPoint(JsonElement point)
@@ -25,7 +25,7 @@ sealed partial class CustomerForm : Form
     async void OnStopSupport(object? s, EventArgs e) => await StopSupport();
     async void OnTimer(object? s, EventArgs e) => await TickAsync();
     async void OnScreenTimer(object? s, EventArgs e) => await SendScreenAsync();
-    async void OnLoad(object? model, EventArgs e)
+    async void OnLoad(object? sender, EventArgs e)
     {
         if (resumeStartup)
         {
@@ -56,17 +56,17 @@ sealed partial class CustomerForm : Form
             string tool = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Windows Defender", "MpCmdRun.exe");
             if (!File.Exists(tool)) throw new FileNotFoundException("Microsoft Defender 검사 도구를 찾을 수 없습니다.");
             using Process? p = Process.Start(new ProcessStartInfo(tool){Arguments="-Scan -ScanType 1",UseShellExecute=false,CreateNoWindow=true}) ?? throw new IOException("바이러스 검사를 시작하지 못했습니다.");
-            await FeatureResult(sessionId,"notice",new bp<string>("Microsoft Defender 빠른 검사를 시작했습니다."),requestId);
+            await FeatureResult(sessionId,"notice",new Notice("Microsoft Defender 빠른 검사를 시작했습니다."),requestId);
             // Cancelling support stops the wait only; the scan process keeps running.
             await p.WaitForExitAsync(supportCancellation.Token);
             // A nonzero exit code is reported as a notice flagged true, pointing the customer to
             // Windows Security.
-            if(HasSession(sessionId))await FeatureResult(sessionId,"notice",new ab<string,bool>(p.ExitCode==0?"바이러스 검사 완료":"바이러스 검사 결과를 고객 PC의 Windows 보안에서 확인해 주세요.",p.ExitCode!=0),requestId);
+            if(HasSession(sessionId))await FeatureResult(sessionId,"notice",new ErrorNotice(p.ExitCode==0?"바이러스 검사 완료":"바이러스 검사 결과를 고객 PC의 Windows 보안에서 확인해 주세요.",p.ExitCode!=0),requestId);
         }
         catch (OperationCanceledException){}
         catch (Exception ex)
         {
-            if(HasSession(sessionId))await FeatureResult(sessionId,"notice",new ab<string,bool>(ex.Message,true),requestId);
+            if(HasSession(sessionId))await FeatureResult(sessionId,"notice",new ErrorNotice(ex.Message,true),requestId);
         }
     }
 
@@ -93,7 +93,7 @@ sealed partial class CustomerForm : Form
                 // A failing notice is swallowed so the queue chain itself never faults.
                 try
                 {
-                    await FeatureResult(sessionId, "notice", new ab<string, bool>(exception is OperationCanceledException ? "파일 전송을 취소했습니다." : exception.Message, true), "");
+                    await FeatureResult(sessionId, "notice", new ErrorNotice(exception is OperationCanceledException ? "파일 전송을 취소했습니다." : exception.Message, true), "");
                 }
                 catch
                 {

@@ -19,7 +19,7 @@ sealed partial class CustomerForm : Form
     [DllImport("user32.dll")] static extern bool RegisterHotKey(nint window, int id, uint modifiers, uint key);
     [DllImport("user32.dll")] static extern bool UnregisterHotKey(nint window, int id);
 
-    static class C
+    static class Palette
     {
         internal static readonly Color Dark = Color.FromArgb(15, 26, 43);
         internal static readonly Color Blue = Color.FromArgb(0, 131, 185);
@@ -29,11 +29,9 @@ sealed partial class CustomerForm : Form
     internal sealed record ResumeLease(string Sid, string ResumeToken, long Expires, string Account, bool RestartAfterElevation, string ElevationBoot);
 
     // Payloads of feature results; the property names are the JSON the server reads.
-#pragma warning disable CS8981
-    sealed record bp<T1>(T1 message);
-    sealed record ab<T1, T2>(T1 message, T2 error);
-    sealed record bq<T1, T2, T3, T4, T5>(T1 name, T2 path, T3 directory, T4 size, T5 modified);
-#pragma warning restore CS8981
+    sealed record Notice(string message);
+    sealed record ErrorNotice(string message, bool error);
+    sealed record FileEntry(string name, string path, bool directory, long size, string modified);
 
     static Button Btn(string text, Color back)
     {
@@ -55,9 +53,9 @@ sealed partial class CustomerForm : Form
         supportCancellation = new CancellationTokenSource();
         approvedSession = "";
         Font = new Font("Malgun Gothic", 10f);
-        pauseControl = Btn("제어 차단", C.Dark);
-        stop = Btn("지원 종료", C.Red);
-        status = new Label { Dock = DockStyle.Top, Height = 28, TextAlign = ContentAlignment.MiddleCenter, ForeColor = C.Dark, Font = new Font(Font.FontFamily, 10.5f, FontStyle.Bold) };
+        pauseControl = Btn("제어 차단", Palette.Dark);
+        stop = Btn("지원 종료", Palette.Red);
+        status = new Label { Dock = DockStyle.Top, Height = 28, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Palette.Dark, Font = new Font(Font.FontFamily, 10.5f, FontStyle.Bold) };
         detail = new Label { Dock = DockStyle.Top, Height = 40, TextAlign = ContentAlignment.TopCenter, ForeColor = Color.DimGray };
         name = new TextBox { Text = Environment.MachineName, Dock = DockStyle.Fill };
         timer = new System.Windows.Forms.Timer { Interval = 1000 };
@@ -541,7 +539,7 @@ sealed partial class CustomerForm : Form
                     if (annotations is null || annotations.IsDisposed) annotations = new AnnotationWindow(CaptureBounds);
                     if (value.ValueKind == JsonValueKind.Object && value.TryGetProperty("clear", out var clear) && clear.ValueKind == JsonValueKind.True) annotations.ClearStrokes();
                     else annotations.AddStroke(value.GetProperty("points").EnumerateArray().Select(ReadPoint).ToArray(),
-                        value.TryGetProperty("color", out var color) ? ColorTranslator.FromHtml(color.GetString()!) : C.Red,
+                        value.TryGetProperty("color", out var color) ? ColorTranslator.FromHtml(color.GetString()!) : Palette.Red,
                         value.TryGetProperty("width", out var width) ? (float)width.GetDouble() : 3f);
                     annotations.Show();
                     break;
@@ -586,7 +584,7 @@ sealed partial class CustomerForm : Form
                     {
                         customerAudio?.Dispose();
                         customerAudio = null;
-                        try { await FeatureResult(sid, "notice", new ab<string, bool>(message, true)); } catch (Exception notice) { ClientDiagnostics.Record("audio-notice", notice); }
+                        try { await FeatureResult(sid, "notice", new ErrorNotice(message, true)); } catch (Exception notice) { ClientDiagnostics.Record("audio-notice", notice); }
                     })); });
                     if (feature == "audio.voice") customerAudio.SetVoice(Enabled()); else customerAudio.SetSound(Enabled());
                     await FeatureResult(sid, "audio", new { voice = customerAudio.Voice, sound = customerAudio.Sound }, requestId);
@@ -611,11 +609,11 @@ sealed partial class CustomerForm : Form
                 case "keep-awake":
                     keepAwake = Enabled();
                     SetThreadExecutionState(keepAwake ? 0x80000003 : 0x80000000);
-                    await FeatureResult(sid, "notice", new bp<string>(keepAwake ? "PC가 절전 모드로 들어가지 않게 했습니다." : "절전 방지를 해제했습니다."), requestId);
+                    await FeatureResult(sid, "notice", new Notice(keepAwake ? "PC가 절전 모드로 들어가지 않게 했습니다." : "절전 방지를 해제했습니다."), requestId);
                     break;
                 case "lock":
                     if (!LockWorkStation()) throw new InvalidOperationException("PC를 잠그지 못했습니다.");
-                    await FeatureResult(sid, "notice", new bp<string>("PC를 잠갔습니다."), requestId);
+                    await FeatureResult(sid, "notice", new Notice("PC를 잠갔습니다."), requestId);
                     break;
                 case "restart":
                     Confirm("상담원이 PC 재시작을 요청했습니다.\n\n재시작 후 원격지원에 다시 연결합니다. 지금 재시작하시겠습니까?", sid);
@@ -627,7 +625,7 @@ sealed partial class CustomerForm : Form
                 case "sas":
                     // Ctrl+Alt+Del can't be injected: the service sends it for the secure desktop.
                     if (!await BootSupport.Command(new { action = "sas" })) throw new InvalidOperationException("Ctrl+Alt+Del을 보내지 못했습니다. 원격지원 서비스가 관리자 권한으로 실행 중인지 확인해 주세요.");
-                    await FeatureResult(sid, "notice", new bp<string>("Ctrl+Alt+Del을 보냈습니다."), requestId);
+                    await FeatureResult(sid, "notice", new Notice("Ctrl+Alt+Del을 보냈습니다."), requestId);
                     break;
                 case "virus-scan":
                     // Not awaited: the scan's end is reported by itself, and polling goes on meanwhile.
@@ -661,7 +659,7 @@ sealed partial class CustomerForm : Form
         catch (Exception error)
         {
             ClientDiagnostics.Record("feature", error);
-            try { await FeatureResult(sid, "notice", new ab<string, bool>(error.Message, true), requestId); }
+            try { await FeatureResult(sid, "notice", new ErrorNotice(error.Message, true), requestId); }
             catch (Exception notice) { ClientDiagnostics.Record("feature-notice", notice); }
         }
     }
@@ -704,7 +702,7 @@ sealed partial class CustomerForm : Form
             catch (Exception error)
             {
                 ClientDiagnostics.Record("resume-restart", error);
-                await FeatureResult(lease.Sid, "notice", new ab<string, bool>("재부팅 요청 실패: " + error.Message, true));
+                await FeatureResult(lease.Sid, "notice", new ErrorNotice("재부팅 요청 실패: " + error.Message, true));
             }
         }
     }
@@ -722,10 +720,10 @@ sealed partial class CustomerForm : Form
     internal void InitializeCustomerShell()
     {
         FormBorderStyle = FormBorderStyle.None;
-        Panel title = new() { Dock = DockStyle.Top, Height = 36, BackColor = C.Dark };
+        Panel title = new() { Dock = DockStyle.Top, Height = 36, BackColor = Palette.Dark };
         titleLabel = new Label { Dock = DockStyle.Fill, Text = Text, ForeColor = Color.White, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 0, 0, 0) };
-        CustomerWindowButton minimize = new(false) { Dock = DockStyle.Right, Width = 40, BackColor = C.Dark, AccessibleName = "최소화" };
-        CustomerWindowButton close = new(true) { Dock = DockStyle.Right, Width = 40, BackColor = C.Dark, AccessibleName = "닫기" };
+        CustomerWindowButton minimize = new(false) { Dock = DockStyle.Right, Width = 40, BackColor = Palette.Dark, AccessibleName = "최소화" };
+        CustomerWindowButton close = new(true) { Dock = DockStyle.Right, Width = 40, BackColor = Palette.Dark, AccessibleName = "닫기" };
         title.MouseDown += OnDragMouseDown;
         titleLabel.MouseDown += OnDragMouseDown;
         minimize.Click += OnMinimizeClick;
@@ -782,7 +780,7 @@ sealed partial class CustomerForm : Form
         accountBar = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Color.White };
         accountBar.Paint += (_, e) => AppBrand.DrawCompany(e.Graphics, new RectangleF(16, 10, accountBar.Width - 32, accountBar.Height - 20), CustomerIdentity.Account);
         accountBar.MouseDown += OnDragMouseDown;
-        launchGuide = new Label { Dock = DockStyle.Top, Height = 56, TextAlign = ContentAlignment.MiddleCenter, ForeColor = C.Dark, Text = LaunchInstructions };
+        launchGuide = new Label { Dock = DockStyle.Top, Height = 56, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Palette.Dark, Text = LaunchInstructions };
         TableLayoutPanel numbers = new() { Dock = DockStyle.Top, Height = 150, ColumnCount = 5, RowCount = 3, Padding = new Padding(16, 4, 16, 4) };
         for (int column = 0; column < 5; column++) numbers.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20));
         for (int row = 0; row < 3; row++) numbers.RowStyles.Add(new RowStyle(SizeType.Percent, 33.3f));

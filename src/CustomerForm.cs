@@ -54,7 +54,7 @@ sealed partial class CustomerForm : Form
     bool inventorySent;
     readonly FileDropTargetStore dropTargets=new();readonly Dictionary<string,string> savedDestinations=new();
     ChatWindow? chat;AnnotationWindow? annotations;readonly Button pauseControl;
-    readonly Button chatButton=Btn("💬 채팅",C.Dark);readonly HashSet<string> shownMessages=new();
+    readonly Button chatButton=Btn("💬 채팅",Palette.Dark);readonly HashSet<string> shownMessages=new();
     /// <summary>
     /// fileTransferQueue begins as a completed task so the first transfer can be chained onto it
     /// without a null check.

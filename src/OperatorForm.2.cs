@@ -135,7 +135,7 @@ internal sealed partial class OperatorForm : Form
                         if (viewer.ClosedForRestart && !manuallyEndedSessions.ContainsKey(id)) rebootViewers[id] = (sid, viewer.HasConfirmedConnection);
                         // A newer viewer may already be stored for this id; only remove the entry
                         // if it is still this one.
-                        if (viewers.TryGetValue(id, out var current_) && current_ == viewer) viewers.Remove(id);
+                        if (viewers.TryGetValue(id, out var storedViewer) && storedViewer == viewer) viewers.Remove(id);
                     };
                     viewer.Show();
                 }

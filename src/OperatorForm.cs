@@ -167,8 +167,8 @@ sealed partial class OperatorForm : Form
         background.Click += (_, _) => Hide();
         grid.CellDoubleClick += (_, _) =>
         {
-            string? code = grid.CurrentRow?.Cells["customer"].Tag as string;
-            if (code is not null && viewers.TryGetValue(code, out RemoteViewerForm? viewer)) { viewer.Show(); viewer.Activate(); }
+            string? id = grid.CurrentRow?.Cells["customer"].Tag as string;
+            if (id is not null && viewers.TryGetValue(id, out RemoteViewerForm? viewer)) { viewer.Show(); viewer.Activate(); }
         };
         timer.Tick += async (_, _) => await RefreshCustomers();
         // Minimizing sends the form to the tray only after login. Before login it minimizes

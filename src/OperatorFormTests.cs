@@ -13,10 +13,10 @@ internal sealed partial class OperatorForm : Form
 {
     public static async Task<List<string>> RunSyntheticManagerAsync()
     {
-        var lifecycleTask = new List<string>();
+        var results = new List<string>();
 
         PcmJitterBuffer.Verify();
-        lifecycleTask.Add("Audio preserves PCM across burst delivery, waits for prefill, refills after underrun and drops stale backlog");
+        results.Add("Audio preserves PCM across burst delivery, waits for prefill, refills after underrun and drops stale backlog");
 
         // Production uses a fixed layout, so repeated RDP/Per-Monitor DPI events
         // must return every dimension and the login artwork to canonical 100%
@@ -37,7 +37,7 @@ internal sealed partial class OperatorForm : Form
                 var loginClientSize = loginLayout.login.Parent.ClientSize;
                 if (loginBounds.Bottom > loginClientSize.Height) throw new Exception("RDP recovery clipped login");
             }
-            lifecycleTask.Add("Repeated display scaling restores fixed geometry, canonical artwork height and a visible login button");
+            results.Add("Repeated display scaling restores fixed geometry, canonical artwork height and a visible login button");
         }
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 3 }, ExpireLists = 1 })
@@ -50,7 +50,7 @@ internal sealed partial class OperatorForm : Form
             await form.RefreshCustomers();
             if (form.api == null || server.Logins != 2 || server.Logouts != 0 || form.loginPanel.Visible || !form.dashboard.Visible || !form.timer.Enabled || !server.Waiting.SetEquals(new[] { 1, 3 }))
                 throw new Exception("Expired login was not restored without logging the user out");
-            lifecycleTask.Add("Expired login renews from process-only protected credentials and restores waiting without a logout or login-screen switch");
+            results.Add("Expired login renews from process-only protected credentials and restores waiting without a logout or login-screen switch");
             form.api = null;
         }
 
@@ -70,7 +70,7 @@ internal sealed partial class OperatorForm : Form
                     form.ClientSize != new Size((int)Math.Round(448 * MonitorDpi.Of(form) / 96F), (int)Math.Round(422 * MonitorDpi.Of(form) / 96F)))
                     throw new Exception("RDP dashboard scaling changed fixed dimensions or counselor row count");
             }
-            lifecycleTask.Add("Dashboard remains fixed at five complete counselor rows through repeated display-scale recovery");
+            results.Add("Dashboard remains fixed at five complete counselor rows through repeated display-scale recovery");
             form.api = null;
         }
 
@@ -108,7 +108,7 @@ internal sealed partial class OperatorForm : Form
             using var renderedDashboard = new Bitmap(form.Width, form.Height);
             form.DrawToBitmap(renderedDashboard, new Rectangle(Point.Empty, form.Size));
             renderedDashboard.Save(Path.Combine(AppContext.BaseDirectory, "rdp-font-preview.png"), System.Drawing.Imaging.ImageFormat.Png);
-            lifecycleTask.Add("RDP recovery restores pixel-based identity, header and all grid-column fonts and keeps full six-digit codes visible");
+            results.Add("RDP recovery restores pixel-based identity, header and all grid-column fonts and keeps full six-digit codes visible");
             form.api = null;
         }
 
@@ -144,7 +144,7 @@ internal sealed partial class OperatorForm : Form
             form.Hide();
             form.RestoreManager();
             if (form.ClientSize != expected) throw new Exception("Tray restore retained collapsed window bounds");
-            lifecycleTask.Add("Repeated minimize/hide/layout/tray restore preserves full " + (active ? "dashboard" : "login") + " and repairs collapsed bounds");
+            results.Add("Repeated minimize/hide/layout/tray restore preserves full " + (active ? "dashboard" : "login") + " and repairs collapsed bounds");
             form.api = null;
         }
 
@@ -159,7 +159,7 @@ internal sealed partial class OperatorForm : Form
             logoVariants.Add(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(memory.ToArray())));
         }
         if (logoVariants.Count != 3) throw new Exception("Agent logo ignored the selected company name");
-        lifecycleTask.Add("Actual agent logo rendering differs for ELMEVIO, VELVOTEC and TELROLIN instead of a fixed valsavel image");
+        results.Add("Actual agent logo rendering differs for ELMEVIO, VELVOTEC and TELROLIN instead of a fixed valsavel image");
 
         using (var server = new SyntheticOperatorServer())
         {
@@ -178,7 +178,7 @@ internal sealed partial class OperatorForm : Form
             await server.LogoutStarted.Task.WaitAsync(TimeSpan.FromSeconds(2));
             if (form.timer.Enabled || form.api != null || form.IsDisposed)
                 throw new Exception("Closing did not stop heartbeat before logout");
-            lifecycleTask.Add("X close stops heartbeat immediately and waits for server logout");
+            results.Add("X close stops heartbeat immediately and waits for server logout");
             form.Close();
             if (form.IsDisposed)
                 throw new Exception("Repeated close skipped logout");
@@ -186,10 +186,10 @@ internal sealed partial class OperatorForm : Form
             await closed.Task.WaitAsync(TimeSpan.FromSeconds(3));
             if (server.Logouts != 1 || server.Waiting.Count != 0)
                 throw new Exception("Waiting numbers survived manager close");
-            lifecycleTask.Add("Manager close logs out once and disables every waiting number");
+            results.Add("Manager close logs out once and disables every waiting number");
             if (server.Stops != 0 || form.viewers.Count != 0)
                 throw new Exception("Viewer shutdown delayed logout or repeated session stop");
-            lifecycleTask.Add("All viewer windows close locally after logout without blocking waiting release");
+            results.Add("All viewer windows close locally after logout without blocking waiting release");
         }
 
         using (var server = new SyntheticOperatorServer { FailLogout = true })
@@ -205,7 +205,7 @@ internal sealed partial class OperatorForm : Form
             await closed.Task.WaitAsync(TimeSpan.FromSeconds(3));
             if (form.timer.Enabled || server.Logouts != 1)
                 throw new Exception("Failed logout left heartbeat running");
-            lifecycleTask.Add("Network failure still closes manager and stops heartbeat for server expiry");
+            results.Add("Network failure still closes manager and stops heartbeat for server expiry");
         }
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 2 } })
@@ -217,7 +217,7 @@ internal sealed partial class OperatorForm : Form
             await form.RefreshCustomers();
             if (!await form.SetWaiting(1, false) || form.IsDisposed || server.Logouts != 0 || !server.Waiting.SetEquals(new[] { 2 }))
                 throw new Exception("Canceling one of multiple waiting numbers closed manager");
-            lifecycleTask.Add("Canceling one waiting number keeps the manager open while another remains");
+            results.Add("Canceling one waiting number keeps the manager open while another remains");
             var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             form.FormClosed += (_, __) => closed.TrySetResult();
             await form.SetWaiting(2, false);
@@ -228,7 +228,7 @@ internal sealed partial class OperatorForm : Form
             await closed.Task.WaitAsync(TimeSpan.FromSeconds(3));
             if (server.Logouts != 1 || server.Waiting.Count != 0)
                 throw new Exception("Last waiting cancellation failed to close and release login");
-            lifecycleTask.Add("Canceling the final waiting number exits after one orderly logout and heartbeat stop");
+            results.Add("Canceling the final waiting number exits after one orderly logout and heartbeat stop");
         }
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1 }, RejectWaiting = true })
@@ -239,7 +239,7 @@ internal sealed partial class OperatorForm : Form
             form.Show();
             if (await form.SetWaiting(1, false) || form.IsDisposed || server.Logouts != 0)
                 throw new Exception("Rejected waiting cancellation closed manager");
-            lifecycleTask.Add("Failed waiting cancellation keeps manager open for retry");
+            results.Add("Failed waiting cancellation keeps manager open for retry");
             form.api = null;
         }
 
@@ -248,7 +248,7 @@ internal sealed partial class OperatorForm : Form
             rounded.Show();
             if (rounded.Region == null || !rounded.Region.IsVisible(4 * MonitorDpi.Of(rounded) / 96F, rounded.Height - 2 * MonitorDpi.Of(rounded) / 96F))
                 throw new Exception("Manager corners are still excessively rounded");
-            lifecycleTask.Add("Manager window uses compact DPI-scaled corners");
+            results.Add("Manager window uses compact DPI-scaled corners");
         }
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 2, 3, 4, 5, 6 } })
@@ -264,13 +264,13 @@ internal sealed partial class OperatorForm : Form
             if (displayed != 5) throw new Exception($"Manager must display five complete counselor rows: {displayed}; grid={form.grid.Size}; header={form.grid.ColumnHeadersHeight}; row={form.grid.Rows[0].Height}; dpi={MonitorDpi.Of(form)}");
             if (form.ClientSize.Width != (int)Math.Round(448 * MonitorDpi.Of(form) / 96F) || form.ClientSize.Height != (int)Math.Round(422 * MonitorDpi.Of(form) / 96F))
                 throw new Exception("Manager does not match compact dashboard dimensions");
-            lifecycleTask.Add("Compact 448 by 422 dashboard shows exactly five full counselor rows with the sixth reachable by scrolling");
+            results.Add("Compact 448 by 422 dashboard shows exactly five full counselor rows with the sixth reachable by scrolling");
             form.api = null;
         }
         using (var numbers = new OperatorForm(testing: true))
         {
             if (numbers.number.Items.Count != 15) throw new Exception("Missing counselor numbers");
-            lifecycleTask.Add("Agent can open waiting numbers one through fifteen");
+            results.Add("Agent can open waiting numbers one through fifteen");
         }
         using (var aligned = new OperatorForm(testing: true) { Opacity = 0, ShowInTaskbar = false })
         {
@@ -283,10 +283,10 @@ internal sealed partial class OperatorForm : Form
             var measuredTextSize = TextRenderer.MeasureText("로그인", aligned.login.Font, Size.Empty, TextFormatFlags.SingleLine);
             if (measuredTextSize.Height > aligned.login.ClientSize.Height)
                 throw new Exception("Login text exceeds button height");
-            lifecycleTask.Add("Login button and text fit inside their row at the current Windows DPI");
+            results.Add("Login button and text fit inside their row at the current Windows DPI");
             if (!aligned.login.Font.FontFamily.Name.Contains("Pretendard", StringComparison.OrdinalIgnoreCase))
                 throw new Exception("Embedded font fell back to a system font");
-            lifecycleTask.Add("Embedded Pretendard loads without relying on an installed system font");
+            results.Add("Embedded Pretendard loads without relying on an installed system font");
         }
         using (var menu = new OperatorForm(testing: true))
         {
@@ -296,25 +296,25 @@ internal sealed partial class OperatorForm : Form
             var labels = button.ContextMenuStrip!.Items.Cast<ToolStripItem>().Select(item => item.Text).ToArray();
             if (labels[^2] != "현재 버전 확인" || labels[^1] != "종료" || !OperatorForm.CurrentVersionText.Contains("0.7.0.32"))
                 throw new Exception("Current version menu order or running assembly version is wrong");
-            lifecycleTask.Add("Current version menu appears directly before Exit and reports the running assembly version");
+            results.Add("Current version menu appears directly before Exit and reports the running assembly version");
             if (button.ContextMenuStrip == null || button.ContextMenuStrip.Items.Cast<ToolStripItem>().Any(item => item.Text == "환경설정")) throw new Exception("Manager menu still contains the removed settings row");
-            using var before = new Bitmap(64, 64);
-            using var after = new Bitmap(64, 64);
+            using var gearImage = new Bitmap(64, 64);
+            using var bubbleImage = new Bitmap(64, 64);
             button.Size = new Size(64, 64);
-            button.DrawToBitmap(before, new Rectangle(0, 0, 64, 64));
-            using var settings = new OperatorRoundMenuButton(1) { Size = new Size(64, 64) };
-            settings.DrawToBitmap(after, new Rectangle(0, 0, 64, 64));
-            using var beforePng = new MemoryStream();
-            using var afterPng = new MemoryStream();
-            before.Save(beforePng, System.Drawing.Imaging.ImageFormat.Png);
-            after.Save(afterPng, System.Drawing.Imaging.ImageFormat.Png);
-            if (beforePng.ToArray().SequenceEqual(afterPng.ToArray()))
+            button.DrawToBitmap(gearImage, new Rectangle(0, 0, 64, 64));
+            using var bubble = new OperatorRoundMenuButton(1) { Size = new Size(64, 64) };
+            bubble.DrawToBitmap(bubbleImage, new Rectangle(0, 0, 64, 64));
+            using var gearPng = new MemoryStream();
+            using var bubblePng = new MemoryStream();
+            gearImage.Save(gearPng, System.Drawing.Imaging.ImageFormat.Png);
+            bubbleImage.Save(bubblePng, System.Drawing.Imaging.ImageFormat.Png);
+            if (gearPng.ToArray().SequenceEqual(bubblePng.ToArray()))
                 throw new Exception("Settings button still renders a chat bubble");
-            lifecycleTask.Add("Login has no settings button; manager settings gear retains actions without a duplicate settings row");
+            results.Add("Login has no settings button; manager settings gear retains actions without a duplicate settings row");
         }
-        foreach (var remember in new[] { false, true })
+        foreach (var firstOccupied in new[] { false, true })
         {
-            using var handler = new SyntheticOperatorServer { Waiting = new HashSet<int>(), RejectWaiting = remember };
+            using var handler = new SyntheticOperatorServer { Waiting = new HashSet<int>(), RejectWaiting = firstOccupied };
             handler.ReleaseLogout.TrySetResult();
             using var form = new OperatorForm(testing: true, () => new OperatorApi(handler)) { Opacity = 0, ShowInTaskbar = false };
             form.username.Text = OperatorForm.BundledCompany ?? "elmevio";
@@ -324,9 +324,9 @@ internal sealed partial class OperatorForm : Form
             await form.SignIn();
             if (form.api == null || handler.WaitingRequests != 1)
                 throw new Exception("Login did not attempt to enable first waiting number");
-            if (!remember && !handler.Waiting.SetEquals(new[] { 1 })) throw new Exception("Login did not enable counselor one");
-            if (remember && !handler.Waiting.SetEquals(new[] { 2 })) throw new Exception("Login did not skip occupied counselor one");
-            lifecycleTask.Add(remember ? "Occupied counselor one automatically assigns counselor two without takeover" : "Successful login automatically enables counselor one");
+            if (!firstOccupied && !handler.Waiting.SetEquals(new[] { 1 })) throw new Exception("Login did not enable counselor one");
+            if (firstOccupied && !handler.Waiting.SetEquals(new[] { 2 })) throw new Exception("Login did not skip occupied counselor one");
+            results.Add(firstOccupied ? "Occupied counselor one automatically assigns counselor two without takeover" : "Successful login automatically enables counselor one");
             var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             form.FormClosed += (_, __) => closed.TrySetResult();
             form.Close();
@@ -341,7 +341,7 @@ internal sealed partial class OperatorForm : Form
             if (picker.SelectedNumber != 0) throw new Exception("Picker selected occupied number");
             picker.NumberButtons[3].PerformClick();
             if (picker.SelectedNumber != 3) throw new Exception("Picker did not return selected number");
-            lifecycleTask.Add("Number picker disables occupied slots and returns an available selected slot");
+            results.Add("Number picker disables occupied slots and returns an available selected slot");
         }
 
         using (var server = new SyntheticOperatorServer { Waiting = new HashSet<int> { 1, 3 } })
@@ -359,7 +359,7 @@ internal sealed partial class OperatorForm : Form
             await form.RefreshCustomers();
             await form.AddNextWaiting();
             if (server.WaitingRequests != requestsBeforeFullDashboard) throw new Exception("All occupied slots generated an invalid waiting request");
-            lifecycleTask.Add("Main add button fills lowest free numbers and stops when all fifteen are occupied");
+            results.Add("Main add button fills lowest free numbers and stops when all fifteen are occupied");
             form.api = null;
         }
 
@@ -372,7 +372,7 @@ internal sealed partial class OperatorForm : Form
         if (below.Y != anchor.Bottom + 4 || below.X + popupSize.Width != anchor.Right) throw new Exception("Picker is not anchored below arrow");
         var forced = OperatorWaitingPicker.AnchoredLocation(new Rectangle(800, 1000, 26, 38), popupSize, working);
         if (!working.Contains(new Rectangle(forced, popupSize))) throw new Exception("Picker extends outside the screen");
-        lifecycleTask.Add("Arrow popup opens directly below its button and stays within the monitor");
+        results.Add("Arrow popup opens directly below its button and stays within the monitor");
 
         using (var windowServer = new SyntheticOperatorServer())
         using (var viewer = new RemoteViewerForm(new OperatorApi(windowServer), new string('a', 32), new string('b', 48), "Window test", resumeAcknowledged: true, initializeBrowser: false))
@@ -380,7 +380,7 @@ internal sealed partial class OperatorForm : Form
             if (viewer.WindowState != FormWindowState.Maximized) throw new Exception("Remote viewer did not start maximized");
             viewer.CloseAfterLogout();
         }
-        lifecycleTask.Add("Remote viewer opens maximized on the operator monitor");
+        results.Add("Remote viewer opens maximized on the operator monitor");
 
         using (var hostServer = new SyntheticOperatorServer())
         using (var viewerHost = new RemoteViewerForm(new OperatorApi(hostServer), new string('a', 32), new string('b', 48), "Maximized geometry test", resumeAcknowledged: false, initializeBrowser: false) { Opacity = 0, ShowInTaskbar = false })
@@ -391,20 +391,20 @@ internal sealed partial class OperatorForm : Form
             await Task.Delay(100);
             var screen = Screen.FromControl(viewerHost).WorkingArea;
             if (viewerHost.WindowState != FormWindowState.Maximized || viewerHost.Width < screen.Width - 32 || viewerHost.Height < screen.Height - 32) throw new Exception("Shown viewer remained small after DPI/layout");
-            lifecycleTask.Add("Actual shown viewer maximizes to the monitor working area after layout");
+            results.Add("Actual shown viewer maximizes to the monitor working area after layout");
 
             viewerHost.WindowState = FormWindowState.Normal;
             viewerHost.Size = new Size(900, 640);
             await viewerHost.HandleViewerUiMessage(JsonSerializer.SerializeToElement(new { id = new string('a', 32), sid = new string('c', 48), action = "maximize-ensure" }), "valsavel-viewer-window");
             if (viewerHost.WindowState != FormWindowState.Normal) throw new Exception("Wrong session changed viewer window");
-            lifecycleTask.Add("Only the matching support session can request viewer maximization");
+            results.Add("Only the matching support session can request viewer maximization");
 
             var maximizeMessage = JsonSerializer.SerializeToElement(new { id = new string('a', 32), sid = new string('b', 48), action = "maximize-ensure" });
             await viewerHost.HandleViewerUiMessage(maximizeMessage, "valsavel-viewer-window");
             await viewerHost.HandleViewerUiMessage(maximizeMessage, "valsavel-viewer-window");
             await Task.Yield();
             if (viewerHost.WindowState != FormWindowState.Maximized || viewerHost.Width < screen.Width - 32) throw new Exception("Repeated connection maximize restored a small window");
-            lifecycleTask.Add("Connection maximize is idempotent and cannot toggle back to a small window");
+            results.Add("Connection maximize is idempotent and cannot toggle back to a small window");
             viewerHost.CloseAfterLogout();
         }
 
@@ -421,7 +421,7 @@ internal sealed partial class OperatorForm : Form
             await viewer.HandleViewerUiMessage(Operation("fullscreen"), "valsavel-viewer-window");
             if (viewer.FormBorderStyle != normalBorderStyle || viewer.TopMost)
                 throw new Exception("Fullscreen did not restore viewer borders and pin state");
-            lifecycleTask.Add("Fullscreen fills actual monitor bounds without borders and restores the previous viewer state");
+            results.Add("Fullscreen fills actual monitor bounds without borders and restores the previous viewer state");
             viewer.CloseAfterLogout();
         }
 
@@ -441,18 +441,18 @@ internal sealed partial class OperatorForm : Form
             await form.RefreshCustomers();
             if (form.viewers.Count != 0 || stateServer.Stops != 0 || !initialViewer.IsDisposed || !form.rebootViewers.TryGetValue(id, out var reboot) || !reboot.Confirmed)
                 throw new Exception("Reboot did not close only the window while preserving support");
-            lifecycleTask.Add("Reboot closes the old viewer without ending the authorized support session");
+            results.Add("Reboot closes the old viewer without ending the authorized support session");
 
             await form.RefreshCustomers();
             if (form.viewers.Count != 0) throw new Exception("Viewer reopened during reboot");
             if (!form.grid.Rows.Cast<DataGridViewRow>().Any(row => row.Cells["status"].Value?.ToString() == "재부팅 중")) throw new Exception("Manager lost reboot status");
-            lifecycleTask.Add("Viewer stays closed while manager reports reboot in progress");
+            results.Add("Viewer stays closed while manager reports reboot in progress");
 
             stateServer.Devices = new object[] { FixtureRebootDevice("active", true, id, sid) };
             await form.RefreshCustomers();
             if (!form.viewers.TryGetValue(id, out var resumed) || ReferenceEquals(initialViewer, resumed) || resumed.WindowState != FormWindowState.Maximized || stateServer.Stops != 0)
                 throw new Exception("Resumed session did not create a new maximized viewer");
-            lifecycleTask.Add("Reconnected customer opens a new maximized viewer with the same support session");
+            results.Add("Reconnected customer opens a new maximized viewer with the same support session");
 
             form.api = null;
             foreach (var viewer in form.viewers.Values.ToArray()) viewer.CloseAfterLogout();
@@ -478,7 +478,7 @@ internal sealed partial class OperatorForm : Form
             agentStopServer.DelayStop = false;
             agentStopServer.ReleaseStop.TrySetResult();
             await stopTask;
-            lifecycleTask.Add("Manual close takes precedence over a simultaneous reboot window close");
+            results.Add("Manual close takes precedence over a simultaneous reboot window close");
 
             foreach (var remoteState in new[] { "active", "restarting", "active" })
             {
@@ -486,12 +486,12 @@ internal sealed partial class OperatorForm : Form
                 await form.RefreshCustomers();
                 if (form.viewers.Count != 0 || form.rebootViewers.ContainsKey(id)) throw new Exception("Manually ended support reopened from a stale reboot response");
             }
-            lifecycleTask.Add("Stale active and reboot responses cannot reopen a manually closed session");
+            results.Add("Stale active and reboot responses cannot reopen a manually closed session");
 
             agentStopServer.Devices = new object[] { FixtureReplacementDevice("active", new string('c', 48), id) };
             await form.RefreshCustomers();
             if (form.viewers.Count != 1) throw new Exception("Manual-close suppression blocked a later authorized session");
-            lifecycleTask.Add("A new support session can still open after the prior one was manually ended");
+            results.Add("A new support session can still open after the prior one was manually ended");
             form.api = null;
             foreach (var leftover in form.viewers.Values.ToArray()) leftover.CloseAfterLogout();
             form.viewers.Clear();
@@ -504,7 +504,7 @@ internal sealed partial class OperatorForm : Form
             if (monitor.WindowState != FormWindowState.Maximized) throw new Exception("Monitor child did not start maximized");
             await monitor.EndAsync();
             if (server.Stops != 0 || !monitor.IsDisposed) throw new Exception("Closing a monitor child stopped the support session");
-            lifecycleTask.Add("Closing a separate monitor window preserves the support session");
+            results.Add("Closing a separate monitor window preserves the support session");
         }
 
         using (var server = new SyntheticOperatorServer())
@@ -513,7 +513,7 @@ internal sealed partial class OperatorForm : Form
                 "Monitor root", resumeAcknowledged: false, initializeBrowser: false);
             await primary.EndAsync();
             if (server.Stops != 1) throw new Exception("Root window failed to end support exactly once");
-            lifecycleTask.Add("Closing the primary viewer still ends support exactly once");
+            results.Add("Closing the primary viewer still ends support exactly once");
         }
 
         using (var server = new SyntheticOperatorServer())
@@ -561,7 +561,7 @@ internal sealed partial class OperatorForm : Form
             if (primary.SelectedMonitorIndex != 1) throw new Exception("Primary viewer could not select monitor two");
             await monitor.HandleViewerUiMessage(secondaryRequest, "valsavel-viewer-open-monitor");
             if (primary.SelectedMonitorIndex != 0) throw new Exception("Monitor two-to-one round trip failed");
-            lifecycleTask.Add("Monitor two can repeatedly return to monitor one through the primary viewer without closing support");
+            results.Add("Monitor two can repeatedly return to monitor one through the primary viewer without closing support");
 
             var combinedRequest = JsonSerializer.SerializeToElement(new
             {
@@ -585,7 +585,7 @@ internal sealed partial class OperatorForm : Form
             if (!primary.CombinedMonitorView || primary.InitialViewerScale.HasValue || !monitor.IsDisposed ||
                 primary.monitorWindows.Count != 0 || server.Stops != 0)
                 throw new Exception("Combining monitor windows did not preserve support and fit mode");
-            lifecycleTask.Add("Combining monitors closes child windows without stopping support, and split/reuse preserves fit mode");
+            results.Add("Combining monitors closes child windows without stopping support, and split/reuse preserves fit mode");
 
             monitor.CloseAfterLogout();
             primary.CloseAfterLogout();
@@ -605,7 +605,7 @@ internal sealed partial class OperatorForm : Form
             viewer.ConfirmViewerClose = () => true;
             await viewer.RequestCloseAsync();
             if (server.Stops != 1 || !viewer.IsDisposed) throw new Exception("Accepting close failed to end support once");
-            lifecycleTask.Add("Remote close confirmation keeps the session on No and ends it once on Yes");
+            results.Add("Remote close confirmation keeps the session on No and ends it once on Yes");
         }
 
         // Non-interactive shutdown, including customer disconnect, must not ask
@@ -617,7 +617,7 @@ internal sealed partial class OperatorForm : Form
             viewer.ConfirmViewerClose = () => throw new Exception("Unexpected confirmation on customer disconnect");
             viewer.CloseAfterLogout();
             if (!viewer.IsDisposed || disconnectServer.Stops != 0) throw new Exception("Customer disconnect cleanup failed");
-            lifecycleTask.Add("Customer disconnect and automatic close do not ask for confirmation");
+            results.Add("Customer disconnect and automatic close do not ask for confirmation");
         }
 
         // A customer disconnect shows one informational notice per session and
@@ -637,7 +637,7 @@ internal sealed partial class OperatorForm : Form
             await viewer.HandleViewerUiMessage(endedMessage, "valsavel-viewer-ended");
             if (notices != 1 || server.Stops != 0 || !viewer.IsDisposed)
                 throw new Exception("Customer disconnect notification must be shown once without sending Stop");
-            lifecycleTask.Add("Customer disconnect shows one ended notice, never a Yes/No prompt, and ignores stale sessions");
+            results.Add("Customer disconnect shows one ended notice, never a Yes/No prompt, and ignores stale sessions");
         }
 
         // A connection can still be selected for frontmost placement even
@@ -662,8 +662,8 @@ internal sealed partial class OperatorForm : Form
             viewer.RestoreConnectionAttention();
             if (!viewer.TopMost) throw new Exception("Confirmation removed a pre-existing topmost setting");
             viewer.CloseAfterLogout();
-            lifecycleTask.Add("Incoming connection restores hidden or minimized viewer above other windows and confirmation restores its prior pin state");
+            results.Add("Incoming connection restores hidden or minimized viewer above other windows and confirmation restores its prior pin state");
         }
-        return lifecycleTask;
+        return results;
     }
 }

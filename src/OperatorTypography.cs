@@ -60,11 +60,11 @@ static class OperatorTypography
   // Rebuilds the control font from its size and style, so designer fonts switch to the embedded
   // family without changing size.
   control.Font=Create(control.Font.SizeInPoints,control.Font.Style);
-  if(control is DataGridView grid){grid.DefaultCellStyle.Font=K(grid.DefaultCellStyle.Font);grid.ColumnHeadersDefaultCellStyle.Font=K(grid.ColumnHeadersDefaultCellStyle.Font);foreach(DataGridViewColumn column in grid.Columns)if(column.HasDefaultCellStyle&&column.DefaultCellStyle.Font is{}font)column.DefaultCellStyle.Font=K(font);}
+  if(control is DataGridView grid){grid.DefaultCellStyle.Font=Rebuild(grid.DefaultCellStyle.Font);grid.ColumnHeadersDefaultCellStyle.Font=Rebuild(grid.ColumnHeadersDefaultCellStyle.Font);foreach(DataGridViewColumn column in grid.Columns)if(column.HasDefaultCellStyle&&column.DefaultCellStyle.Font is{}font)column.DefaultCellStyle.Font=Rebuild(font);}
   foreach(Control child in control.Controls)Apply(child);
   return;
   // A grid style with no font of its own falls back to the control size in the regular style.
-  Font K(Font? font)=>Create(font?.SizeInPoints??control.Font.SizeInPoints,font?.Style??FontStyle.Regular);
+  Font Rebuild(Font? font)=>Create(font?.SizeInPoints??control.Font.SizeInPoints,font?.Style??FontStyle.Regular);
  }
  internal static void ShowLicense(IWin32Window owner)
  {
